@@ -1,0 +1,93 @@
+using System;
+using System.Deployment.Application;
+using System.Diagnostics;
+using System.Windows;
+using ModernWpf.Controls;
+using Tallenia.Utils;
+
+namespace Tallenia.About
+{
+    /// <summary>
+    /// AboutWindow.xaml 的交互逻辑
+    /// </summary>
+    public partial class AboutWindow : Window
+    {
+        public AboutWindow()
+        {
+            InitializeComponent();
+        }
+        /// <summary>
+        /// The version is read on Loaded, not in the constructor, and the same lookup is reused for
+        /// the feedback mail body.
+        /// </summary>
+        private void Window_loaded(object sender, RoutedEventArgs e)
+        {
+            VersionLabel.Content = this.GetAppVerion();
+        }
+
+        private void WebsiteButton_Click(object sender, RoutedEventArgs e)
+        {
+            ProcessStartInfo sInfo = new ProcessStartInfo(CommonUtil.GetWebsite());
+            Process.Start(sInfo);
+        }
+        private void PrivacyButton_Click(object sender, RoutedEventArgs e)
+        {
+            // These paths are appended to the site root, so GetWebsite is expected to have no
+            // trailing "/".
+            ProcessStartInfo sInfo = new ProcessStartInfo(CommonUtil.GetWebsite()+"/tallenia/privacy.html");
+            Process.Start(sInfo);
+        }
+        private void TermsButton_Click(object sender, RoutedEventArgs e)
+        {
+            ProcessStartInfo sInfo = new ProcessStartInfo(CommonUtil.GetWebsite()+"/tallenia/terms.html");
+            Process.Start(sInfo);
+        }
+        private void EmailButton_Click(object sender, RoutedEventArgs e)
+        {
+            string title = string.Format(LocalizationUtil.GetString("about_feedback_subject"), LocalizationUtil.GetString("app_name"));
+            string content = string.Format("{0} {1}", LocalizationUtil.GetString("app_name"), this.GetAppVerion());
+            // The subject and body are not URL-encoded, so spaces or "&" in the localized strings
+            // reach the mail client as-is.
+            Process.Start(string.Format("mailto:{0}?subject={1}&body={2}", GlobalConst.SUPPORT_EMAIL, title, content));
+        }
+        /// <summary>
+        /// Packaged builds take the package version, ClickOnce builds take the deployment version,
+        /// and other builds take the assembly version. All three show only Major.Minor.Build, for
+        /// example "2.3.1".
+        /// </summary>
+        private string GetAppVerion()
+        {
+            DesktopBridgeHelper helper = new DesktopBridgeHelper();
+            if (helper.IsRunningAsUwp())
+            {
+                Windows.ApplicationModel.PackageVersion version = Windows.ApplicationModel.Package.Current.Id.Version;
+                return string.Format("{0}.{1}.{2}", version.Major, version.Minor, version.Build);
+            }
+            else
+            {
+                if (ApplicationDeployment.IsNetworkDeployed)
+                {
+                    Version version = ApplicationDeployment.CurrentDeployment.CurrentVersion;
+                    return string.Format("{0}.{1}.{2}", version.Major, version.Minor, version.Build);
+                }
+                else
+                {
+                    Version version = Application.ResourceAssembly.GetName().Version;
+                    return string.Format("{0}.{1}.{2}", version.Major, version.Minor, version.Build);
+                }
+            }
+        }
+
+        private void TwitterButton_Click(object sender, RoutedEventArgs e)
+        {
+            ProcessStartInfo sInfo = new ProcessStartInfo("https://www.twitter.com/CylarenApps");
+            Process.Start(sInfo);
+        }
+
+        private void FacebookButton_Click(object sender, RoutedEventArgs e)
+        {
+            ProcessStartInfo sInfo = new ProcessStartInfo("https://www.facebook.com/CylarenApp");
+            Process.Start(sInfo);
+        }
+    }
+}

@@ -1,0 +1,183 @@
+using Tallenia.DAO.Model;
+using Tallenia.NativeLib;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Tallenia.Wrappers
+{
+    //----------------------------------
+    // SMB/SFTP/Baidu/NFS StreamReader implement
+    //----------------------------------
+    class NativeLibStreamReader : IContentStreamReader
+    {
+        /// <summary>
+        /// Absolute remote offset of the next byte to arrive; reset to the requested start on every
+        /// read and advanced by each delivered chunk.
+        /// </summary>
+        private long curpos;
+        /// <summary>
+        /// Reused for every read and cleared first, so a reader instance must not serve two reads
+        /// at once.
+        /// </summary>
+        private List<byte> buf = new List<byte>(512 * 1024);
+
+        private BaseWrapper wp;
+        private Metadata m;
+        private Conn conn;
+        private FileHandle fh;
+        /// <summary>
+        /// Set by Close so that a read still running stops at its next chunk.
+        /// </summary>
+        private bool canncelled;
+
+        /// <summary>
+        /// The connection is not opened here; the first ReadSomeData call opens it lazily.
+        /// </summary>
+        public NativeLibStreamReader(BaseWrapper wrapper, Metadata meta)
+        {
+            wp = wrapper;
+            m = meta;
+            curpos = 0;
+        }
+
+        public long ContentLength()
+        {
+            return m.FileSize;
+        }
+
+        /// <summary>
+        /// Maps the server protocol onto the native library and opens the file; on any failure conn
+        /// or fh stays null and the caller's check turns that into a null read.
+        /// </summary>
+        private void InitConn()
+        {
+            try
+            {
+                Protocol protocol = Protocol.SMB;
+                if (wp.serverInfo.ProtocolType == ProtocolType.SMB)
+                {
+                    protocol = Protocol.SMB;
+                }
+                else if (wp.serverInfo.ProtocolType == ProtocolType.SFTP)
+                {
+                    protocol = Protocol.SFTP;
+                }
+                else if (wp.serverInfo.ProtocolType == ProtocolType.Baidu)
+                {
+                    protocol = Protocol.BAIDU;
+                }
+                else if (wp.serverInfo.ProtocolType == ProtocolType.Nfs)
+                {
+                    protocol = Protocol.NFS;
+                }
+                else
+                {
+                    // Protocols other than SMB, SFTP, Baidu and NFS leave conn null, so every read
+                    // on this reader returns null.
+                    Utils.CommonUtil.LogDebug("[DEBUG] WRONG NativeLibStreamReader protocol ====>>>> Need check");
+                    return;
+                }
+
+                this.conn = new Conn(protocol, wp.nativecfg);
+                var rt = conn.OpenFile(this.m.Path);
+                if (rt.IsError)
+                {
+                    Utils.CommonUtil.LogDebug("Failed to open remote file " + m.Path);
+                    fh = null;
+                    return;
+                }
+                this.fh = rt.FileHandleValue;
+            }
+            catch(Exception ex)
+            {
+                this.conn = null;
+                this.fh = null;
+                Utils.CommonUtil.LogDebug(ex);
+            }
+        }
+
+        /// <summary>
+        /// Does nothing if no read ever opened a connection; otherwise it marks the reader
+        /// cancelled before closing, and that flag is never cleared.
+        /// </summary>
+        public void Close()
+        {
+            if (conn == null)
+            {
+                return;
+            }
+
+            canncelled = true;
+            try
+            {
+                conn.CloseFile(fh);
+            }
+            catch 
+            { 
+
+            }
+        }
+
+        /// <summary>
+        /// Returns up to maxReadCount bytes starting at fromPos, or null when the file cannot be
+        /// opened, the read fails, nothing arrives or an exception is thrown.
+        /// </summary>
+        public unsafe byte[] ReadSomeData(long fromPos, long maxReadCount)
+        {
+            if (conn == null)
+            {
+                InitConn();
+            }
+
+            if (conn == null || fh == null)
+            {
+                return null;
+            }
+
+            byte[] rt = null;
+            try
+            {
+                buf.Clear();
+                curpos = fromPos;
+                var res = conn.ReadData(fh, curpos, maxReadCount, (byte* data, int length) =>
+                {
+                    // Returning false asks the native reader to stop, both at end of data and
+                    // after Close.
+                    if (length <= 0 || canncelled)
+                    {
+                        return false;
+                    }
+
+                    for (int i = 0; i < length; i++)
+                    {
+                        buf.Add(data[i]);
+                    }
+
+                    curpos+= length;
+                    return true;
+                });
+
+                if (res.IsError) {
+                    // Dropping the connection makes the next call open a new one; the old file
+                    // handle is not closed here.
+                    conn = null;
+                    return null;
+                }
+
+                // An empty result is reported as null rather than as a zero-length array.
+                if (buf == null || buf.Count <= 0)
+                {
+                    return null;
+                }
+                return buf.ToArray();
+            }
+            catch(Exception ex)
+            {
+                Utils.CommonUtil.LogDebug(ex);
+            }
+
+            return rt;
+        }
+    }
+}
