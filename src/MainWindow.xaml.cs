@@ -1,4 +1,3 @@
-using Box.V2.Models;
 using Microsoft.Web.WebView2.Wpf;
 using ModernWpf.Controls;
 using ModernWpf.Controls.Primitives;

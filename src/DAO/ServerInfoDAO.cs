@@ -6,7 +6,7 @@ using System.Data.Common;
 using System.Data.SQLite;
 using System.IO;
 using System.Threading.Tasks;
-using static DBManager;
+using static Tallenia.DAO.DBManager;
 
 namespace Tallenia.DAO
 {

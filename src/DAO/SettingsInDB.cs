@@ -1,5 +1,5 @@
 using System;
-using static DBManager;
+using static Tallenia.DAO.DBManager;
 using System.Data.SQLite;
 using Tallenia.Utils;
 

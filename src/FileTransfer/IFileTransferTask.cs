@@ -7,6 +7,7 @@ namespace Tallenia.FileTransfer
         Completed,
         Cancelled,
         Failure,
+        Pending = Waiting,
     }
 
     /// <summary>

@@ -644,7 +644,7 @@ namespace Tallenia.FileTransfer
         {
             // A copy between two remote servers goes through a temporary local file, so each byte
             // is moved twice. A 10 MB file adds 20 MB to the total.
-            if (SourceServerInfo.ProtocolType != ProtocolType.LOCAL && TargetServerInfo.ProtocolType != ProtocolType.LOCAL)
+            if (SourceServerInfo.ProtocolType != ProtocolType.Local && TargetServerInfo.ProtocolType != ProtocolType.Local)
             {
                 totalBytes += 2 * metadata.FileSize;
             }
@@ -668,7 +668,7 @@ namespace Tallenia.FileTransfer
                 Title = GetTaskTitle(node.Source);
             });
 
-            if (SourceServerInfo.ProtocolType != ProtocolType.LOCAL && TargetServerInfo.ProtocolType == ProtocolType.LOCAL)
+            if (SourceServerInfo.ProtocolType != ProtocolType.Local && TargetServerInfo.ProtocolType == ProtocolType.Local)
             {
                 // Download from server to local
                 result = sourceWrapper.DownloadServerFileToLocalFileAsync(node.Source, node.Target, (finished, fileSize) =>
@@ -680,7 +680,7 @@ namespace Tallenia.FileTransfer
                 // of the file in progress on top of it.
                 totalFinishedBytes += node.Source.FileSize;
             }
-            else if (SourceServerInfo.ProtocolType == ProtocolType.LOCAL && TargetServerInfo.ProtocolType != ProtocolType.LOCAL)
+            else if (SourceServerInfo.ProtocolType == ProtocolType.Local && TargetServerInfo.ProtocolType != ProtocolType.Local)
             {
                 // Upload from local to server
                 result = targetWrapper.UploadLocalFileToServerFolderAsync(node.Source, node.TargetParent, (finished, fileSize) =>

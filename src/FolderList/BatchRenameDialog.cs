@@ -140,7 +140,7 @@ namespace Tallenia.FolderList
                     // another directory.
                     string parentPath = PathUtil.RemoveLastPathComponentUnix(fromMetadata.Path);
                     toMetadata.Path = PathUtil.Combine(parentPath, toMetadata.Name);
-                    WrapperResult result = await wrapper.RenameFileOrFolderAsync(fromMetadata, toMetadata);
+                    ResultType result = await wrapper.RenameFileOrFolderAsync(fromMetadata, toMetadata);
                     if (!result.Success)
                     {
                         CommonUtil.ShowError(LocalizationUtil.GetString("folderlist_rename_failed"));

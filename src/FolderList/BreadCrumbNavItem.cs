@@ -188,7 +188,7 @@ namespace Tallenia.FolderList
             // Cleared before the await so entries from a previous opening are not shown while the
             // listing loads.
             NavItemMenu.Items.Clear();
-            WrapperResult result = await WrapperHelper.GetWrapper(serverInfo).ContentsOfDirectoryAsync(metadata);
+            ResultType result = await WrapperHelper.GetWrapper(serverInfo).ContentsOfDirectoryAsync(metadata);
             List<Metadata> contents = (List<Metadata>)result.Data;
             List<Metadata> dirList = FilterAndSortByName(contents);
             foreach (Metadata tempMetadata in dirList)

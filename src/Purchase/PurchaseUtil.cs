@@ -1,6 +1,5 @@
 using System.Windows;
 using Tallenia.DAO;
-using Tallenia.QR;
 using Tallenia.Servers;
 using Tallenia.Utils;
 

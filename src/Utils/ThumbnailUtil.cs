@@ -150,7 +150,7 @@ public class ThumbnailUtil
         {
             // Local files are read in place; remote files are read only through a temporary copy
             // of their header, and other protocols return null.
-            if (meta.ProtocolType is ProtocolType.LocalFile)
+            if (meta.ProtocolType is ProtocolType.Local)
             {
                 img = ExtractEmbeddedMusicCover(meta.Path);
             }
@@ -288,7 +288,7 @@ public class ThumbnailUtil
         BitmapSource? img = null;
         try
         {
-            if (meta.ProtocolType is ProtocolType.LocalFile)
+            if (meta.ProtocolType is ProtocolType.Local)
             {
                 img = ImageUtil.LoadBitmapSource(meta.Path);
                 return img;
@@ -344,7 +344,7 @@ public class ThumbnailUtil
         try
         {
             var thumbcache = ThumbnailCacheFilePath(meta);
-            if (meta.ProtocolType is ProtocolType.LocalFile)
+            if (meta.ProtocolType is ProtocolType.Local)
             {
                 GenerateVideoThumbnailFromMPV(meta.Path, thumbcache);
                 if (File.Exists(thumbcache))

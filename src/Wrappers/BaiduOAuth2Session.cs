@@ -2,7 +2,6 @@ using Tallenia.DAO;
 using Tallenia.Servers;
 using Tallenia.Utils;
 using Tallenia.DAO.Model;
-using Tallenia.Local;
 using Tallenia.NativeLib;
 using Tallenia.Exceptions;
 

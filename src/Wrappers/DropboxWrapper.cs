@@ -15,7 +15,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using static Tallenia.Services.MainSearchingService;
 using System.Net;
 using FluentFTP;
 using static System.Net.Mime.MediaTypeNames;
@@ -117,7 +116,7 @@ namespace Tallenia.Wrappers
                                 // The client is rebuilt with the new token and expiry, so the
                                 // returned client carries the values that were just saved.
                                 dropboxClient = new DropboxClient(accessToken, refreshToken, exptime, GlobalConst.DROPBOX_APP_KEY, GlobalConst.DROPBOX_APP_SECRET, config);
-                                Utils.ThreadUtil.RunOnBackgroundThread(async () =>
+                                Tallenia.Utils.ThreadUtil.RunOnBackgroundThread(async () =>
                                 {
                                     await SyncConnectionService.RunSync();
                                 });
@@ -128,7 +127,7 @@ namespace Tallenia.Wrappers
                 return dropboxClient;
             }catch(Exception ex)
             {
-                Utils.CommonUtil.LogDebug(ex);
+                Tallenia.Utils.CommonUtil.LogDebug(ex);
                 return null;
             }
         }
@@ -161,7 +160,7 @@ namespace Tallenia.Wrappers
                 await GetCurrentAccount(dropboxClient);
             }catch(Exception ex)
             {
-                Utils.CommonUtil.LogDebug(ex);
+                Tallenia.Utils.CommonUtil.LogDebug(ex);
             }
             return true;
         }
@@ -229,7 +228,7 @@ namespace Tallenia.Wrappers
                 return new ResultType(true, (object)metadatas);
             }catch(Exception ex)
             {
-                Utils.CommonUtil.LogDebug(ex);
+                Tallenia.Utils.CommonUtil.LogDebug(ex);
                 return new ResultType(false, ex);
             }
         }
@@ -271,7 +270,7 @@ namespace Tallenia.Wrappers
                 return new ResultType(true);
             }catch(Exception ex)
             {
-                Utils.CommonUtil.LogDebug(ex);
+                Tallenia.Utils.CommonUtil.LogDebug(ex);
                 return new ResultType(false, ex);
             }
         }
@@ -305,7 +304,7 @@ namespace Tallenia.Wrappers
                 return new ResultType(true, (object)meta);
             }catch(Exception ex)
             {
-                Utils.CommonUtil.LogDebug(ex);
+                Tallenia.Utils.CommonUtil.LogDebug(ex);
                 return new ResultType(false, ex);
             }
         }
@@ -328,7 +327,7 @@ namespace Tallenia.Wrappers
                 return new ResultType(true);
             }catch(Exception ex)
             {
-                Utils.CommonUtil.LogDebug(ex);
+                Tallenia.Utils.CommonUtil.LogDebug(ex);
                 return new ResultType(false, ex);
             }
         }
@@ -396,11 +395,11 @@ namespace Tallenia.Wrappers
                 }
                 // Timestamps are applied only after the file stream has been closed by its using
                 // block.
-                Utils.CommonUtil.UpdateFileTimeStamp(localFile.Path, serverFile.CreationTime, serverFile.LastModifiedTime);
+                Tallenia.Utils.CommonUtil.UpdateFileTimeStamp(localFile.Path, serverFile.CreationTime, serverFile.LastModifiedTime);
                 return new ResultType(true);
             }catch (Exception ex)
             {
-                Utils.CommonUtil.LogDebug(ex);
+                Tallenia.Utils.CommonUtil.LogDebug(ex);
                 return new ResultType(false, ex);
             }
         }
@@ -433,7 +432,7 @@ namespace Tallenia.Wrappers
             }
             catch(Exception ex)
             {
-                Utils.CommonUtil.LogDebug(ex);
+                Tallenia.Utils.CommonUtil.LogDebug(ex);
                 return new ResultType(false, ex);
             }
         }
@@ -458,7 +457,7 @@ namespace Tallenia.Wrappers
                 rt = new ResultType(true, url);
             }catch(Exception ex)
             {
-                Utils.CommonUtil.LogDebug(ex);
+                Tallenia.Utils.CommonUtil.LogDebug(ex);
                 return new ResultType(false, ex);
             }
             return rt;
@@ -491,7 +490,7 @@ namespace Tallenia.Wrappers
             }
             catch (Exception ex)
             {
-                Utils.CommonUtil.LogDebug(ex);
+                Tallenia.Utils.CommonUtil.LogDebug(ex);
                 return new ResultType(false, ex);
             }
         }
@@ -514,7 +513,7 @@ namespace Tallenia.Wrappers
             }
             catch (Exception ex)
             {
-                Utils.CommonUtil.LogDebug(ex);
+                Tallenia.Utils.CommonUtil.LogDebug(ex);
                 return new ResultType(false, ex);
             }
         }
@@ -590,7 +589,7 @@ namespace Tallenia.Wrappers
                 return new ResultType(true);
             }catch(Exception ex)
             {
-                Utils.CommonUtil.LogDebug(ex);
+                Tallenia.Utils.CommonUtil.LogDebug(ex);
                 return new ResultType(false, ex);
             }
         }
@@ -702,7 +701,7 @@ namespace Tallenia.Wrappers
                 return new ResultType(true);
             }catch(Exception ex)
             {
-                Utils.CommonUtil.LogDebug(ex);
+                Tallenia.Utils.CommonUtil.LogDebug(ex);
                 return new ResultType(false, ex);
             }
         }
@@ -736,7 +735,7 @@ namespace Tallenia.Wrappers
                 writer.Flush();
             }catch(Exception ex)
             {
-                Utils.CommonUtil.LogDebug(ex);
+                Tallenia.Utils.CommonUtil.LogDebug(ex);
             }
 
             context.Response.OutputStream.Close();
@@ -777,7 +776,7 @@ namespace Tallenia.Wrappers
                     }
                     ServerInfoDAO serverInfoDAO = new ServerInfoDAO();
                     serverInfoDAO.SaveOrUpdateServerInfo(serverInfo, CommonUtil.IsEmpty(serverInfo.ServerID));
-                    Utils.ThreadUtil.RunOnBackgroundThread(async () =>
+                    Tallenia.Utils.ThreadUtil.RunOnBackgroundThread(async () =>
                     {
                         try
                         {
@@ -791,7 +790,7 @@ namespace Tallenia.Wrappers
   
             }catch(Exception ex)
             {
-                Utils.CommonUtil.LogDebug(ex);
+                Tallenia.Utils.CommonUtil.LogDebug(ex);
             }
         }
 
@@ -871,7 +870,7 @@ namespace Tallenia.Wrappers
             }
             catch (Exception ex)
             {
-                Utils.CommonUtil.LogDebug(ex);
+                Tallenia.Utils.CommonUtil.LogDebug(ex);
             }
             finally
             {

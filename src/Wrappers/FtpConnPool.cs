@@ -105,7 +105,7 @@ namespace Tallenia.Wrappers
                 // deadline is set again when it is returned to the pool.
                 ftp = new FtpClientEx(si.Host, (int)si.Port, si.UserName, si.Password);
                 ((FtpClientEx)ftp).ExpiredTime = now + TimeSpan.FromSeconds(60);
-                if (si.FtpProtocolType == FtpProtocolType.Ftp)
+                if (si.FtpProtocolType == FtpProtocolType.Plain)
                 {
                     ftp.EncryptionMode = FtpEncryptionMode.None;
                 }

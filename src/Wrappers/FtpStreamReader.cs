@@ -57,7 +57,7 @@ namespace Tallenia.Wrappers
             catch (Exception e)
             {
                 ftp = null;
-                Utils.CommonUtil.LogDebug(e);
+                Tallenia.Utils.CommonUtil.LogDebug(e);
 
             }
 
@@ -85,7 +85,7 @@ namespace Tallenia.Wrappers
             }
             catch (Exception e)
             {
-                Utils.CommonUtil.LogDebug(e);
+                Tallenia.Utils.CommonUtil.LogDebug(e);
 
             }
             finally
@@ -149,7 +149,7 @@ namespace Tallenia.Wrappers
             {
                 // After any failure, the reader resets and returns null. The next call reconnects.
                 Close();
-                Utils.CommonUtil.LogDebug(ex);
+                Tallenia.Utils.CommonUtil.LogDebug(ex);
             }
             return null;
         }

@@ -75,7 +75,7 @@ namespace Tallenia.Wrappers
                 {
                     // Protocols other than SMB, SFTP, Baidu and NFS leave conn null, so every read
                     // on this reader returns null.
-                    Utils.CommonUtil.LogDebug("[DEBUG] WRONG NativeLibStreamReader protocol ====>>>> Need check");
+                    Tallenia.Utils.CommonUtil.LogDebug("[DEBUG] WRONG NativeLibStreamReader protocol ====>>>> Need check");
                     return;
                 }
 
@@ -83,7 +83,7 @@ namespace Tallenia.Wrappers
                 var rt = conn.OpenFile(this.m.Path);
                 if (rt.IsError)
                 {
-                    Utils.CommonUtil.LogDebug("Failed to open remote file " + m.Path);
+                    Tallenia.Utils.CommonUtil.LogDebug("Failed to open remote file " + m.Path);
                     fh = null;
                     return;
                 }
@@ -93,7 +93,7 @@ namespace Tallenia.Wrappers
             {
                 this.conn = null;
                 this.fh = null;
-                Utils.CommonUtil.LogDebug(ex);
+                Tallenia.Utils.CommonUtil.LogDebug(ex);
             }
         }
 
@@ -174,7 +174,7 @@ namespace Tallenia.Wrappers
             }
             catch(Exception ex)
             {
-                Utils.CommonUtil.LogDebug(ex);
+                Tallenia.Utils.CommonUtil.LogDebug(ex);
             }
 
             return rt;

@@ -15,7 +15,9 @@ namespace Tallenia.DAO.Model
         Downloads = 4,
         Documents = 5,
         Pictures = 6,
-        Folder = 7
+        Folder = 7,
+        // Never stored: DBManager leaves server favorites out by this type.
+        Server = 8
     }
 
     /// <summary>

@@ -292,7 +292,7 @@ namespace Tallenia.DAO.Model
                                 break;
                             }
                         case SyncInfo.SyncStatus.Failure:
-                        case SyncInfo.SyncStatus.Canceled:
+                        case SyncInfo.SyncStatus.Cancelled:
                             {
                                 filename = "sync_failure.png";
                                 break;

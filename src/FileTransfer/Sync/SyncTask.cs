@@ -1,5 +1,4 @@
 using Tallenia.DAO.Model;
-using Tallenia.DAOImpl;
 using Tallenia.Exceptions;
 using Tallenia.Utils;
 using Tallenia.Wrappers;
@@ -124,7 +123,7 @@ namespace Tallenia.FileTransfer.Sync
                 syncRemoteDAO = new SyncRemoteDAO(syncDBManager);
 
                 // Check whether sync ability on remote server
-                if (syncInfo.syncDirection == SyncInfo.SyncDirection.BothWays
+                if (syncInfo.syncDirection == SyncInfo.SyncDirection.TwoWays
                     || syncInfo.syncDirection == SyncInfo.SyncDirection.FromLocalToRemote)
                 {
                     result = CheckSyncCondition();
@@ -140,7 +139,7 @@ namespace Tallenia.FileTransfer.Sync
                 // Both ways runs remote-to-local first and then local-to-remote over the same
                 // queue. Files downloaded in the first pass are already in the sync DB when the
                 // second pass sees them, so they are not uploaded back.
-                if (syncInfo.syncDirection == SyncInfo.SyncDirection.BothWays)  // Both ways
+                if (syncInfo.syncDirection == SyncInfo.SyncDirection.TwoWays)  // Both ways
                 {
                     // Sync from remote to local
                     if (State == FileTransferState.Running)

@@ -1,0 +1,108 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Threading;
+
+namespace Tallenia.Tests
+{
+    /// <summary>
+    /// Points the app's per-user folders (database, settings, cache) at a fresh temp folder before any test runs.
+    /// </summary>
+    internal static class TestEnvironment
+    {
+        public static string Home { get; private set; }
+
+        [ModuleInitializer]
+        internal static void Init()
+        {
+            Home = NewTempDir("home");
+            Environment.SetEnvironmentVariable("HOME", Home);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, ".local", "share"));
+            Directory.CreateDirectory(Path.Combine(Home, ".local", "share"));
+        }
+
+        public static string NewTempDir(string name)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "tallenia-tests", name + "-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+    }
+
+    /// <summary>
+    /// A test server run as a child process; Dispose kills it.
+    /// </summary>
+    internal sealed class ServerProcess : IDisposable
+    {
+        private readonly Process process;
+
+        public ServerProcess(string file, string args, int waitPort = 0)
+        {
+            process = Process.Start(new ProcessStartInfo(file, args)
+            {
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+                UseShellExecute = false,
+            });
+            process.OutputDataReceived += (s, e) => { };
+            process.ErrorDataReceived += (s, e) => { };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            if (waitPort > 0)
+            {
+                WaitForPort(waitPort);
+            }
+        }
+
+        public static void WaitForPort(int port, int seconds = 30)
+        {
+            DateTime until = DateTime.Now.AddSeconds(seconds);
+            while (DateTime.Now < until)
+            {
+                try
+                {
+                    using (TcpClient client = new TcpClient())
+                    {
+                        client.Connect("127.0.0.1", port);
+                        return;
+                    }
+                }
+                catch (SocketException)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+            throw new TimeoutException($"nothing listens on 127.0.0.1:{port}");
+        }
+
+        public static void Run(string file, string args)
+        {
+            using (Process p = Process.Start(new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
+            {
+                string output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+                p.WaitForExit();
+                if (p.ExitCode != 0)
+                {
+                    throw new InvalidOperationException($"{file} {args} failed: {output}");
+                }
+            }
+        }
+
+        public void Dispose()
+        {
+            try
+            {
+                if (!process.HasExited)
+                {
+                    process.Kill(true);
+                    process.WaitForExit(5000);
+                }
+            }
+            catch (InvalidOperationException)
+            {
+            }
+        }
+    }
+}
