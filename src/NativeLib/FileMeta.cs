@@ -406,6 +406,46 @@ namespace Tallenia.NativeLib
             }
         }
 
+        public bool IsDir
+        {
+            get
+            {
+                return ((global::Tallenia.NativeLib.FileMeta.__Internal*) __Instance)->IsDir != 0;
+            }
+        }
+
+        public bool IsHidden
+        {
+            get
+            {
+                return ((global::Tallenia.NativeLib.FileMeta.__Internal*) __Instance)->IsHidden != 0;
+            }
+        }
+
+        public long FileSize
+        {
+            get
+            {
+                return ((global::Tallenia.NativeLib.FileMeta.__Internal*) __Instance)->FileSize;
+            }
+        }
+
+        public long CreationTick
+        {
+            get
+            {
+                return ((global::Tallenia.NativeLib.FileMeta.__Internal*) __Instance)->CreationTick;
+            }
+        }
+
+        public long ModificationTick
+        {
+            get
+            {
+                return ((global::Tallenia.NativeLib.FileMeta.__Internal*) __Instance)->ModificationTick;
+            }
+        }
+
         /// <summary>
         /// Maps each native address to the wrapper that owns it; only owning constructors add
         /// entries, and Dispose removes them.

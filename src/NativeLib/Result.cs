@@ -320,6 +320,34 @@ namespace Tallenia.NativeLib
             }
         }
 
+        public bool IsError
+        {
+            get
+            {
+                return ((global::Tallenia.NativeLib.Result.__Internal*) __Instance)->IsError != 0;
+            }
+        }
+
+        public int ErrorCode
+        {
+            get
+            {
+                return ((global::Tallenia.NativeLib.Result.__Internal*) __Instance)->ErrorCode;
+            }
+        }
+
+        /// <summary>
+        /// Each read makes a new FileHandle, copied from the embedded value by the native copy
+        /// constructor.
+        /// </summary>
+        public global::Tallenia.NativeLib.FileHandle FileHandleValue
+        {
+            get
+            {
+                return global::Tallenia.NativeLib.FileHandle.__CreateInstance(((global::Tallenia.NativeLib.Result.__Internal*) __Instance)->FileHandleValue);
+            }
+        }
+
         internal static readonly System.Collections.Concurrent.ConcurrentDictionary<IntPtr, Result> NativeToManagedMap = new System.Collections.Concurrent.ConcurrentDictionary<IntPtr, Result>();
     }
 }
