@@ -1,5 +1,4 @@
 using System;
-using System.Deployment.Application;
 using System.Diagnostics;
 using System.Windows;
 using ModernWpf.Controls;
@@ -27,19 +26,19 @@ namespace Tallenia.About
 
         private void WebsiteButton_Click(object sender, RoutedEventArgs e)
         {
-            ProcessStartInfo sInfo = new ProcessStartInfo(CommonUtil.GetWebsite());
+            ProcessStartInfo sInfo = new ProcessStartInfo(CommonUtil.GetWebsite()) { UseShellExecute = true };
             Process.Start(sInfo);
         }
         private void PrivacyButton_Click(object sender, RoutedEventArgs e)
         {
             // These paths are appended to the site root, so GetWebsite is expected to have no
             // trailing "/".
-            ProcessStartInfo sInfo = new ProcessStartInfo(CommonUtil.GetWebsite()+"/tallenia/privacy.html");
+            ProcessStartInfo sInfo = new ProcessStartInfo(CommonUtil.GetWebsite()+"/tallenia/privacy.html") { UseShellExecute = true };
             Process.Start(sInfo);
         }
         private void TermsButton_Click(object sender, RoutedEventArgs e)
         {
-            ProcessStartInfo sInfo = new ProcessStartInfo(CommonUtil.GetWebsite()+"/tallenia/terms.html");
+            ProcessStartInfo sInfo = new ProcessStartInfo(CommonUtil.GetWebsite()+"/tallenia/terms.html") { UseShellExecute = true };
             Process.Start(sInfo);
         }
         private void EmailButton_Click(object sender, RoutedEventArgs e)
@@ -48,12 +47,11 @@ namespace Tallenia.About
             string content = string.Format("{0} {1}", LocalizationUtil.GetString("app_name"), this.GetAppVerion());
             // The subject and body are not URL-encoded, so spaces or "&" in the localized strings
             // reach the mail client as-is.
-            Process.Start(string.Format("mailto:{0}?subject={1}&body={2}", GlobalConst.SUPPORT_EMAIL, title, content));
+            Process.Start(new ProcessStartInfo(string.Format("mailto:{0}?subject={1}&body={2}", GlobalConst.SUPPORT_EMAIL, title, content)) { UseShellExecute = true });
         }
         /// <summary>
-        /// Packaged builds take the package version, ClickOnce builds take the deployment version,
-        /// and other builds take the assembly version. All three show only Major.Minor.Build, for
-        /// example "2.3.1".
+        /// Packaged builds take the package version and other builds take the assembly version.
+        /// Both show only Major.Minor.Build, for example "2.3.1".
         /// </summary>
         private string GetAppVerion()
         {
@@ -65,28 +63,20 @@ namespace Tallenia.About
             }
             else
             {
-                if (ApplicationDeployment.IsNetworkDeployed)
-                {
-                    Version version = ApplicationDeployment.CurrentDeployment.CurrentVersion;
-                    return string.Format("{0}.{1}.{2}", version.Major, version.Minor, version.Build);
-                }
-                else
-                {
-                    Version version = Application.ResourceAssembly.GetName().Version;
-                    return string.Format("{0}.{1}.{2}", version.Major, version.Minor, version.Build);
-                }
+                Version version = Application.ResourceAssembly.GetName().Version;
+                return string.Format("{0}.{1}.{2}", version.Major, version.Minor, version.Build);
             }
         }
 
         private void TwitterButton_Click(object sender, RoutedEventArgs e)
         {
-            ProcessStartInfo sInfo = new ProcessStartInfo("https://www.twitter.com/CylarenApps");
+            ProcessStartInfo sInfo = new ProcessStartInfo("https://www.twitter.com/CylarenApps") { UseShellExecute = true };
             Process.Start(sInfo);
         }
 
         private void FacebookButton_Click(object sender, RoutedEventArgs e)
         {
-            ProcessStartInfo sInfo = new ProcessStartInfo("https://www.facebook.com/CylarenApp");
+            ProcessStartInfo sInfo = new ProcessStartInfo("https://www.facebook.com/CylarenApp") { UseShellExecute = true };
             Process.Start(sInfo);
         }
     }

@@ -46,6 +46,19 @@ namespace Tallenia.FileTransfer
             InitializeComponent();
         }
 
+        /// <summary>
+        /// Each conflicting task calls this; while the dialog is already open the new task just
+        /// joins its list, since a second ShowDialog on an open window throws.
+        /// </summary>
+        public new bool? ShowDialog()
+        {
+            if (IsVisible)
+            {
+                return null;
+            }
+            return base.ShowDialog();
+        }
+
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
             // Height follows the number of pending conflicts, while the width stays fixed by the

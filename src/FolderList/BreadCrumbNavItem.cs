@@ -189,6 +189,10 @@ namespace Tallenia.FolderList
             // listing loads.
             NavItemMenu.Items.Clear();
             ResultType result = await WrapperHelper.GetWrapper(serverInfo).ContentsOfDirectoryAsync(metadata);
+            if (!result.Success)
+            {
+                return;
+            }
             List<Metadata> contents = (List<Metadata>)result.Data;
             List<Metadata> dirList = FilterAndSortByName(contents);
             foreach (Metadata tempMetadata in dirList)

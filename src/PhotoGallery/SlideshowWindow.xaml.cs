@@ -11,7 +11,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
-using Tallenia.Comm;
 
 namespace Tallenia.PhotoGallery
 {
@@ -77,7 +76,7 @@ namespace Tallenia.PhotoGallery
             playList = GeneratePlayList();
             currentPhotoMeta = playList.First();
 
-            if (ServerInfo.ProtocolType != ProtocolTypeEnum.ProtocolLocalFile)
+            if (ServerInfo.ProtocolType != ProtocolType.Local)
             {
                 // Any earlier download thread is stopped first, so only one thread fetches into
                 // the cache at a time.
@@ -177,7 +176,7 @@ namespace Tallenia.PhotoGallery
         private void DisplayImage(Metadata metadata)
         {
             BitmapSource bitmapSource;
-            if (ServerInfo.ProtocolType == ProtocolTypeEnum.ProtocolLocalFile)
+            if (ServerInfo.ProtocolType == ProtocolType.Local)
             {
                 bitmapSource = ImageUtil.LoadBitmapSource(metadata.Path);
             }
@@ -294,7 +293,7 @@ namespace Tallenia.PhotoGallery
             bool isAvailable = false;
             if (metadata != null)
             {
-                if (ServerInfo.ProtocolType == ProtocolTypeEnum.ProtocolLocalFile)
+                if (ServerInfo.ProtocolType == ProtocolType.Local)
                 {
                     isAvailable = true;
                 }
@@ -410,7 +409,7 @@ namespace Tallenia.PhotoGallery
                         {
                             // Result blocks this thread until the download finishes, so files are
                             // fetched one at a time.
-                            Result res = downloadWrapper.DownloadServerFileToLocalFileAsync(metadata_tmp, metadata_tmp.LocalCacheMeta).Result;
+                            ResultType res = downloadWrapper.DownloadServerFileToLocalFileAsync(metadata_tmp, metadata_tmp.LocalCacheMeta, null).Result;
                         }
 
                         preloadIndex++;
@@ -447,13 +446,12 @@ namespace Tallenia.PhotoGallery
         }
 
         /// <summary>
-        /// The flag is set and the in-flight download cancelled before the thread is aborted.
+        /// The flag is set and the in-flight download cancelled; the download loop then ends.
         /// </summary>
         private void StopDownloadThread()
         {
             stopDownloadFiles = true;
             downloadWrapper.CancelOperation();
-            downloadThread.Abort();
         }
 
         private void SwitchToFullScreen()

@@ -38,6 +38,7 @@ namespace Tallenia.Settings
             // This is set before si can replace the object, so only a new server takes its icon
             // type from here.
             serverInfo.IconType = it;
+            serverInfo.ProtocolType = ProtocolType.FTP;
             quickConnBtn.Visibility = Visibility.Collapsed;
 
 
@@ -216,9 +217,9 @@ namespace Tallenia.Settings
             // The index is cast straight to the enum, so the item order must match the
             // FtpProtocolType values.
             serverInfo.FtpProtocolType = (FtpProtocolType)comboBox.SelectedIndex;
-            // A custom port is kept, and only the default 21 is swapped. For example, Implicit TLS
-            // on port 21 shows 990, and later choices leave 990 alone.
-            if (serverInfo.Port != 21)
+            // A custom port is kept, and only the default 21 (or none yet) is swapped. For example,
+            // Implicit TLS on port 21 shows 990, and later choices leave 990 alone.
+            if (serverInfo.Port != 21 && serverInfo.Port != 0)
             {
                 return;
             }
@@ -239,6 +240,8 @@ namespace Tallenia.Settings
             {
                 portTextBox.Text = "990";
             }
+            // The port box updates the server only when it loses focus, which it never had here.
+            portTextBox.GetBindingExpression(TextBox.TextProperty).UpdateSource();
         }
 
         private void ftpEncodingTextBox_SelectionChanged(object sender, SelectionChangedEventArgs e)

@@ -14,6 +14,8 @@ namespace Tallenia.Settings
     /// </summary>
     public partial class NfsSetting : Window
     {
+        private ServerInfo serverInfo;
+
         private NfsSetting()
         {
         }
@@ -26,6 +28,7 @@ namespace Tallenia.Settings
         public NfsSetting(IconType it, ServerInfo si)
         {
             InitializeComponent();
+            serverInfo = (ServerInfo)Resources["serverInfo"];
             serverInfo.IconType = it;
             quickConnBtn.Visibility = Visibility.Hidden;
             Title = "NFS";

@@ -14,6 +14,8 @@ namespace Tallenia.Settings
     /// </summary>
     public partial class S3Setting : Window
     {
+        private ServerInfo serverInfo;
+
         private S3Setting()
         {
         }
@@ -26,6 +28,7 @@ namespace Tallenia.Settings
         public S3Setting(IconType it, ServerInfo si)
         {
             InitializeComponent();
+            serverInfo = (ServerInfo)Resources["serverInfo"];
             serverInfo.IconType = it;
             quickConnBtn.Visibility = Visibility.Hidden;
             Title = "S3";

@@ -26,6 +26,7 @@ namespace Tallenia.Settings
         public SftpSetting(IconType it, ServerInfo si)
         {
             this.InitializeComponent();
+            this.serverInfo = (ServerInfo)this.Resources["serverInfo"];
 
             // Password login is the XAML default, so the key file row starts hidden.
             this.keypathContainer.Visibility = Visibility.Collapsed;
@@ -35,6 +36,7 @@ namespace Tallenia.Settings
             // given, it replaces that object below and keeps its own icon type, so it only picks
             // the window icon.
             this.serverInfo.IconType = it;
+            this.serverInfo.ProtocolType = ProtocolType.SFTP;
 
             this.sftpEncodingComboBox.ItemsSource = EncodingUtil.GetEncodingDisplayNames();
             // Selecting index 0 fires the selection handler, which stores that encoding's name on
@@ -201,7 +203,10 @@ namespace Tallenia.Settings
             {
                 this.keyfileRadioButton.IsChecked = false;
             }
-            this.serverInfo.SftpKeyfilePath = "";
+            if (this.serverInfo != null)
+            {
+                this.serverInfo.SftpKeyfilePath = "";
+            }
             if (this.passwdText != null)
             {
                 this.passwdText.Text = "Password";

@@ -59,6 +59,10 @@ namespace Tallenia.Settings
 			}
 			// This is set after the swap so it lands on the object that gets saved.
 			serverInfo.IconType = it;
+			if (si == null)
+			{
+				serverInfo.ProtocolType = ProtocolType.SMB;
+			}
 			// An entry counts as guest only when its username is exactly "guest".
 			if (si != null && GUEST_USERNAME.Equals(si.UserName))
 			{

@@ -5,7 +5,7 @@ namespace Tallenia.Utils
 {
     public class ThemeUtil
     {
-        private static ThemeStyle currentTheme = ThemeStyle.Light;
+        private static ThemeStyle currentTheme = ThemeStyle.Auto;
 
         public static void Configure()
         {
