@@ -70,8 +70,8 @@ namespace Tallenia.Servers
 
         /// <summary>
         /// Gives an in-flight read up to 20 x 500 ms (about 10 s) to finish before closing the
-        /// shared reader, then the same budget for the listener thread to leave Running before it
-        /// is aborted.
+        /// shared reader, then the same budget for the listener thread to leave Running; the
+        /// thread ends on its own once it sees cancelHandling.
         /// </summary>
         public async Task<bool> StopServer()
         {
@@ -111,10 +111,6 @@ namespace Tallenia.Servers
                     }
                     finally
                     {
-                        if (runningThread.ThreadState == ThreadState.Running)
-                        {
-                            runningThread.Abort();
-                        }
                         this.serverInfo = null;
                         this.metadata = null;
                     }

@@ -84,6 +84,7 @@ namespace Tallenia.Utils
         {
             FtpConnPool.SharedPool().ClearPool();
             SftpConnPool.SharedPool().ClearPool();
+            Tallenia.NativeLib.Conn.ClearConnectionPool();
         }
 
         public static void DeleteFileQuietly(string path)

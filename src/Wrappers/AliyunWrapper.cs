@@ -660,14 +660,13 @@ namespace Tallenia.Wrappers
 
 		/// <summary>
 		/// Makes one search from the root, not a recursive walk, and ignoreFolders is not used.
-		/// Found items are reported through the handler; the returned ResultType is the default
-		/// one.
+		/// Found items are reported through the handler; the returned ResultType tells whether the
+		/// search ran.
 		/// </summary>
 		public override async Task<ResultType> SearchContentsRecusiveAsync(Metadata startFolder, String searchKey, HashSet<string> ignoreFolders, ISearchHandler searchHandler)
 		{
-			ResultType rt = new ResultType();
 			List<Metadata> metadatas = new List<Metadata>();
-			await Task.Run(delegate
+			ResultType rt = await Task.Run(delegate
 			{
 				try
 				{
@@ -752,6 +751,14 @@ namespace Tallenia.Wrappers
 				}
 			});
 			return rt;
+		}
+
+		/// <summary>
+		/// Not used: files are streamed from the link LoadStreamableURLForFileAsync gives.
+		/// </summary>
+		public override IContentStreamReader GetContentStreamReader(Metadata metadata)
+		{
+			return null;
 		}
 
 		public override async Task<ResultType> GetThumbnailBitmapAsync(Metadata serverFile, string saveToPath)

@@ -767,9 +767,8 @@ namespace Tallenia.Wrappers
 
         public async override Task<ResultType> SearchContentsRecusiveAsync(Metadata startFolder, string searchKey, HashSet<string> ignoreFolders, ISearchHandler searchHandler)
         {
-            ResultType rt = new ResultType();
             var metadatas = new List<Metadata>();
-            await Task.Run(() =>
+            ResultType rt = await Task.Run(() =>
             {
                 try
                 {

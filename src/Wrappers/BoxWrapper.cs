@@ -602,6 +602,14 @@ namespace Tallenia.Wrappers
             }
         }
 
+        /// <summary>
+        /// Not used: files are streamed from the link LoadStreamableURLForFileAsync gives.
+        /// </summary>
+        public override IContentStreamReader GetContentStreamReader(Metadata metadata)
+        {
+            return null;
+        }
+
         public override async Task<ResultType> LoadStreamableURLForFileAsync(Metadata meta)
         {
             BoxClient client = await api();

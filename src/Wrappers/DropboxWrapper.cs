@@ -81,9 +81,9 @@ namespace Tallenia.Wrappers
                 // The expiry is stored as DateTime ticks. A missing value would give tick 0, which
                 // always compares as expired, so a refresh is attempted.
                 var exptime = new DateTime(exptimestamp);
-                // ReadWriteTimeout limits each socket read or write to 10 s. The overall request
-                // Timeout of 600 minutes lets large transfers run for a long time.
-                var httphandler = new WebRequestHandler { ReadWriteTimeout = 10 * 1000 };
+                // The overall request Timeout of 600 minutes lets large transfers run for a long
+                // time.
+                var httphandler = new HttpClientHandler();
                 httpClient = new HttpClient(httphandler)
                 {
                     Timeout = TimeSpan.FromMinutes(10 * 60)
@@ -94,11 +94,10 @@ namespace Tallenia.Wrappers
                 // for this comparison to hold.
                 if (DateTime.Compare(DateTime.Now, exptime) > 0) //expired
                 {
-                    // The new token is read back and persisted only when RefreshAccessToken
-                    // returns false. When it returns true, the client in hand is returned and
-                    // nothing is saved here.
+                    // RefreshAccessToken returns true once it has a new token, which is then
+                    // read back and persisted.
                     var ok = await dropboxClient.RefreshAccessToken(scopeList);
-                    if(!ok)
+                    if(ok)
                     {
                         accessToken = dropboxClient.GetAccessToken();
                         if (!string.IsNullOrEmpty(accessToken))
@@ -145,8 +144,7 @@ namespace Tallenia.Wrappers
             {
                 return false;
             }
-            // specify socket level timeout for httpClient (default infinite)
-            var client = new HttpClient(new WebRequestHandler { ReadWriteTimeout = 2 * 10 * 1000 })
+            var client = new HttpClient(new HttpClientHandler())
             {
                 Timeout = TimeSpan.FromMinutes(60)
             };
@@ -437,6 +435,14 @@ namespace Tallenia.Wrappers
             }
         }
 
+        /// <summary>
+        /// Not used: files are streamed from the link LoadStreamableURLForFileAsync gives.
+        /// </summary>
+        public override IContentStreamReader GetContentStreamReader(Metadata metadata)
+        {
+            return null;
+        }
+
         public async override Task<ResultType> LoadStreamableURLForFileAsync(Metadata meta)
         {
             var db = await api();
@@ -669,7 +675,7 @@ namespace Tallenia.Wrappers
                             {
                                 // The cursor offset is the bytes already sent: BufLen times the
                                 // chunk index. For chunk 2, that is 256 KB.
-                                var cursor = new UploadSessionCursor(sessionId, (ulong)(BufLen * idx));
+                                var cursor = new UploadSessionCursor(sessionId, (ulong)BufLen * (ulong)idx);
                                 if (idx == numChunks - 1)
                                 {
                                     // The last chunk is sent together with the commit, which
@@ -685,7 +691,7 @@ namespace Tallenia.Wrappers
                             {
                                 // Progress is counted in whole chunks, so at the last chunk it can
                                 // go past total.
-                                progress(BufLen * (idx + 1), total);
+                                progress((long)BufLen * (idx + 1), total);
                             }
                             this.ResetCancelTimer();
                         }
@@ -698,7 +704,7 @@ namespace Tallenia.Wrappers
                 sfmeta.Path = remotePath;
                 sfmeta.Parent = serverFolder;
                 sfmeta.IsDir = false;
-                return new ResultType(true);
+                return new ResultType(true, sfmeta);
             }catch(Exception ex)
             {
                 Tallenia.Utils.CommonUtil.LogDebug(ex);
@@ -819,13 +825,13 @@ namespace Tallenia.Wrappers
                 var state = Guid.NewGuid().ToString("N");
 
                 var authorizeUri =
-                    DropboxOAuth2Helper.GetAuthorizeUri(OAuthResponseType.Code, GlobalConst.DROPBOX_APP_KEY, this.RedirectUri, state, tokenAccessType: TokenAccessType.Online, scopeList: scopeList, includeGrantedScopes: includeGrantedScopes);
+                    DropboxOAuth2Helper.GetAuthorizeUri(OAuthResponseType.Code, GlobalConst.DROPBOX_APP_KEY, this.RedirectUri, state, tokenAccessType: TokenAccessType.Offline, scopeList: scopeList, includeGrantedScopes: includeGrantedScopes);
                 // The listener has to be started before the browser opens, or the redirect could
                 // arrive when nothing is listening.
                 http.Prefixes.Add(LoopbackHost);
                 http.Start();
 
-                System.Diagnostics.Process.Start(authorizeUri.ToString());
+                System.Diagnostics.Process.Start(new ProcessStartInfo(authorizeUri.ToString()) { UseShellExecute = true });
                 var result = await DropboxOAuth2Helper.ProcessCodeFlowAsync(await this.HandleOAuth2Redirect(http), GlobalConst.DROPBOX_APP_KEY, GlobalConst.DROPBOX_APP_SECRET, this.RedirectUri.ToString(), state);
 
                 this.serverInfo.ProtocolType = ProtocolType.Dropbox;

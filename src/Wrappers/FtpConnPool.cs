@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using FluentFTP;
 using Tallenia.DAO.Model;
+using Tallenia.Utils;
 
 namespace Tallenia.Wrappers
 {
@@ -121,6 +122,24 @@ namespace Tallenia.Wrappers
                 {
                     ftp.EncryptionMode = FtpEncryptionMode.Implicit;
                 }
+                // The transfer mode and the encoding chosen in the connection dialog.
+                if (si.FtpActiveMode)
+                {
+                    ftp.DataConnectionType = FtpDataConnectionType.AutoActive;
+                }
+                if (CommonUtil.IsNotEmpty(si.ServerEncodingName))
+                {
+                    ftp.Encoding = System.Text.Encoding.GetEncoding(si.ServerEncodingName);
+                }
+                // FluentFTP 33's buffered TLS data stream stalls before the end of a download.
+                ftp.SslBuffering = FtpsBuffering.Off;
+                // A certificate that fails validation is accepted once the user has chosen to
+                // trust it (FolderPickerWindow sets BYPASS_UNTRUST_CERTIFICATE).
+                ftp.ValidateCertificate += (control, e) =>
+                {
+                    e.Accept = e.PolicyErrors == System.Net.Security.SslPolicyErrors.None
+                        || si.GetBoolPropValue(GlobalConst.BYPASS_UNTRUST_CERTIFICATE);
+                };
             }
             return ftp;
         }

@@ -50,8 +50,13 @@ namespace Tallenia.Wrappers
                 cancellationTokenSource = new CancellationTokenSource();
                 this.ftp = FtpConnPool.SharedPool().GetClient(wp.serverInfo);
                 // Blocks until connected. On failure ftp is set to null, and the read that follows
-                // throws and is handled in ReadSomeData.
-                this.ftp.ConnectAsync(cancellationTokenSource.Token).Wait();
+                // throws and is handled in ReadSomeData. A pooled client is already connected:
+                // connecting it again would keep its cached transfer type, which the new session
+                // does not have.
+                if (!this.ftp.IsConnected)
+                {
+                    this.ftp.ConnectAsync(cancellationTokenSource.Token).Wait();
+                }
 
             }
             catch (Exception e)

@@ -133,6 +133,16 @@ namespace Tallenia.Wrappers
             {
                 return new ResultType(false, new AuthenticateException());
             }
+            catch (Exception ex) when (ex.GetBaseException() is System.Security.Authentication.AuthenticationException
+                                       && !serverInfo.GetBoolPropValue(GlobalConst.BYPASS_UNTRUST_CERTIFICATE))
+            {
+                // The TLS handshake refused the server's certificate; the caller asks the user to
+                // trust it, which sets BYPASS_UNTRUST_CERTIFICATE (see FtpConnPool). The refused
+                // session is dropped, not pooled, so that a retry connects anew.
+                _ftp?.Dispose();
+                _ftp = null;
+                return new ResultType(false, new UntrustCertificateException());
+            }
             catch (FtpCommandException ftEx)
             {
                 // Reply code 530 means not logged in, so it is reported as an authentication
@@ -452,6 +462,14 @@ namespace Tallenia.Wrappers
         public override IContentStreamReader GetContentStreamReader(Metadata metadata)
         {
             return new FtpStreamReader(this, metadata);
+        }
+
+        /// <summary>
+        /// FTP servers make no thumbnails; they are made from the file's data instead.
+        /// </summary>
+        public override Task<ResultType> GetThumbnailBitmapAsync(Metadata serverFile, string saveToPath)
+        {
+            return Task.FromResult(new ResultType(false));
         }
     }
 }

@@ -6,6 +6,7 @@ using Tallenia.Wrappers.Utils;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace Tallenia.Wrappers
@@ -180,9 +181,11 @@ namespace Tallenia.Wrappers
 
         public override Task<ResultType> DownloadServerFileToLocalFileAsync(Metadata serverFile, Metadata localFile, ProgressCallback progress)
         {
-            // Local copies are never timed out. Only the cancel token can stop them.
+            // Local copies are never timed out. Only the cancel token can stop them. The token is
+            // taken first: that creates the source, which the reset then acts on.
+            CancellationToken token = CancelToken;
             ResetCancelTimerForever();
-            return LocalFileCopy.CopyAsync(serverFile.Path, localFile.Path, CancelToken, progress);
+            return LocalFileCopy.CopyAsync(serverFile.Path, localFile.Path, token, progress);
         }
 
         public override Metadata GetRootFolderMetadata()
@@ -206,7 +209,9 @@ namespace Tallenia.Wrappers
         public override async Task<ResultType> CopyFileAsync(Metadata from, Metadata toParentFolder, ProgressCallback progress)
         {
             var toPath = System.IO.Path.Combine(toParentFolder.Path, from.Name);
-            return await LocalFileCopy.CopyAsync(from.Path, toPath, CancelToken, progress);
+            CancellationToken token = CancelToken;
+            ResetCancelTimerForever();
+            return await LocalFileCopy.CopyAsync(from.Path, toPath, token, progress);
         }
 
         public override async Task<ResultType> MoveFileOrFolderAsync(Metadata from, Metadata toParentFolder)
@@ -270,9 +275,31 @@ namespace Tallenia.Wrappers
 
         public override Task<ResultType> UploadLocalFileToServerFolderAsync(Metadata localFile, Metadata serverFolder, ProgressCallback progress)
         {
+            CancellationToken token = CancelToken;
             ResetCancelTimerForever();
             var to = System.IO.Path.Combine(serverFolder.Path, localFile.Name);
-            return LocalFileCopy.CopyAsync(localFile.Path, to, CancelToken, progress);
+            return LocalFileCopy.CopyAsync(localFile.Path, to, token, progress);
+        }
+
+        public override IContentStreamReader GetContentStreamReader(Metadata metadata)
+        {
+            return new LocalStreamReader(metadata.Path);
+        }
+
+        /// <summary>
+        /// A local file needs no server: the player can open its path directly.
+        /// </summary>
+        public override Task<ResultType> LoadStreamableURLForFileAsync(Metadata meta)
+        {
+            return Task.FromResult(new ResultType(true, meta.Path));
+        }
+
+        /// <summary>
+        /// Only cloud protocols make thumbnails on the server; local ones are made from the file.
+        /// </summary>
+        public override Task<ResultType> GetThumbnailBitmapAsync(Metadata serverFile, string saveToPath)
+        {
+            return Task.FromResult(new ResultType(false));
         }
 
 
@@ -389,6 +416,62 @@ namespace Tallenia.Wrappers
                 }
                 return results;
             });
+        }
+    }
+
+    /// <summary>
+    /// Reads a local file at any position through one FileStream, opened on first read.
+    /// </summary>
+    class LocalStreamReader : IContentStreamReader
+    {
+        private readonly string path;
+        private FileStream fs;
+
+        public LocalStreamReader(string path)
+        {
+            this.path = path;
+        }
+
+        public long ContentLength()
+        {
+            return new FileInfo(path).Length;
+        }
+
+        /// <summary>
+        /// Returns an empty array at end of file and null on error.
+        /// </summary>
+        public byte[] ReadSomeData(long fromPos, long maxReadCount)
+        {
+            try
+            {
+                if (fs == null)
+                {
+                    fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                }
+                fs.Seek(fromPos, SeekOrigin.Begin);
+                byte[] buffer = new byte[maxReadCount];
+                int len = fs.Read(buffer, 0, buffer.Length);
+                if (len != buffer.Length)
+                {
+                    Array.Resize(ref buffer, len);
+                }
+                return buffer;
+            }
+            catch (Exception e)
+            {
+                CommonUtil.LogDebug(e);
+                Close();
+                return null;
+            }
+        }
+
+        public void Close()
+        {
+            if (fs != null)
+            {
+                fs.Dispose();
+                fs = null;
+            }
         }
     }
 }

@@ -303,7 +303,7 @@ namespace Tallenia.Wrappers
                         meta.ProtocolType = ProtocolType.OneDrive;
                         meta.ServerID = serverInfo.ServerID;
                         meta.SharedDriveID = folderMeta.SharedDriveID;
-                        if (item.ParentReference != null)
+                        if (item.ParentReference != null && item.ParentReference.Path != null)
                         {
                             meta.ParentNotes = Uri.UnescapeDataString(item.ParentReference.Path);
                         }
@@ -337,9 +337,9 @@ namespace Tallenia.Wrappers
                 fileMeta.Path = cacheFilePath;
                 CommonUtil.DeleteFileQuietly(cacheFilePath);
                 System.IO.File.Create(cacheFilePath).Close();
-                await UploadLocalFileToServerFolderAsync(fileMeta, parentFolder, null);
+                ResultType uploaded = await UploadLocalFileToServerFolderAsync(fileMeta, parentFolder, null);
                 CommonUtil.DeleteFileQuietly(cacheFilePath);
-                return new ResultType(true);
+                return new ResultType(uploaded.Success);
             }
             catch (Exception e)
             {
@@ -468,12 +468,18 @@ namespace Tallenia.Wrappers
             {
                 try
                 {
+                    DriveItem uploaded;
                     using (System.IO.MemoryStream stream = new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes("")))
                     {
 
-                        await graphClient.Me.Drive.Items[serverFolder.Path].Children[localFile.Name].Content.Request().PutAsync<DriveItem>(stream);
+                        uploaded = await graphClient.Me.Drive.Items[serverFolder.Path].Children[localFile.Name].Content.Request().PutAsync<DriveItem>(stream);
                     }
-                    return new ResultType(true);
+                    Metadata newFileMeta = (Metadata)serverFolder.Clone();
+                    newFileMeta.Name = localFile.Name;
+                    newFileMeta.Path = uploaded.Id;
+                    newFileMeta.Parent = serverFolder;
+                    newFileMeta.IsDir = false;
+                    return new ResultType(true, newFileMeta);
                 }
                 catch (Exception e)
                 {
@@ -646,6 +652,14 @@ namespace Tallenia.Wrappers
             }
         }
 
+        /// <summary>
+        /// Not used: files are streamed from the link LoadStreamableURLForFileAsync gives.
+        /// </summary>
+        public override IContentStreamReader GetContentStreamReader(Metadata metadata)
+        {
+            return null;
+        }
+
         public async override Task<ResultType> LoadStreamableURLForFileAsync(Metadata meta)
         {
             try
@@ -742,7 +756,7 @@ namespace Tallenia.Wrappers
                         meta.ProtocolType = ProtocolType.OneDrive;
                         meta.ServerID = serverInfo.ServerID;
                         meta.SharedDriveID = startFolder.SharedDriveID;
-                        if (item.ParentReference != null)
+                        if (item.ParentReference != null && item.ParentReference.Path != null)
                         {
                             meta.ParentNotes = Uri.UnescapeDataString(item.ParentReference.Path);
                         }

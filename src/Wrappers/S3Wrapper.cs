@@ -728,6 +728,11 @@ namespace Tallenia.Wrappers
                 string bucket = dict[GlobalConst.BUCKET_KEY];
                 string newfilekey = dict[GlobalConst.KEY_KEY] + localFile.Name;
                 long total = new FileInfo(localFile.Path).Length;
+                Metadata newf = serverFolder.Clone() as Metadata;
+                newf.Name = localFile.Name;
+                newf.Path = PathUtil.Combine(serverFolder.Path, localFile.Name);
+                newf.Parent = serverFolder;
+                newf.IsDir = false;
 
                 // An empty file can't go through the multipart path: the loop below would never
                 // run, and an upload can't be completed with zero parts. A plain put is used
@@ -740,7 +745,7 @@ namespace Tallenia.Wrappers
 
                     await _s3.PutObjectAsync(req, this.CancelToken);
 
-                    return new ResultType(true);
+                    return new ResultType(true, newf);
                 }
 
                 InitiateMultipartUploadRequest initreq = new InitiateMultipartUploadRequest();
@@ -864,11 +869,6 @@ namespace Tallenia.Wrappers
                     await _s3.CompleteMultipartUploadAsync(compreq, this.CancelToken);
                 }
 
-                Metadata newf = serverFolder.Clone() as Metadata;
-                newf.Name = localFile.Name;
-                newf.Path = PathUtil.Combine(serverFolder.Path, localFile.Name);
-                newf.Parent = serverFolder;
-                newf.IsDir = false;
                 return new ResultType(true, newf);
             }
             catch (Exception ex)
@@ -913,6 +913,8 @@ namespace Tallenia.Wrappers
                     // The signed link expires one day after it is created. Signing is local and
                     // makes no request.
                     req.Expires = DateTime.Now.AddDays(1);
+                    // The link takes the scheme of the endpoint the client talks to (http or https).
+                    req.Protocol = _s3.Config.ServiceURL.StartsWith("http:", StringComparison.OrdinalIgnoreCase) ? Protocol.HTTP : Protocol.HTTPS;
 
                     string url = _s3.GetPreSignedURL(req);
 

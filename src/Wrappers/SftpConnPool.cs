@@ -14,6 +14,25 @@ using File = System.IO.File;
 namespace Tallenia.Wrappers
 {
     /// <summary>
+    /// An SFTP client with a pool deadline. An idle client past ExpiredTime is disconnected and
+    /// discarded instead of being reused.
+    /// </summary>
+    public class SftpClientEx : SftpClient
+    {
+        public DateTime ExpiredTime;
+
+        public SftpClientEx(ConnectionInfo connectionInfo)
+            : base(connectionInfo)
+        {
+        }
+
+        public SftpClientEx(string host, int port, string user, string pass)
+            : base(host, port, user, pass)
+        {
+        }
+    }
+
+    /// <summary>
     /// Pool of connected SftpClient objects, grouped per server login in lists keyed by Key(). A
     /// client is handed out by GetClient and only comes back through ReturnClient.
     /// </summary>
@@ -76,7 +95,7 @@ namespace Tallenia.Wrappers
             {
                 (pool[key] as List<SftpClient>).RemoveAll(delegate (SftpClient fc) 
                 {if(!fc.IsConnected) {return true;} 
-                    if(now > fc.ExpiredTime){try{fc.Disconnect();}catch{ }return true;}
+                    if(now > ((SftpClientEx)fc).ExpiredTime){try{fc.Disconnect();}catch{ }return true;}
                     return false;
                 }
                 );
@@ -116,23 +135,28 @@ namespace Tallenia.Wrappers
                             PrivateKeyConnectionInfo pkf = new PrivateKeyConnectionInfo(si.Host, (int)si.Port, si.UserName, pkfile);
                             RsaSha256Util.SetupConnection(pkf);
 
-                            ftp = new SftpClient(pkf);
+                            ftp = new SftpClientEx(pkf);
                         }
                         else
                         {
-                            ftp = new SftpClient(new PrivateKeyConnectionInfo(si.Host, (int)si.Port, si.UserName, pkfile));
+                            ftp = new SftpClientEx(new PrivateKeyConnectionInfo(si.Host, (int)si.Port, si.UserName, pkfile));
                         }
                     }
                     else
                     {
                         if(si.Port == 0) si.Port = 22;
-                        ftp = new SftpClient(si.Host, (int)si.Port, si.UserName, si.Password);
+                        ftp = new SftpClientEx(si.Host, (int)si.Port, si.UserName, si.Password);
                     }
 
                     // A new client gets the same 60-second idle window that ReturnClient sets.
-                    ftp.ExpiredTime = now + TimeSpan.FromSeconds(60);
+                    ((SftpClientEx)ftp).ExpiredTime = now + TimeSpan.FromSeconds(60);
                     ftp.BufferSize = 32 * 1024;
                     ftp.OperationTimeout = TimeSpan.FromMilliseconds(30000);
+                    // The file name encoding chosen in the connection dialog.
+                    if (CommonUtil.IsNotEmpty(si.ServerEncodingName))
+                    {
+                        ftp.ConnectionInfo.Encoding = Encoding.GetEncoding(si.ServerEncodingName);
+                    }
                     ftp.Connect();
                 }
                 catch (Exception ex)
@@ -238,7 +262,7 @@ namespace Tallenia.Wrappers
             }
 
             string key = Key(si);
-            ftp.ExpiredTime = DateTime.Now + TimeSpan.FromSeconds(60);
+            ((SftpClientEx)ftp).ExpiredTime = DateTime.Now + TimeSpan.FromSeconds(60);
             if (pool.ContainsKey(key))
             {
                 List<SftpClient> list = pool[key] as List<SftpClient>;

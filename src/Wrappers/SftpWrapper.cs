@@ -492,6 +492,14 @@ namespace Tallenia.Wrappers
             });
             return rt;
         }
+
+        /// <summary>
+        /// SFTP servers make no thumbnails; they are made from the file's data instead.
+        /// </summary>
+        public override Task<ResultType> GetThumbnailBitmapAsync(Metadata serverFile, string saveToPath)
+        {
+            return Task.FromResult(new ResultType(false));
+        }
         #endregion
     }
 }

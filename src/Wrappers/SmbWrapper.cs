@@ -383,11 +383,7 @@ namespace Tallenia.Wrappers
                             {
                                 var lastWriteTime = System.IO.File.GetLastWriteTime(localFile.Path);
                                 var creationTime = System.IO.File.GetCreationTime(localFile.Path);
-                                // This uses Path.Combine rather than PathUtil.Combine, so the
-                                // separator it produces can differ from the upload destination
-                                // above.
-                                var remotePath = Path.Combine(serverFolder.Path, localFile.Name);
-                                conn.UpdateRemoteTimeStamp(remotePath, CommonUtil.ConvertToUnixTimestamp(creationTime), CommonUtil.ConvertToUnixTimestamp(lastWriteTime));
+                                conn.UpdateRemoteTimeStamp(dest, CommonUtil.ConvertToUnixTimestamp(creationTime), CommonUtil.ConvertToUnixTimestamp(lastWriteTime));
                             }
                             catch (Exception e)
                             {
@@ -400,7 +396,7 @@ namespace Tallenia.Wrappers
                             var uploaded = (serverFolder.Clone()) as Metadata;
 
                             uploaded.Name = localFile.Name;
-                            uploaded.Path = Path.Combine(serverFolder.Path, localFile.Name);
+                            uploaded.Path = dest;
                             uploaded.Parent = serverFolder;
                             uploaded.IsDir = false;
                             rt = new ResultType(true, uploaded);
@@ -420,6 +416,14 @@ namespace Tallenia.Wrappers
         {
             var reader = new NativeLibStreamReader(this, metadata);
             return reader;
+        }
+
+        /// <summary>
+        /// SMB servers make no thumbnails; they are made from the file's data instead.
+        /// </summary>
+        public override Task<ResultType> GetThumbnailBitmapAsync(Metadata serverFile, string saveToPath)
+        {
+            return Task.FromResult(new ResultType(false));
         }
 
         /// <summary>

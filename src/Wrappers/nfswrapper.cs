@@ -386,11 +386,7 @@ namespace Tallenia.Wrappers
                         DateTime creationDateTime = System.IO.File.GetCreationTime(localFile.Path);
                         long creationTick = CommonUtil.ConvertToUnixTimestamp(creationDateTime);
                         long lastModificationTick = CommonUtil.ConvertToUnixTimestamp(lastModifiedDateTime);
-                        // This path and the returned metadata use System.IO.Path.Combine, which
-                        // joins with a backslash, while the upload target above used
-                        // PathUtil.Combine.
-                        string remoteFilePath = System.IO.Path.Combine(serverFolder.Path, localFile.Name);
-                        conn.UpdateRemoteTimeStamp(remoteFilePath, creationTick, lastModificationTick);
+                        conn.UpdateRemoteTimeStamp(toPath, creationTick, lastModificationTick);
                     }
                     catch (Exception e)
                     {
@@ -399,7 +395,7 @@ namespace Tallenia.Wrappers
 
                     Metadata newFileMeta = serverFolder.Clone() as Metadata;
                     newFileMeta.Name = localFile.Name;
-                    newFileMeta.Path = System.IO.Path.Combine(serverFolder.Path, localFile.Name);
+                    newFileMeta.Path = toPath;
                     newFileMeta.Parent = serverFolder;
                     newFileMeta.IsDir = false;
 
@@ -416,6 +412,14 @@ namespace Tallenia.Wrappers
         public override IContentStreamReader GetContentStreamReader(Metadata metadata)
         {
             return new NativeLibStreamReader(this, metadata);
+        }
+
+        /// <summary>
+        /// NFS servers make no thumbnails; they are made from the file's data instead.
+        /// </summary>
+        public override Task<ResultType> GetThumbnailBitmapAsync(Metadata serverFile, string saveToPath)
+        {
+            return Task.FromResult(new ResultType(false));
         }
 
         /// <summary>
