@@ -6,6 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using ModernWpf.Controls;
 using Tallenia.DAO;
+using Tallenia.Exceptions;
 using Tallenia.Utils;
 
 namespace Tallenia.Purchase

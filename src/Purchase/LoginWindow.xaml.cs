@@ -249,7 +249,7 @@ namespace Tallenia.Purchase
 
         private void PrivacyButton_Click(object sender, RoutedEventArgs e)
         {
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(CommonUtil.GetWebsite() + "/tallenia/privacy.html"));
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(CommonUtil.GetWebsite() + "/tallenia/privacy.html") { UseShellExecute = true });
         }
     }
 }

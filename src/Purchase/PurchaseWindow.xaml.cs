@@ -133,17 +133,17 @@ namespace Tallenia.Purchase
 
         private void PrivacyButton_Click(object sender, RoutedEventArgs e)
         {
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(CommonUtil.GetWebsite() + "/tallenia/privacy.html"));
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(CommonUtil.GetWebsite() + "/tallenia/privacy.html") { UseShellExecute = true });
         }
 
         private void TermsButton_Click(object sender, RoutedEventArgs e)
         {
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(CommonUtil.GetWebsite() + "/tallenia/terms.html"));
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(CommonUtil.GetWebsite() + "/tallenia/terms.html") { UseShellExecute = true });
         }
 
         private void ContactButton_Click(object sender, RoutedEventArgs e)
         {
-            Process.Start(string.Format("mailto:{0}", GlobalConst.SUPPORT_EMAIL));
+            Process.Start(new ProcessStartInfo(string.Format("mailto:{0}", GlobalConst.SUPPORT_EMAIL)) { UseShellExecute = true });
         }
 
         private void HandlePurchaseResult(StorePurchaseStatus status, string errorMessage)

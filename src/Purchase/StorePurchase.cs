@@ -4,7 +4,6 @@ using Tallenia.Utils;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using Windows.Services.Store;
 
@@ -30,7 +29,7 @@ namespace Tallenia.Purchase
             // A desktop app must bind the StoreContext to a window handle before Store UI calls,
             // or purchase dialogs cannot show.
             storeContext = StoreContext.GetDefault();
-            ((IInitializeWithWindow)(object)storeContext).Initialize(Process.GetCurrentProcess().MainWindowHandle);
+            WinRT.Interop.InitializeWithWindow.Initialize(storeContext, Process.GetCurrentProcess().MainWindowHandle);
         }
 
         public string ErrorMessage { get; set; }
@@ -250,17 +249,6 @@ namespace Tallenia.Purchase
             {
             }
             return token;
-        }
-
-        /// <summary>
-        /// COM interface used to give the StoreContext an owner window in a non-UWP process.
-        /// </summary>
-        [ComImport]
-        [Guid("3E68D4BD-7135-4D10-8018-9FB6D9F33FA1")]
-        [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-        public interface IInitializeWithWindow
-        {
-            void Initialize(IntPtr hwnd);
         }
     }
 }

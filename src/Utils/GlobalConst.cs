@@ -8,6 +8,8 @@ namespace Tallenia.Utils
         public static readonly bool CNPackage = false;
         public const string TalleniaApp = "OFWIN";
         public const string TalleniaEndpoint = "https://api.appvendor.example";
+        // The local account-service stand-in (stubs/AccountService), used when SettingsInDB.TalleniaUseLocalServer is set.
+        public const string TalleniaLocalEndpoint = "http://127.0.0.1:18090";
         public const string SUPPORT_EMAIL = "support@appvendor.example";
         public const string DB_FILE_NAME = "tallenia.db";
 
@@ -58,6 +60,8 @@ namespace Tallenia.Utils
         public const string BOX_CLIENT_ID = "YOUR_BOX_CLIENT_ID";
         public const string BOX_CLIENT_SECRET = "YOUR_BOX_CLIENT_SECRET";
         public const string BOX_REDIRECT_URI = "https://login.appvendor.example/box/redirect";
+        public const string GOOGLE_CLIENT_ID = "YOUR_GOOGLE_CLIENT_ID";
+        public const string GOOGLE_CLIENT_SECRET = "YOUR_GOOGLE_CLIENT_SECRET";
         public const string BAIDU_CLIENT_ID = "YOUR_BAIDU_CLIENT_ID";
         public const string BAIDU_CLIENT_SECRET = "YOUR_BAIDU_CLIENT_SECRET";
         public static readonly string BAIDU_REDIRECT_URI = "http://127.0.0.1:" + SIGN_IN_CALLBACK_SERVER_PORT + "/baidu";
