@@ -71,13 +71,12 @@ namespace Tallenia.FileTransfer
             List<Metadata> srcMetaDatas = new List<Metadata>();
             foreach (string path in filepaths)
             {
-                // A path equal to the target folder path is skipped.
-                if (!path.Equals(targetFolderMeta.Path))
+                // A path equal to the target folder path is skipped, and so is one that no longer
+                // exists.
+                if (!path.Equals(targetFolderMeta.Path) && (File.Exists(path) || Directory.Exists(path)))
                 {
                     //if drop to same directory, ignore
                     Metadata metaData = new Metadata();
-                    // GetAttributes throws if the path no longer exists, so one missing path stops
-                    // the whole drop.
                     FileAttributes attributes = File.GetAttributes(path);
                     //if source is folder
                     if ((attributes & FileAttributes.Directory) == FileAttributes.Directory)
@@ -127,7 +126,8 @@ namespace Tallenia.FileTransfer
 
         /// <summary>
         /// Adds "-N" before the extension until no name in contents matches, e.g. "a.txt" becomes
-        /// "a-1.txt", then "a-2.txt" if that is taken too. The match is case-sensitive.
+        /// "a-1.txt", then "a-2.txt" if that is taken too; a name without an extension, or one
+        /// that is all extension such as ".bashrc", gets it at the end. The match is case-sensitive.
         /// </summary>
         public static string GetUniqueFileName(List<Metadata> contents, string originalFileName)
         {
@@ -147,7 +147,9 @@ namespace Tallenia.FileTransfer
                         fileNameExisted = true;
                         // The counter carries on after each collision, so every retry tries a new
                         // suffix.
-                        newFileName = string.Format("{0}-{1}.{2}", fileName, retryCounter, fileExt);
+                        newFileName = fileName.Length > 0 && fileExt.Length > 0
+                            ? string.Format("{0}-{1}.{2}", fileName, retryCounter, fileExt)
+                            : string.Format("{0}-{1}", originalFileName, retryCounter);
                         break;
                     }
                 }

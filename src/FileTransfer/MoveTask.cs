@@ -41,9 +41,24 @@ namespace Tallenia.FileTransfer
         /// successful run. A skipped file must stay where it was.
         /// </summary>
         private bool resolveWithSkip;
+        /// <summary>
+        /// Set by CopyTask: every file is copied, also on the same server, and no source is
+        /// deleted.
+        /// </summary>
+        private readonly bool copyOnly;
+        /// <summary>
+        /// Set when a source folder can't be listed while the nodes are gathered.
+        /// </summary>
+        private Exception walkException;
 
         public MoveTask(ServerInfo sourceServerInfo, ServerInfo targetServerInfo, List<Metadata> sourceMetadatas, Metadata targetFolderMeta)
+            : this(sourceServerInfo, targetServerInfo, sourceMetadatas, targetFolderMeta, false)
         {
+        }
+
+        protected MoveTask(ServerInfo sourceServerInfo, ServerInfo targetServerInfo, List<Metadata> sourceMetadatas, Metadata targetFolderMeta, bool copyOnly)
+        {
+            this.copyOnly = copyOnly;
             taskID = Guid.NewGuid().ToString();
 
             SourceServerInfo = sourceServerInfo;
@@ -110,7 +125,7 @@ namespace Tallenia.FileTransfer
                         // Create folder in target
                         ResultType resultCF = targetWrapper.CreateFolderAsync(node.TargetParent, sourceMeta.Name).Result;
 
-                        List<Metadata> contentsInNewFolder = targetWrapper.ContentsOfDirectoryAsync(node.TargetParent).Result.Data as List<Metadata>;
+                        List<Metadata> contentsInNewFolder = targetWrapper.ContentsOfDirectoryAsync(node.TargetParent).Result.Data as List<Metadata> ?? new List<Metadata>();
 
                         // Find the created folder in the target parent
                         Metadata targetFileMeta = null;
@@ -127,12 +142,9 @@ namespace Tallenia.FileTransfer
                         }
 
                         // If the created folder can't be found again, for example because the
-                        // listing failed, its contents are dropped without any error.
-                        if (targetFileMeta != null)
-                        {
-                            node.Target = targetFileMeta;
-                            ContentsOfDirectory(node);
-                        }
+                        // listing failed, ContentsOfDirectory fails the task.
+                        node.Target = targetFileMeta;
+                        ContentsOfDirectory(node);
                     }
                     else
                     {
@@ -144,6 +156,12 @@ namespace Tallenia.FileTransfer
                         CalculateTotalBytes(sourceMeta);
                         nodes.Add(node);
                     }
+                }
+
+                if (walkException != null)
+                {
+                    CompleteTransfer(false, walkException);
+                    return;
                 }
 
                 // A conflict stops here until the user has answered the dialog. With no conflict
@@ -163,8 +181,10 @@ namespace Tallenia.FileTransfer
             {
                 ResultType result = new ResultType(true);
 
+                // A copy takes the cross-server path on the same server too, where TransferFile
+                // copies each file on the server.
                 bool isCrossTransfer;
-                if (SourceServerInfo.ServerID.Equals(TargetServerInfo.ServerID))
+                if (SourceServerInfo.ServerID.Equals(TargetServerInfo.ServerID) && !copyOnly)
                 {
                     isCrossTransfer = false;
                 }
@@ -211,6 +231,7 @@ namespace Tallenia.FileTransfer
                                         List<Metadata> metadatasToDelete = new List<Metadata>();
                                         metadatasToDelete.Add(meta);
                                         _ = targetWrapper.DeleteFileOrFoldersAsync(metadatasToDelete).Result;
+                                        ThumbnailUtil.RemoveThumbnailCache(meta);
                                         break;
                                     }
                                 }
@@ -267,7 +288,7 @@ namespace Tallenia.FileTransfer
                 // the top-level folders selected by the user are left to remove. Across servers
                 // every selected item is deleted, but only after every copy has passed its
                 // integrity check.
-                if (!resolveWithSkip && result.Success)
+                if (!copyOnly && !resolveWithSkip && result.Success)
                 {
                     if (SourceServerInfo.ServerID.Equals(TargetServerInfo.ServerID))
                     {
@@ -368,21 +389,15 @@ namespace Tallenia.FileTransfer
                         break;
                     }
                 }
-
-                // The failure is reported here, and StartTransfer reports it again.
-                // CompleteTransfer can therefore run twice for the same failure.
-                if (!result.Success)
-                {
-                    CompleteTransfer(result.Success, result.Exception);
-                }
             }
 
             return result;
         }
 
         /// <summary>
-        /// The dialog is a shared instance and is shown modally on the UI thread. The task goes on
-        /// only when the dialog calls back into ResumeTransfer.
+        /// The dialog is a shared instance and is shown modally on the UI thread; a task with a
+        /// conflict while it is open joins its list. The task goes on only when the dialog calls
+        /// back into ResumeTransfer.
         /// </summary>
         private void ResloveConflictAndStarTransfer()
         {
@@ -403,7 +418,10 @@ namespace Tallenia.FileTransfer
                 {
                     ConflictResolverDialog dialog = ConflictResolverDialog.SharedInstance();
                     dialog.AddConflictTask(this);
-                    dialog.ShowDialog();
+                    if (!dialog.IsVisible)
+                    {
+                        dialog.ShowDialog();
+                    }
                 });
             }
             else
@@ -415,7 +433,7 @@ namespace Tallenia.FileTransfer
         private string GetTaskTitle(Metadata metadata)
         {
             var sb = new System.Text.StringBuilder();
-            sb.Append(LocalizationUtil.GetString("ft_moving")).Append(" ");
+            sb.Append(LocalizationUtil.GetString(copyOnly ? "ft_copying" : "ft_moving")).Append(" ");
             sb.Append(SourceMetas.Count).Append(" ");
             if (SourceMetas.Count > 1)
             {
@@ -568,9 +586,11 @@ namespace Tallenia.FileTransfer
             }
 
             ResultType contentsResult = sourceWrapper.ContentsOfDirectoryAsync(node.Source).Result;
-            List<Metadata> contentsInTargetMetas = targetWrapper.ContentsOfDirectoryAsync(node.Target).Result.Data as List<Metadata>;
+            // A target folder that could not be made or listed fails the task like a source listing.
+            List<Metadata> contentsInTargetMetas = node.Target == null ? null : targetWrapper.ContentsOfDirectoryAsync(node.Target).Result.Data as List<Metadata>;
             if (contentsInTargetMetas == null)
             {
+                walkException = new GenericException(node.Source.Name + " isn't moved correctly.");
                 return;
             }
 
@@ -587,7 +607,8 @@ namespace Tallenia.FileTransfer
                             childnode.Source = meta;
                             childnode.TargetParent = node.Target;
                             ResultType resultCF = targetWrapper.CreateFolderAsync(childnode.TargetParent, meta.Name).Result;
-                            childnode.Target = resultCF.Data as Metadata;
+                            // A folder that already exists in the target is taken from its listing.
+                            childnode.Target = resultCF.Data as Metadata ?? contentsInTargetMetas.Find(m => m.IsDir && m.Name == meta.Name);
 
                             ContentsOfDirectory(childnode);
                         }
@@ -607,9 +628,9 @@ namespace Tallenia.FileTransfer
             }
             else
             {
-                // A failed listing ends the task here, but StartTransfer still goes on to resolve
-                // and transfer the nodes already gathered.
-                CompleteTransfer(false, contentsResult.Exception);
+                // A failed listing ends the task once the walk is over, before anything is moved:
+                // a source folder that was not fully listed must not be deleted.
+                walkException = contentsResult.Exception ?? new GenericException(LocalizationUtil.GetString("wrapper_unknown_error"));
             }
         }
 
@@ -643,8 +664,9 @@ namespace Tallenia.FileTransfer
         private void CalculateTotalBytes(Metadata metadata)
         {
             // A copy between two remote servers goes through a temporary local file, so each byte
-            // is moved twice. A 10 MB file adds 20 MB to the total.
-            if (SourceServerInfo.ProtocolType != ProtocolType.Local && TargetServerInfo.ProtocolType != ProtocolType.Local)
+            // is moved twice. A 10 MB file adds 20 MB to the total. A copy on one server moves it once.
+            if (SourceServerInfo.ProtocolType != ProtocolType.Local && TargetServerInfo.ProtocolType != ProtocolType.Local
+                && !SourceServerInfo.ServerID.Equals(TargetServerInfo.ServerID))
             {
                 totalBytes += 2 * metadata.FileSize;
             }
@@ -656,8 +678,8 @@ namespace Tallenia.FileTransfer
 
         /// <summary>
         /// The branch depends on the protocol pair: server to local, local to server, within one
-        /// server, or between two servers through the temp folder. For the first two, the path from
-        /// local to local, the size is added once; within one server nothing is added.
+        /// server, or between two servers through the temp folder. For the first three, the path
+        /// from local to local included, the size is added once; through the temp folder, twice.
         /// </summary>
         private ResultType TransferFile(FileTransferNode node)
         {
@@ -697,6 +719,8 @@ namespace Tallenia.FileTransfer
                 {
                     UpdateProgress(finished);
                 }).Result;
+
+                totalFinishedBytes += node.Source.FileSize;
             }
             else
             {
@@ -955,7 +979,7 @@ namespace Tallenia.FileTransfer
                 var sb = new System.Text.StringBuilder();
                 if (succeeded)
                 {
-                    sb.Append(LocalizationUtil.GetString("ft_moved")).Append(" ");
+                    sb.Append(LocalizationUtil.GetString(copyOnly ? "ft_copied" : "ft_moved")).Append(" ");
                 }
                 sb.Append(SourceMetas.Count).Append(" ");
                 if (SourceMetas.Count > 1)
