@@ -533,7 +533,7 @@ namespace Tallenia
         {
             
             QrcodeShowWindow sheert = new QrcodeShowWindow();
-            sheert.Owner = Owner;
+            sheert.Owner = this;
             sheert.qrcodeShowType = QrcodeShowWindow.QrcodeShowType.Share;
             ServerInfo? serverInfo = rightClickGroupItem.ServerInfo;
             sheert.connectionServerInfo = serverInfo;
@@ -1349,7 +1349,7 @@ namespace Tallenia
 
         private void UserGuideButton_Click(object sender, RoutedEventArgs e)
         {
-            ProcessStartInfo processStartInfo = new ProcessStartInfo(CommonUtil.GetWebsite() + "/tallenia/help/windows/index.html");
+            ProcessStartInfo processStartInfo = new ProcessStartInfo(CommonUtil.GetWebsite() + "/tallenia/help/windows/index.html") { UseShellExecute = true };
             Process.Start(processStartInfo);
         }
 

@@ -21,6 +21,8 @@ namespace Tallenia.Tests
             Environment.SetEnvironmentVariable("HOME", Home);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, ".local", "share"));
             Directory.CreateDirectory(Path.Combine(Home, ".local", "share"));
+            // No LAN scans from tests: the machine's own /24 is not ours to probe.
+            Tallenia.Properties.Settings.Default.NetworkDiscovery = false;
         }
 
         public static string NewTempDir(string name)

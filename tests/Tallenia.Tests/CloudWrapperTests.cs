@@ -1,0 +1,204 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Tallenia.DAO;
+using Tallenia.DAO.Model;
+using Tallenia.Utils;
+using Tallenia.Wrappers;
+using Xunit;
+
+namespace Tallenia.Tests
+{
+    /// <summary>
+    /// Dropbox, Box and OneDrive through their wrappers, each on its SDK stand-in rooted at a fresh
+    /// temp folder (DROPBOX_STUB_ROOT, BOX_STUB_ROOT, ONEDRIVE_STUB_ROOT), with the tokens stored as
+    /// each sign-in saves them.
+    /// </summary>
+    public class CloudWrapperTests
+    {
+        private class NameSearch : ISearchHandler
+        {
+            public List<Metadata> Found = new List<Metadata>();
+            public Task<bool> FoundItemsAsync(List<Metadata> items) { Found.AddRange(items); return Task.FromResult(true); }
+            public Metadata FilterMetadata(Metadata metadata) { return metadata; }
+            public bool ShouldCancelSearch() { return false; }
+        }
+
+        /// <summary>
+        /// A saved connection of the cloud whose access token expires at expires, its stand-in on a new folder.
+        /// </summary>
+        private static ServerInfo SignedIn(string cloud, DateTime expires)
+        {
+            ServerInfo si = new ServerInfo { DisplayName = cloud };
+            string root = TestEnvironment.NewTempDir(cloud);
+            switch (cloud)
+            {
+                case "Dropbox":
+                    Environment.SetEnvironmentVariable("DROPBOX_STUB_ROOT", root);
+                    si.ProtocolType = ProtocolType.Dropbox;
+                    si.IconType = IconType.Dropbox;
+                    si.SetPropValue(GlobalConst.DROPBOX_ACCESS_TOKEN, "access");
+                    si.SetPropValue(GlobalConst.DROPBOX_REFRESH_TOKEN, "refresh");
+                    si.SetPropValue(GlobalConst.DROPBOX_EXPIRE_TIME, expires.Ticks.ToString());
+                    break;
+                case "Box":
+                    Environment.SetEnvironmentVariable("BOX_STUB_ROOT", root);
+                    si.ProtocolType = ProtocolType.Box;
+                    si.IconType = IconType.Box;
+                    si.SetPropValue(GlobalConst.BOX_ACCESS_TOKEN, "access");
+                    si.SetPropValue(GlobalConst.BOX_REFRESH_TOKEN, "refresh");
+                    si.SetPropValue(GlobalConst.BOX_EXPIRED_TIME, expires.Ticks.ToString());
+                    break;
+                default:
+                    Environment.SetEnvironmentVariable("ONEDRIVE_STUB_ROOT", root);
+                    si.ProtocolType = ProtocolType.OneDrive;
+                    si.IconType = IconType.OneDrive;
+                    si.SetPropValue(GlobalConst.ONEDRIVE_ACCESS_TOKEN, "access");
+                    si.SetPropValue(GlobalConst.ONEDRIVE_REFRESH_TOKEN, "refresh");
+                    si.SetPropValue(GlobalConst.ONEDRIVE_TOKEN_EXPIRE_TIME, expires.Ticks.ToString());
+                    si.SetPropValue(GlobalConst.ONEDRIVE_REFRESH_TOKEN_CREATION_TIME, DateTime.Now.Ticks.ToString());
+                    break;
+            }
+            new ServerInfoDAO().SaveOrUpdateServerInfo(si, true);
+            return si;
+        }
+
+        private static async Task<List<Metadata>> List(IWrapper wp, Metadata folder)
+        {
+            ResultType rt = await wp.ContentsOfDirectoryAsync(folder);
+            Assert.True(rt.Success, rt.Exception?.ToString());
+            return (List<Metadata>)rt.Data;
+        }
+
+        private static async Task<Metadata> NewFolder(IWrapper wp, Metadata parent, string name)
+        {
+            ResultType rt = await wp.CreateFolderAsync(parent, name);
+            Assert.True(rt.Success, rt.Exception?.ToString());
+            return (Metadata)rt.Data;
+        }
+
+        private static async Task<Metadata> Upload(IWrapper wp, string name, int size, Metadata folder)
+        {
+            string path = Path.Combine(TestEnvironment.NewTempDir("up"), name);
+            byte[] data = new byte[size];
+            new Random(size).NextBytes(data);
+            File.WriteAllBytes(path, data);
+            ResultType rt = await wp.UploadLocalFileToServerFolderAsync(Metadata.GenerateLocalMetadata(path, false), folder, null);
+            Assert.True(rt.Success, rt.Exception?.ToString());
+            Metadata uploaded = Assert.IsType<Metadata>(rt.Data);
+            Assert.Equal(name, uploaded.Name);
+            return uploaded;
+        }
+
+        /// <summary>
+        /// partsSize is just over what each wrapper sends in one piece, so the upload goes in parts:
+        /// three 128 KiB chunks for Dropbox, an upload session above 20 MiB for Box, three 320 KiB
+        /// slices of a large-file session for OneDrive. An empty file of the same name then replaces it.
+        /// </summary>
+        [Theory]
+        [InlineData("Dropbox", 2 * 128 * 1024 + 1000)]
+        [InlineData("Box", 20 * 1048576 + 1000)]
+        [InlineData("OneDrive", 2 * 320 * 1024 + 1000)]
+        public async Task BrowseManageAndTransfer(string cloud, int partsSize)
+        {
+            IWrapper wp = WrapperHelper.GetWrapper(SignedIn(cloud, DateTime.Now.AddHours(1)));
+            Metadata root = wp.GetRootFolderMetadata();
+            Assert.Empty(await List(wp, root));
+            Metadata docs = await NewFolder(wp, root, "docs");
+            Metadata sub = await NewFolder(wp, root, "sub");
+            Assert.True((await wp.CreateBlankFileAsync(docs, "blank.txt")).Success);
+
+            Metadata up = await Upload(wp, "data.bin", partsSize, docs);
+            Metadata listed = (await List(wp, docs)).Single(m => m.Name == "data.bin");
+            Assert.Equal(up.Path, listed.Path, ignoreCase: true);
+            Assert.Equal(partsSize, listed.FileSize);
+            string down = Path.Combine(TestEnvironment.NewTempDir("down"), "data.bin");
+            Assert.True((await wp.DownloadServerFileToLocalFileAsync(listed, Metadata.GenerateLocalMetadata(down, false), null)).Success);
+            byte[] expected = new byte[partsSize];
+            new Random(partsSize).NextBytes(expected);
+            Assert.Equal(expected, File.ReadAllBytes(down));
+
+            Assert.Equal(up.Path, (await Upload(wp, "data.bin", 0, docs)).Path, ignoreCase: true);
+            List<Metadata> files = await List(wp, docs);
+            Assert.Equal(new[] { "blank.txt", "data.bin" }, files.Select(m => m.Name).OrderBy(n => n));
+            Assert.All(files, m => Assert.Equal(0, m.FileSize));
+
+            Assert.True((await wp.RenameFileOrFolderAsync(files.Single(m => m.Name == "data.bin"), new Metadata { Name = "renamed.bin" })).Success);
+            Metadata renamed = (await List(wp, docs)).Single(m => m.Name == "renamed.bin");
+            Assert.True((await wp.MoveFileOrFolderAsync(renamed, sub)).Success);
+            Assert.Equal(new[] { "blank.txt" }, (await List(wp, docs)).Select(m => m.Name));
+            Metadata moved = (await List(wp, sub)).Single();
+            Assert.Equal("renamed.bin", moved.Name);
+
+            NameSearch search = new NameSearch();
+            Assert.True((await wp.SearchContentsRecusiveAsync(root, "renamed", new HashSet<string>(), search)).Success);
+            Assert.Equal(moved.Path, search.Found.Single().Path, ignoreCase: true);
+
+            Assert.True((await wp.DeleteFileOrFoldersAsync(new List<Metadata> { docs, sub })).Success);
+            Assert.Empty(await List(wp, root));
+        }
+
+        /// <summary>
+        /// The wrapper renews an expired access token from the refresh token and saves the new one.
+        /// </summary>
+        [Theory]
+        [InlineData("Dropbox", GlobalConst.DROPBOX_ACCESS_TOKEN, GlobalConst.DROPBOX_EXPIRE_TIME)]
+        [InlineData("Box", GlobalConst.BOX_ACCESS_TOKEN, GlobalConst.BOX_EXPIRED_TIME)]
+        public async Task ExpiredTokenIsRenewedAndSaved(string cloud, string tokenKey, string expiryKey)
+        {
+            ServerInfo si = SignedIn(cloud, DateTime.Now.AddMinutes(-5));
+            IWrapper wp = WrapperHelper.GetWrapper(si);
+            Assert.True((await wp.ContentsOfDirectoryAsync(wp.GetRootFolderMetadata())).Success);
+            ServerInfo saved = ServerInfoDAO.GetServerInfoFromServerID(si.ServerID);
+            Assert.NotEqual("access", saved.GetPropValue(tokenKey));
+            Assert.True(new DateTime(saved.GetLongPropValue(expiryKey)) > DateTime.Now);
+        }
+
+        /// <summary>
+        /// Dropbox sign-in: the authorize URL goes to the browser (here an xdg-open on PATH that hands it
+        /// to the test), whose request to the loopback listener completes the sign-in.
+        /// </summary>
+        [Fact]
+        public async Task DropboxSignInThroughLoopbackListener()
+        {
+            Environment.SetEnvironmentVariable("DROPBOX_STUB_ROOT", TestEnvironment.NewTempDir("Dropbox"));
+            string bin = TestEnvironment.NewTempDir("browser");
+            string urlFile = Path.Combine(bin, "url");
+            string browser = Path.Combine(bin, "xdg-open");
+            File.WriteAllText(browser, $"#!/bin/sh\nprintf '%s' \"$1\" > {urlFile}.tmp && mv {urlFile}.tmp {urlFile}\n");
+            File.SetUnixFileMode(browser, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+            try
+            {
+                ServerInfo si = new ServerInfo { IconType = IconType.Dropbox, ProtocolType = ProtocolType.Dropbox };
+                Task<bool> login = new DropboxWrapper(si).Login();
+                for (int i = 0; i < 100 && !File.Exists(urlFile); i++)
+                {
+                    await Task.Delay(100);
+                }
+                string url = File.ReadAllText(urlFile);
+                Assert.StartsWith("http://127.0.0.1:52475/authorize?", url);
+                using (HttpClient http = new HttpClient())
+                {
+                    Assert.Contains("You can close this page", await http.GetStringAsync(url));
+                }
+                Assert.True(await login);
+
+                ServerInfo saved = ServerInfoDAO.GetServerInfoFromServerID(si.ServerID);
+                Assert.False(string.IsNullOrEmpty(saved.GetPropValue(GlobalConst.DROPBOX_ACCESS_TOKEN)));
+                Assert.False(string.IsNullOrEmpty(saved.GetPropValue(GlobalConst.DROPBOX_REFRESH_TOKEN)));
+                Assert.True(new DateTime(saved.GetLongPropValue(GlobalConst.DROPBOX_EXPIRE_TIME)) > DateTime.Now);
+                IWrapper wp = WrapperHelper.GetWrapper(saved);
+                Assert.True((await wp.CreateFolderAsync(wp.GetRootFolderMetadata(), "signed-in")).Success);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
+        }
+    }
+}

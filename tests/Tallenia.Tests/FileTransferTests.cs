@@ -1,0 +1,31 @@
+using System.Collections.Generic;
+using System.Linq;
+using Tallenia.DAO.Model;
+using Tallenia.FileTransfer;
+using Xunit;
+
+namespace Tallenia.Tests
+{
+    /// <summary>
+    /// The transfer rules that run without WPF. The tasks, the page and the clipboard paste can't:
+    /// FileTransferTask holds a WPF Visibility and MoveTask reads Metadata.Thumbnail.
+    /// </summary>
+    public class FileTransferTests
+    {
+        /// <summary>
+        /// "Keep both" on a conflict: the suffix goes before the extension, or at the end of a name
+        /// without one, and counts on past taken names; a free name is kept.
+        /// </summary>
+        [Theory]
+        [InlineData("a.txt", "a-2.txt")]
+        [InlineData("README", "README-1")]
+        [InlineData(".bashrc", ".bashrc-1")]
+        [InlineData("b.txt", "b.txt")]
+        public void GetUniqueFileName_AvoidsTakenNames(string name, string expected)
+        {
+            List<Metadata> contents = new[] { "a.txt", "a-1.txt", "README", ".bashrc" }.Select(n => new Metadata { Name = n }).ToList();
+
+            Assert.Equal(expected, FileTransferUtil.GetUniqueFileName(contents, name));
+        }
+    }
+}
