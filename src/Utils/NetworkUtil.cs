@@ -26,7 +26,8 @@ namespace Tallenia.Utils
                         {
                             if (ua.Address.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(ua.Address))
                             {
-                                if (!ua.IsDnsEligible)
+                                // IsDnsEligible is known only on Windows; elsewhere every address is a backup.
+                                if (!OperatingSystem.IsWindows() || !ua.IsDnsEligible)
                                 {
                                     if (backupIP == null)
                                     {

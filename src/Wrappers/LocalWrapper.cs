@@ -278,7 +278,8 @@ namespace Tallenia.Wrappers
             CancellationToken token = CancelToken;
             ResetCancelTimerForever();
             var to = System.IO.Path.Combine(serverFolder.Path, localFile.Name);
-            return LocalFileCopy.CopyAsync(localFile.Path, to, token, progress);
+            // The copied file's Metadata goes back in Data, as the other wrappers' uploads give it.
+            return LocalFileCopy.CopyAsync(localFile.Path, to, token, progress).ContinueWith(t => t.Result.Success ? new ResultType(true, Metadata.GenerateLocalMetadata(to, false)) : t.Result);
         }
 
         public override IContentStreamReader GetContentStreamReader(Metadata metadata)

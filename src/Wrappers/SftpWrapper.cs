@@ -407,6 +407,8 @@ namespace Tallenia.Wrappers
                         // a pool thread, not the UI thread.
                         result.AsyncWaitHandle.WaitOne();
                     }
+                    // Keep the server's times, as the FTP download does, so that sync sees the copy unchanged.
+                    CommonUtil.UpdateFileTimeStamp(localFile.Path, serverFile.CreationTime, serverFile.LastModifiedTime);
                     return new ResultType(true);
                 }
                 catch (Exception ex)

@@ -207,6 +207,7 @@ namespace Tallenia.Tests
             ResultType down = await wp.DownloadServerFileToLocalFileAsync(file, Metadata.GenerateLocalMetadata(back, false), null);
             Assert.True(down.Success, down.Exception?.ToString());
             Assert.Equal(data, File.ReadAllBytes(back));
+            Assert.Equal(file.LastModifiedTime, File.GetLastWriteTime(back));
 
             // Reads forward, backward, and past the end.
             IContentStreamReader reader = wp.GetContentStreamReader(file);
@@ -308,6 +309,11 @@ namespace Tallenia.Tests
             cancelled.CancelOperation();
             Assert.False((await cancelled.CopyFileAsync(f, root, null)).Success);
             Assert.False(File.Exists(Path.Combine(dir, "f.bin")));
+
+            // An upload gives back the new file, as sync expects of every wrapper.
+            ResultType up = await wp.UploadLocalFileToServerFolderAsync(f, root, null);
+            Assert.Equal(Path.Combine(dir, "f.bin"), ((Metadata)up.Data).Path);
+            File.Delete(Path.Combine(dir, "f.bin"));
 
             Metadata copy = Metadata.GenerateLocalMetadata(Path.Combine(dir, "b", "f.bin"), false);
             Assert.True((await wp.RenameFileOrFolderAsync(copy, new Metadata { Name = "g.bin" })).Success);

@@ -78,7 +78,8 @@ namespace Tallenia.Tests
                 $"EXPORT {{ Export_Id = 1; Path = {NfsExport}; Pseudo = /export; Access_Type = RW; Squash = No_Root_Squash;\n" +
                 "  SecType = sys; Protocols = 3, 4; Transports = TCP; FSAL { Name = VFS; } }\n");
             File.WriteAllText(Path.Combine(dir, "nfs.sh"),
-                "mount -t tmpfs none /run && mkdir -p /run/rpcbind || exit 1\nunshare -n rpcbind -f &\n" +
+                "mount -t tmpfs none /run && mkdir -p /run/rpcbind || exit 1\n" +
+                $"unshare -n rpcbind -f &\necho $! > {dir}/rpcbind.pid\n" +
                 "for i in $(seq 100); do [ -S /run/rpcbind.sock ] && break; sleep 0.1; done\n" +
                 $"exec ganesha.nfsd -F -f {dir}/ganesha.conf -L {dir}/ganesha.log -p {dir}/ganesha.pid -N NIV_EVENT\n");
             servers.Add(new ServerProcess("unshare", $"-m --propagation private sh {dir}/nfs.sh", 20490));
@@ -162,11 +163,14 @@ namespace Tallenia.Tests
             {
                 server.Dispose();
             }
-            // The first share list starts samba-dcerpcd, which outlives smbd.
-            string dcerpcd = Path.Combine(dir, "run", "samba-dcerpcd.pid");
-            if (File.Exists(dcerpcd) && int.TryParse(File.ReadAllText(dcerpcd).Trim(), out int pid))
+            // The first share list starts samba-dcerpcd, which outlives smbd; rpcbind is ended by
+            // its pid as well.
+            foreach (string pidFile in new[] { Path.Combine(dir, "run", "samba-dcerpcd.pid"), Path.Combine(dir, "rpcbind.pid") })
             {
-                try { System.Diagnostics.Process.GetProcessById(pid).Kill(); } catch (Exception) { }
+                if (File.Exists(pidFile) && int.TryParse(File.ReadAllText(pidFile).Trim(), out int pid))
+                {
+                    try { System.Diagnostics.Process.GetProcessById(pid).Kill(); } catch (Exception) { }
+                }
             }
         }
     }

@@ -5,6 +5,9 @@ using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Threading;
 
+// The app keeps one SQLite connection for all callers, so the test classes run one after another.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tallenia.Tests
 {
     /// <summary>

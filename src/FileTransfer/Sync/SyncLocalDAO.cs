@@ -78,7 +78,7 @@ namespace Tallenia.FileTransfer.Sync
             using (var cmd = dbManager.GetDBConnection().CreateCommand())
             {
                 cmd.CommandText = "SELECT name, local_path, is_dir,"
-                + " file_size, timestamp FROM remote_items"
+                + " file_size, timestamp FROM local_items"
                 + " WHERE remote_path=@remote_path AND is_dir=@is_dir";
                 cmd.Parameters.AddWithValue("@remote_path", remoteMeta.Path);
                 cmd.Parameters.AddWithValue("@is_dir", remoteMeta.IsDir);

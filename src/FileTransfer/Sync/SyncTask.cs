@@ -97,7 +97,8 @@ namespace Tallenia.FileTransfer.Sync
 
         /// <summary>
         /// Marks the sync as running, then does all the work on a background task. Every exit path
-        /// ends in CompleteTransfer, which also closes the sync DB opened here.
+        /// ends in CompleteTransfer, which also closes the sync DB opened here; an exception thrown
+        /// on the way ends there as a failure.
         /// </summary>
         public override void StartTransfer()
         {
@@ -251,7 +252,7 @@ namespace Tallenia.FileTransfer.Sync
                 }
 
                 CompleteTransfer(result.Success, null);
-            });
+            }).ContinueWith(t => CompleteTransfer(false, t.Exception.InnerException), TaskContinuationOptions.OnlyOnFaulted);
         }
 
         /// <summary>
@@ -285,6 +286,9 @@ namespace Tallenia.FileTransfer.Sync
             result = new ResultType(true);
             List<Metadata> localMetaList = localResult.Data as List<Metadata>;
             List<Metadata> remoteMetaList = remoteResult.Data as List<Metadata>;
+            // "From remote to local" never writes to the remote side (it also skips the write
+            // probe); local edits and deletions then stay local.
+            bool writeRemote = syncInfo.syncDirection == SyncInfo.SyncDirection.TwoWays;
 
             // Iterate remote files and synchronize
             foreach (Metadata remoteMeta in remoteMetaList)
@@ -377,7 +381,7 @@ namespace Tallenia.FileTransfer.Sync
                             {
                                 // The remote side is unchanged but the local side changed, so the
                                 // local edit wins and is uploaded over the remote file.
-                                if (!SyncUtil.FuzzyCompareDate(localMetaUnderRemote.LastModifiedTime, localMetaInSyncDB.LastModifiedTime))
+                                if (writeRemote && !SyncUtil.FuzzyCompareDate(localMetaUnderRemote.LastModifiedTime, localMetaInSyncDB.LastModifiedTime))
                                 {
                                     result = UploadLocalFileToRemote(localMetaUnderRemote, remoteMeta, item.remoteFolderMeta, true);
                                     if (!result.Success)
@@ -390,12 +394,14 @@ namespace Tallenia.FileTransfer.Sync
                                     Metadata remoteContent = this.GetMetadataByName(localMetaUnderRemote, remoteContentList);
                                     if (remoteContent != null)
                                     {
+                                        remoteMeta.FileSize = remoteContent.FileSize;
+                                        remoteMeta.LastModifiedTime = remoteContent.LastModifiedTime;
                                         syncLocalDAO.UpdateLocalItem(localMetaUnderRemote);
                                         syncRemoteDAO.UpdateRemoteItem(remoteMeta);
                                     }
                                 }
                             }
-                            else if (localMetaInSyncDB != null && localMetaUnderRemote == null)    // Local items are deleted => Delete also remote items
+                            else if (writeRemote && localMetaInSyncDB != null && localMetaUnderRemote == null)    // Local items are deleted => Delete also remote items
                             {
                                 List<Metadata> toDelMetaList = new List<Metadata>();
                                 toDelMetaList.Add(remoteMeta);
@@ -433,7 +439,7 @@ namespace Tallenia.FileTransfer.Sync
                                     localMetaUnderRemote.LastModifiedTime = remoteMeta.LastModifiedTime;
                                     localMetaUnderRemote.FileSize = remoteMeta.FileSize;
                                 }
-                                else if (localMetaUnderRemote.LastModifiedTime > remoteMeta.LastModifiedTime)//Local file changed and is newer
+                                else if (writeRemote && localMetaUnderRemote.LastModifiedTime > remoteMeta.LastModifiedTime)//Local file changed and is newer
                                 {
                                     result = UploadLocalFileToRemote(localMetaUnderRemote, remoteMeta, item.remoteFolderMeta, true);
                                     if (!result.Success)
@@ -492,9 +498,9 @@ namespace Tallenia.FileTransfer.Sync
                         if (localMetaUnderRemote != null)
                         {
                             // A file found on both sides but unknown to the DB is a first-time
-                            // pairing. The later modification time wins. On a tie, the remote copy
-                            // is downloaded.
-                            if (localMetaUnderRemote.LastModifiedTime > remoteMeta.LastModifiedTime) //Local file is newer
+                            // pairing. In two-way mode the later modification time wins. On a tie,
+                            // or in one-way mode, the remote copy is downloaded.
+                            if (writeRemote && localMetaUnderRemote.LastModifiedTime > remoteMeta.LastModifiedTime) //Local file is newer
                             {
                                 result = UploadLocalFileToRemote(localMetaUnderRemote, remoteMeta, item.remoteFolderMeta, true);
                                 if (result.Success)
@@ -573,6 +579,9 @@ namespace Tallenia.FileTransfer.Sync
             result = new ResultType(true);
             List<Metadata> localMetaList = localResult.Data as List<Metadata>;
             List<Metadata> remoteMetaList = remoteResult.Data as List<Metadata>;
+            // "From local to remote" never writes to the local side; remote deletions then stay
+            // remote and the local copy wins a first-time pairing.
+            bool writeLocal = syncInfo.syncDirection == SyncInfo.SyncDirection.TwoWays;
 
             // Iterate local files and synchronize
             foreach (Metadata localMeta in localMetaList)
@@ -645,7 +654,7 @@ namespace Tallenia.FileTransfer.Sync
                                 // The local file is unchanged since the last sync and the remote
                                 // one is gone, so the remote deletion is applied locally. Both DB
                                 // rows are dropped so that the file is not seen as new next time.
-                                if (remoteMetaUnderLocal == null)
+                                if (writeLocal && remoteMetaUnderLocal == null)
                                 {
                                     if (File.Exists(localMeta.Path))
                                     {
@@ -688,8 +697,8 @@ namespace Tallenia.FileTransfer.Sync
                         {
                             // On a first-time pairing the later modification time wins, and on a
                             // tie the remote copy is downloaded. This matches the rule in
-                            // SyncFromRemoteToLocal.
-                            if (localMeta.LastModifiedTime > remoteMetaUnderLocal.LastModifiedTime)     // Upload local file
+                            // SyncFromRemoteToLocal. In one-way mode the local copy is uploaded.
+                            if (!writeLocal || localMeta.LastModifiedTime > remoteMetaUnderLocal.LastModifiedTime)     // Upload local file
                             {
                                 result = UploadLocalFileToRemote(localMeta, remoteMetaUnderLocal, item.remoteFolderMeta, true);
                             }
@@ -1215,8 +1224,8 @@ namespace Tallenia.FileTransfer.Sync
         /// </summary>
         private void CompleteTransfer(bool succeeded, Exception exception)
         {
-            // Close sync DB!
-            syncDBManager.CloseDB();
+            // Close sync DB! It is not open yet when the run failed before opening it.
+            syncDBManager?.CloseDB();
 
             ThreadUtil.RunOnMainThread(() =>
             {

@@ -53,8 +53,8 @@ namespace Tallenia.FileTransfer.Worker
 
             RunSyncInstances();
 
-            // Each call creates another timer and drops the reference to the old one, which keeps
-            // running. Calling this more than once therefore adds extra ticks.
+            // Every main window calls this, so the previous timer is stopped and only one ticks.
+            timer?.Stop();
             DispatcherTimer dispatcherTimer = new DispatcherTimer();
             dispatcherTimer.Tick += DispatcherTimer_Tick;
             // FileSyncInterval is in minutes. If it is 0 the DispatcherTimer is given a zero
@@ -112,6 +112,9 @@ namespace Tallenia.FileTransfer.Worker
                         && syncInfo.autoSync)
                     {
                         CommonUtil.LogDebug("Enqueue background sync task: " + syncInfo.localFolderMeta.Name);
+                        // Stored so that "Sync now" and the next tick leave a queued sync alone.
+                        syncInfo.status = SyncInfo.SyncStatus.Waiting;
+                        syncInfoDAO.UpdateSyncStatus(syncInfo);
                         var syncTask = new SyncTask(syncInfo);
                         AddTask(syncTask);
                     }
@@ -130,9 +133,10 @@ namespace Tallenia.FileTransfer.Worker
         }
 
         /// <summary>
-        /// Starts only the first task found in the Waiting state. The handler it adds starts the
-        /// next one when this one completes, so tasks run in sequence. A task that never completes
-        /// holds up the queue.
+        /// Starts only the first task found in the Waiting state, and none while a task is still
+        /// running (tasks start in list order, so a running one comes before any waiting one). The
+        /// handler it adds starts the next one when this one completes, so tasks run in sequence.
+        /// A task that never completes holds up the queue.
         /// </summary>
         public void RunNextTask()
         {
@@ -140,6 +144,10 @@ namespace Tallenia.FileTransfer.Worker
             {
                 foreach (var task in tasks)
                 {
+                    if (task.State == FileTransferState.Running)
+                    {
+                        break;
+                    }
                     if (task.State == FileTransferState.Waiting)
                     {
                         Action<bool> handler = (succeeded) =>
