@@ -9,6 +9,7 @@ using Tallenia.DAO.Model;
 using Tallenia.Utils;
 using Tallenia.Wrappers;
 using Xunit;
+using static Tallenia.Tests.WrapperTestUtil;
 
 namespace Tallenia.Tests
 {
@@ -19,14 +20,6 @@ namespace Tallenia.Tests
     /// </summary>
     public class CloudWrapperTests
     {
-        private class NameSearch : ISearchHandler
-        {
-            public List<Metadata> Found = new List<Metadata>();
-            public Task<bool> FoundItemsAsync(List<Metadata> items) { Found.AddRange(items); return Task.FromResult(true); }
-            public Metadata FilterMetadata(Metadata metadata) { return metadata; }
-            public bool ShouldCancelSearch() { return false; }
-        }
-
         /// <summary>
         /// A saved connection of the cloud whose access token expires at expires, its stand-in on a new folder.
         /// </summary>
@@ -66,27 +59,9 @@ namespace Tallenia.Tests
             return si;
         }
 
-        private static async Task<List<Metadata>> List(IWrapper wp, Metadata folder)
-        {
-            ResultType rt = await wp.ContentsOfDirectoryAsync(folder);
-            Assert.True(rt.Success, rt.Exception?.ToString());
-            return (List<Metadata>)rt.Data;
-        }
-
-        private static async Task<Metadata> NewFolder(IWrapper wp, Metadata parent, string name)
-        {
-            ResultType rt = await wp.CreateFolderAsync(parent, name);
-            Assert.True(rt.Success, rt.Exception?.ToString());
-            return (Metadata)rt.Data;
-        }
-
         private static async Task<Metadata> Upload(IWrapper wp, string name, int size, Metadata folder)
         {
-            string path = Path.Combine(TestEnvironment.NewTempDir("up"), name);
-            byte[] data = new byte[size];
-            new Random(size).NextBytes(data);
-            File.WriteAllBytes(path, data);
-            ResultType rt = await wp.UploadLocalFileToServerFolderAsync(Metadata.GenerateLocalMetadata(path, false), folder, null);
+            ResultType rt = await wp.UploadLocalFileToServerFolderAsync(LocalFile(name, size), folder, null);
             Assert.True(rt.Success, rt.Exception?.ToString());
             Metadata uploaded = Assert.IsType<Metadata>(rt.Data);
             Assert.Equal(name, uploaded.Name);
@@ -117,9 +92,7 @@ namespace Tallenia.Tests
             Assert.Equal(partsSize, listed.FileSize);
             string down = Path.Combine(TestEnvironment.NewTempDir("down"), "data.bin");
             Assert.True((await wp.DownloadServerFileToLocalFileAsync(listed, Metadata.GenerateLocalMetadata(down, false), null)).Success);
-            byte[] expected = new byte[partsSize];
-            new Random(partsSize).NextBytes(expected);
-            Assert.Equal(expected, File.ReadAllBytes(down));
+            Assert.Equal(RandomBytes(partsSize), File.ReadAllBytes(down));
 
             Assert.Equal(up.Path, (await Upload(wp, "data.bin", 0, docs)).Path, ignoreCase: true);
             List<Metadata> files = await List(wp, docs);

@@ -12,6 +12,7 @@ using Tallenia.Servers;
 using Tallenia.Utils;
 using Tallenia.Wrappers;
 using Xunit;
+using static Tallenia.Tests.WrapperTestUtil;
 
 namespace Tallenia.Tests
 {
@@ -37,13 +38,8 @@ namespace Tallenia.Tests
             KeyFile = Path.Combine(dir, "id_rsa");
             Directory.CreateDirectory(Home);
             Directory.CreateDirectory(Path.Combine(dir, "empty"));
-            Directory.CreateDirectory("/run/sshd");
-            ServerProcess.Run("sh", $"-c \"id -u {User} >/dev/null 2>&1 || useradd -M -s /bin/bash {User}\"");
-            ServerProcess.Run("usermod", $"-d {Home} {User}");
-            ServerProcess.Run("sh", $"-c \"echo '{User}:{Password}' | chpasswd\"");
-            ServerProcess.Run("chown", $"{User} {Home}");
+            ServerProcess.AddUser(User, Password, Home);
             ServerProcess.Run("openssl", $"req -x509 -nodes -newkey rsa:2048 -days 2 -subj /CN=127.0.0.1 -keyout {dir}/ftps.key -out {dir}/ftps.pem");
-            ServerProcess.Run("ssh-keygen", $"-q -t ed25519 -N \"\" -f {dir}/hostkey");
             ServerProcess.Run("ssh-keygen", $"-q -t rsa -b 2048 -m PEM -N {KeyPassphrase} -f {KeyFile}");
             File.Copy(KeyFile + ".pub", Path.Combine(dir, User + ".keys"));
 
@@ -55,12 +51,9 @@ namespace Tallenia.Tests
                               "force_local_logins_ssl=YES\nforce_local_data_ssl=YES\nrequire_ssl_reuse=NO\nssl_ciphers=HIGH\n" +
                               // FluentFTP 33 ends an upload's TLS data stream without close_notify.
                               "strict_ssl_read_eof=NO\n");
-            File.WriteAllText(Path.Combine(dir, "sshd_config"),
-                              $"ListenAddress 127.0.0.1\nPort 2222\nHostKey {dir}/hostkey\nPidFile {dir}/sshd.pid\nSubsystem sftp internal-sftp\n" +
-                              $"PasswordAuthentication yes\nKbdInteractiveAuthentication no\nUsePAM yes\nStrictModes no\nAuthorizedKeysFile {dir}/%u.keys\n");
             servers.Add(new ServerProcess("/usr/sbin/vsftpd", $"{dir}/ftp.conf", 2121));
             servers.Add(new ServerProcess("/usr/sbin/vsftpd", $"{dir}/ftps.conf", 2990));
-            servers.Add(new ServerProcess("/usr/sbin/sshd", $"-D -e -f {dir}/sshd_config", 2222));
+            servers.Add(ServerProcess.StartSshd(dir, 2222));
         }
 
         /// <summary>
@@ -122,47 +115,6 @@ namespace Tallenia.Tests
             this.servers = servers;
         }
 
-        private class NameSearch : ISearchHandler
-        {
-            public string Key;
-            public List<Metadata> Found = new List<Metadata>();
-            public Task<bool> FoundItemsAsync(List<Metadata> items) { Found.AddRange(items); return Task.FromResult(true); }
-            public Metadata FilterMetadata(Metadata metadata) { return metadata.Name.Contains(Key) ? metadata : null; }
-            public bool ShouldCancelSearch() { return false; }
-        }
-
-        private static async Task<List<Metadata>> List(IWrapper wp, Metadata folder)
-        {
-            ResultType rt = await wp.ContentsOfDirectoryAsync(folder);
-            Assert.True(rt.Success, rt.Exception?.ToString());
-            return (List<Metadata>)rt.Data;
-        }
-
-        /// <summary>
-        /// Reads count bytes from pos, as StreamHttpServer does: each read may give fewer bytes.
-        /// </summary>
-        private static byte[] Read(IContentStreamReader reader, long pos, int count)
-        {
-            MemoryStream ms = new MemoryStream();
-            while (ms.Length < count)
-            {
-                byte[] part = reader.ReadSomeData(pos + ms.Length, count - ms.Length);
-                if (part == null || part.Length == 0)
-                {
-                    break;
-                }
-                ms.Write(part, 0, part.Length);
-            }
-            return ms.ToArray();
-        }
-
-        private static byte[] RandomBytes(int length)
-        {
-            byte[] data = new byte[length];
-            new Random(length).NextBytes(data);
-            return data;
-        }
-
         [Theory]
         [InlineData("ftp")]
         [InlineData("ftps")]
@@ -182,9 +134,7 @@ namespace Tallenia.Tests
             IWrapper wp = WrapperHelper.GetWrapper(si);
             Metadata root = wp.GetRootFolderMetadata();
             string onDisk = Path.Combine(servers.Home, "work-" + kind);
-            ResultType created = await wp.CreateFolderAsync(root, "work-" + kind);
-            Assert.True(created.Success, created.Exception?.ToString());
-            Metadata work = (Metadata)created.Data;
+            Metadata work = await NewFolder(wp, root, "work-" + kind);
             Metadata sub = (Metadata)(await wp.CreateFolderAsync(work, "sub")).Data;
             Assert.True((await wp.CreateBlankFileAsync(work, "blank.txt")).Success);
 
@@ -268,12 +218,16 @@ namespace Tallenia.Tests
                         using (HttpResponseMessage resp = await http.SendAsync(req))
                         {
                             Assert.Equal(HttpStatusCode.PartialContent, resp.StatusCode);
-                            return await resp.Content.ReadAsByteArrayAsync();
+                            byte[] body = await resp.Content.ReadAsByteArrayAsync();
+                            Assert.Equal(from + body.Length - 1, resp.Content.Headers.ContentRange.To);
+                            return body;
                         }
                     }
                     Assert.Equal(data.Skip(50000).Take(200), await Get(50000, 50199));
                     Assert.Equal(data.Skip(100), await Get(100, null));
                     Assert.Equal(data.Skip(10).Take(10), await Get(10, 19));
+                    // A range past the end stops at the last byte.
+                    Assert.Equal(data.Skip(data.Length - 5), await Get(data.Length - 5, data.Length + 100));
                 }
             }
             finally

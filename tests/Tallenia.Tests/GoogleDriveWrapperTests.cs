@@ -10,6 +10,7 @@ using Tallenia.DAO.Model;
 using Tallenia.Utils;
 using Tallenia.Wrappers;
 using Xunit;
+using static Tallenia.Tests.WrapperTestUtil;
 
 namespace Tallenia.Tests
 {
@@ -18,14 +19,6 @@ namespace Tallenia.Tests
     /// </summary>
     public class GoogleDriveWrapperTests
     {
-        private class NameSearch : ISearchHandler
-        {
-            public List<Metadata> Found = new List<Metadata>();
-            public Task<bool> FoundItemsAsync(List<Metadata> items) { Found.AddRange(items); return Task.FromResult(true); }
-            public Metadata FilterMetadata(Metadata metadata) { return metadata; }
-            public bool ShouldCancelSearch() { return false; }
-        }
-
         [Fact]
         public async Task BrowseManageAndTransfer()
         {
@@ -36,12 +29,6 @@ namespace Tallenia.Tests
             si.SetPropValue(GlobalConst.GOOGLE_AUTH_DATA, NewtonsoftJsonSerializer.Instance.Serialize(token));
             new ServerInfoDAO().SaveOrUpdateServerInfo(si, true);
             IWrapper wp = WrapperHelper.GetWrapper(si.ServerID);
-            Func<Metadata, Task<List<Metadata>>> list = async folder =>
-            {
-                ResultType rt = await wp.ContentsOfDirectoryAsync(folder);
-                Assert.True(rt.Success, rt.Exception?.ToString());
-                return (List<Metadata>)rt.Data;
-            };
 
             Metadata root = wp.GetRootFolderMetadata();
             Assert.Equal("root", root.Path);
@@ -50,14 +37,13 @@ namespace Tallenia.Tests
             Assert.True((await wp.CreateBlankFileAsync(top, "blank.txt")).Success);
 
             string local = Path.Combine(TestEnvironment.NewTempDir("gdup"), "data.bin");
-            byte[] data = new byte[300 * 1024];
-            new Random(1).NextBytes(data);
+            byte[] data = RandomBytes(300 * 1024, 1);
             File.WriteAllBytes(local, data);
             ResultType up = await wp.UploadLocalFileToServerFolderAsync(Metadata.GenerateLocalMetadata(local, false), top, null);
             Metadata uploaded = Assert.IsType<Metadata>(up.Data);
             Assert.Equal(data.Length, uploaded.FileSize);
 
-            List<Metadata> listed = await list(top);
+            List<Metadata> listed = await List(wp, top);
             Assert.Equal(new[] { "blank.txt", "data.bin", "sub" }, listed.Select(m => m.Name).OrderBy(n => n));
             Assert.Equal(0, listed.Single(m => m.Name == "blank.txt").FileSize);
             Assert.True(listed.Single(m => m.Name == "sub").IsDir);
@@ -76,15 +62,15 @@ namespace Tallenia.Tests
             Metadata blank = listed.Single(m => m.Name == "blank.txt");
             Assert.True((await wp.RenameFileOrFolderAsync(blank, new Metadata { Name = "renamed.txt" })).Success);
             Assert.True((await wp.MoveFileOrFolderAsync(file, sub)).Success);
-            Assert.Equal(new[] { "renamed.txt", "sub" }, (await list(top)).Select(m => m.Name).OrderBy(n => n));
-            Assert.Equal(file.Path, (await list(sub)).Single().Path);
+            Assert.Equal(new[] { "renamed.txt", "sub" }, (await List(wp, top)).Select(m => m.Name).OrderBy(n => n));
+            Assert.Equal(file.Path, (await List(wp, sub)).Single().Path);
 
             NameSearch search = new NameSearch();
             Assert.True((await wp.SearchContentsRecusiveAsync(root, "DATA", new HashSet<string>(), search)).Success);
             Assert.Equal(file.Path, search.Found.Single().Path);
 
             Assert.True((await wp.DeleteFileOrFoldersAsync(new List<Metadata> { top })).Success);
-            Assert.Empty(await list(root));
+            Assert.Empty(await List(wp, root));
 
             // Without a saved token there is no client: no browser opens and the call fails.
             si.RemovePropValue(GlobalConst.GOOGLE_AUTH_DATA);

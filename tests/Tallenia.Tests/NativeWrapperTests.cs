@@ -10,6 +10,7 @@ using Tallenia.Exceptions;
 using Tallenia.Utils;
 using Tallenia.Wrappers;
 using Xunit;
+using static Tallenia.Tests.WrapperTestUtil;
 
 namespace Tallenia.Tests
 {
@@ -88,20 +89,12 @@ namespace Tallenia.Tests
                 Thread.Sleep(100);
             }
 
-            Directory.CreateDirectory("/run/sshd");
-            ServerProcess.Run("sh", $"-c \"id -u {SshUser} >/dev/null 2>&1 || useradd -M -s /bin/bash {SshUser}\"");
-            ServerProcess.Run("usermod", $"-d {SshHome} {SshUser}");
-            ServerProcess.Run("sh", $"-c \"echo '{SshUser}:Ssh-pw1' | chpasswd\"");
-            ServerProcess.Run("chown", $"{SshUser} {SshHome}");
-            ServerProcess.Run("ssh-keygen", $"-q -t ed25519 -N \"\" -f {dir}/hostkey");
+            ServerProcess.AddUser(SshUser, "Ssh-pw1", SshHome);
             ServerProcess.Run("ssh-keygen", $"-q -t rsa -b 2048 -N \"\" -f {dir}/key");
             File.WriteAllText(Path.Combine(dir, "pass"), KeyPassphrase);
             ServerProcess.Run("puttygen", $"{dir}/key -o {PpkFile} --new-passphrase {dir}/pass");
             File.Copy(Path.Combine(dir, "key.pub"), Path.Combine(dir, SshUser + ".keys"));
-            File.WriteAllText(Path.Combine(dir, "sshd_config"),
-                $"ListenAddress 127.0.0.1\nPort 2223\nHostKey {dir}/hostkey\nPidFile {dir}/sshd.pid\nSubsystem sftp internal-sftp\n" +
-                $"PasswordAuthentication yes\nKbdInteractiveAuthentication no\nUsePAM yes\nStrictModes no\nAuthorizedKeysFile {dir}/%u.keys\n");
-            servers.Add(new ServerProcess("/usr/sbin/sshd", $"-D -e -f {dir}/sshd_config", 2223));
+            servers.Add(ServerProcess.StartSshd(dir, 2223));
         }
 
         /// <summary>
@@ -184,40 +177,6 @@ namespace Tallenia.Tests
             this.servers = servers;
         }
 
-        private class NameSearch : ISearchHandler
-        {
-            public string Key;
-            public List<Metadata> Found = new List<Metadata>();
-            public Task<bool> FoundItemsAsync(List<Metadata> items) { Found.AddRange(items); return Task.FromResult(true); }
-            public Metadata FilterMetadata(Metadata metadata) { return metadata.Name.Contains(Key) ? metadata : null; }
-            public bool ShouldCancelSearch() { return false; }
-        }
-
-        private static async Task<List<Metadata>> List(IWrapper wp, Metadata folder)
-        {
-            ResultType rt = await wp.ContentsOfDirectoryAsync(folder);
-            Assert.True(rt.Success, rt.Exception?.ToString());
-            return (List<Metadata>)rt.Data;
-        }
-
-        /// <summary>
-        /// Reads count bytes from pos, as StreamHttpServer does: each read may give fewer bytes.
-        /// </summary>
-        private static byte[] Read(IContentStreamReader reader, long pos, int count)
-        {
-            MemoryStream ms = new MemoryStream();
-            while (ms.Length < count)
-            {
-                byte[] part = reader.ReadSomeData(pos + ms.Length, count - ms.Length);
-                if (part == null || part.Length == 0)
-                {
-                    break;
-                }
-                ms.Write(part, 0, part.Length);
-            }
-            return ms.ToArray();
-        }
-
         [Theory]
         [InlineData("smb")]
         [InlineData("nfs")]
@@ -235,14 +194,11 @@ namespace Tallenia.Tests
                 Assert.True(top.IsDir);
             }
             string onDisk = Path.Combine(servers.OnDisk(kind), "work-" + kind);
-            ResultType created = await wp.CreateFolderAsync(top, "work-" + kind);
-            Assert.True(created.Success, created.Exception?.ToString());
-            Metadata work = (Metadata)created.Data;
+            Metadata work = await NewFolder(wp, top, "work-" + kind);
             Metadata sub = (Metadata)(await wp.CreateFolderAsync(work, "sub")).Data;
             Assert.True((await wp.CreateBlankFileAsync(work, "blank.txt")).Success);
 
-            byte[] data = new byte[3000000];
-            new Random(kind.Length).NextBytes(data);
+            byte[] data = RandomBytes(3000000, kind.Length);
             string local = Path.Combine(TestEnvironment.NewTempDir("up"), "data.bin");
             File.WriteAllBytes(local, data);
             File.SetLastWriteTime(local, new DateTime(2020, 1, 2, 3, 4, 5));

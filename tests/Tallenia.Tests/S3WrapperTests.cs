@@ -9,6 +9,7 @@ using Tallenia.DAO;
 using Tallenia.DAO.Model;
 using Tallenia.Wrappers;
 using Xunit;
+using static Tallenia.Tests.WrapperTestUtil;
 
 namespace Tallenia.Tests
 {
@@ -94,62 +95,39 @@ open(sys.argv[1], 'w').write(k['AccessKeyId'] + ' ' + k['SecretAccessKey'])
             public bool ShouldCancelSearch() { return false; }
         }
 
-        private async Task<List<Metadata>> List(Metadata folder)
-        {
-            ResultType rt = await wp.ContentsOfDirectoryAsync(folder);
-            Assert.True(rt.Success, rt.Data as string);
-            return (List<Metadata>)rt.Data;
-        }
-
-        private async Task<Metadata> NewFolder(Metadata parent, string name)
-        {
-            ResultType rt = await wp.CreateFolderAsync(parent, name);
-            Assert.True(rt.Success, rt.Exception?.ToString());
-            return (Metadata)rt.Data;
-        }
-
-        private static Metadata LocalFile(string name, int size)
-        {
-            string path = Path.Combine(TestEnvironment.NewTempDir("s3up"), name);
-            byte[] data = new byte[size];
-            new Random(size).NextBytes(data);
-            File.WriteAllBytes(path, data);
-            return Metadata.GenerateLocalMetadata(path, false);
-        }
-
         [Fact]
         public async Task BrowseAndManage()
         {
             Metadata root = wp.GetRootFolderMetadata();
             Assert.Equal("/", root.Path);
-            Assert.Contains(await List(root), m => m.IsDir && m.Path == "/bkt/");
+            Assert.Contains(await List(wp, root), m => m.IsDir && m.Path == "/bkt/");
 
-            Metadata top = await NewFolder(bucket, "manage");
-            Metadata sub = await NewFolder(top, "sub");
+            Metadata top = await NewFolder(wp, bucket, "manage");
+            Metadata sub = await NewFolder(wp, top, "sub");
             Assert.True((await wp.CreateBlankFileAsync(top, "blank.txt")).Success);
             Assert.True((await wp.CreateBlankFileAsync(sub, "inner.txt")).Success);
-            List<Metadata> listed = await List(top);
+            List<Metadata> listed = await List(wp, top);
             Assert.Equal(new[] { "/bkt/manage/blank.txt", "/bkt/manage/sub/" }, listed.Select(m => m.Path).OrderBy(p => p));
             Assert.Equal(0, listed.Single(m => !m.IsDir).FileSize);
 
             Metadata to = new Metadata { Name = "renamed.txt" };
             Assert.True((await wp.RenameFileOrFolderAsync(listed.Single(m => !m.IsDir), to)).Success);
             Assert.Equal("/bkt/manage/renamed.txt", to.Path);
-            Metadata other = await NewFolder(bucket, "manage-to");
+            Metadata other = await NewFolder(wp, bucket, "manage-to");
             Assert.True((await wp.MoveFileOrFolderAsync(listed.Single(m => m.IsDir), other)).Success);
-            Assert.Equal(new[] { "/bkt/manage/renamed.txt" }, (await List(top)).Select(m => m.Path));
-            Metadata moved = (await List(other)).Single();
+            Assert.Equal(new[] { "/bkt/manage/renamed.txt" }, (await List(wp, top)).Select(m => m.Path));
+            Metadata moved = (await List(wp, other)).Single();
             Assert.Equal("/bkt/manage-to/sub/", moved.Path);
-            Assert.Equal("/bkt/manage-to/sub/inner.txt", (await List(moved)).Single().Path);
+            Assert.Equal("/bkt/manage-to/sub/inner.txt", (await List(wp, moved)).Single().Path);
 
             Assert.True((await wp.DeleteFileOrFoldersAsync(new List<Metadata> { top, other })).Success);
-            Assert.DoesNotContain(await List(bucket), m => m.Path.StartsWith("/bkt/manage"));
+            Assert.DoesNotContain(await List(wp, bucket), m => m.Path.StartsWith("/bkt/manage"));
         }
 
         [Fact]
         public async Task UploadDownloadAndStreamUrl()
         {
-            Metadata folder = await NewFolder(bucket, "transfer");
+            Metadata folder = await NewFolder(wp, bucket, "transfer");
             string downDir = TestEnvironment.NewTempDir("s3down");
             foreach (Metadata local in new[] { LocalFile("empty.bin", 0), LocalFile("small.bin", 1000), LocalFile("big.bin", 5 * 1024 * 1024 + 1000) })
             {
@@ -158,7 +136,7 @@ open(sys.argv[1], 'w').write(k['AccessKeyId'] + ' ' + k['SecretAccessKey'])
                 Metadata uploaded = Assert.IsType<Metadata>(up.Data);
                 Assert.Equal("/bkt/transfer/" + local.Name, uploaded.Path);
 
-                Metadata listed = (await List(folder)).Single(m => m.Name == local.Name);
+                Metadata listed = (await List(wp, folder)).Single(m => m.Name == local.Name);
                 Assert.Equal(local.FileSize, listed.FileSize);
                 Metadata down = Metadata.GenerateLocalMetadata(Path.Combine(downDir, local.Name), false);
                 Assert.True((await wp.DownloadServerFileToLocalFileAsync(listed, down, null)).Success);
@@ -177,8 +155,8 @@ open(sys.argv[1], 'w').write(k['AccessKeyId'] + ' ' + k['SecretAccessKey'])
         [Fact]
         public async Task SearchFindsNamesBelowTheStartFolder()
         {
-            Metadata folder = await NewFolder(bucket, "search");
-            Metadata deep = await NewFolder(folder, "deep");
+            Metadata folder = await NewFolder(wp, bucket, "search");
+            Metadata deep = await NewFolder(wp, folder, "deep");
             Assert.True((await wp.CreateBlankFileAsync(deep, "Needle.txt")).Success);
             Assert.True((await wp.CreateBlankFileAsync(folder, "hay.txt")).Success);
 

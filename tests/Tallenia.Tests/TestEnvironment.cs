@@ -95,6 +95,31 @@ namespace Tallenia.Tests
             }
         }
 
+        /// <summary>
+        /// Makes the Unix user (once) with that password and home, for sshd and vsftpd to log in.
+        /// </summary>
+        public static void AddUser(string user, string password, string home)
+        {
+            Run("sh", $"-c \"id -u {user} >/dev/null 2>&1 || useradd -M -s /bin/bash {user}\"");
+            Run("usermod", $"-d {home} {user}");
+            Run("sh", $"-c \"echo '{user}:{password}' | chpasswd\"");
+            Run("chown", $"{user} {home}");
+        }
+
+        /// <summary>
+        /// sshd on 127.0.0.1:port for password and key logins (SFTP only), its files in dir; a user's
+        /// authorized keys are dir/USER.keys.
+        /// </summary>
+        public static ServerProcess StartSshd(string dir, int port)
+        {
+            Directory.CreateDirectory("/run/sshd");
+            Run("ssh-keygen", $"-q -t ed25519 -N \"\" -f {dir}/hostkey");
+            File.WriteAllText(Path.Combine(dir, "sshd_config"),
+                              $"ListenAddress 127.0.0.1\nPort {port}\nHostKey {dir}/hostkey\nPidFile {dir}/sshd.pid\nSubsystem sftp internal-sftp\n" +
+                              $"PasswordAuthentication yes\nKbdInteractiveAuthentication no\nUsePAM yes\nStrictModes no\nAuthorizedKeysFile {dir}/%u.keys\n");
+            return new ServerProcess("/usr/sbin/sshd", $"-D -e -f {dir}/sshd_config", port);
+        }
+
         public void Dispose()
         {
             try

@@ -10,6 +10,7 @@ using Tallenia.Exceptions;
 using Tallenia.Utils;
 using Tallenia.Wrappers;
 using Xunit;
+using static Tallenia.Tests.WrapperTestUtil;
 
 namespace Tallenia.Tests
 {
@@ -68,22 +69,6 @@ namespace Tallenia.Tests
             this.server = server;
         }
 
-        private class NameSearch : ISearchHandler
-        {
-            public string Key;
-            public List<Metadata> Found = new List<Metadata>();
-            public Task<bool> FoundItemsAsync(List<Metadata> items) { Found.AddRange(items); return Task.FromResult(true); }
-            public Metadata FilterMetadata(Metadata metadata) { return metadata.Name.Contains(Key) ? metadata : null; }
-            public bool ShouldCancelSearch() { return false; }
-        }
-
-        private static async Task<List<Metadata>> List(IWrapper wp, Metadata folder)
-        {
-            ResultType rt = await wp.ContentsOfDirectoryAsync(folder);
-            Assert.True(rt.Success, rt.Exception?.ToString());
-            return (List<Metadata>)rt.Data;
-        }
-
         /// <summary>
         /// Reads count bytes from pos, going on in sequence after a short read.
         /// </summary>
@@ -110,9 +95,7 @@ namespace Tallenia.Tests
             Metadata root = wp.GetRootFolderMetadata();
             Assert.Equal("/top", root.Path);
 
-            ResultType rt = await wp.CreateFolderAsync(root, "sub ä");
-            Assert.True(rt.Success, rt.Exception?.ToString());
-            Metadata folder = (Metadata)rt.Data;
+            Metadata folder = await NewFolder(wp, root, "sub ä");
             Assert.Equal("/top/sub%20%C3%A4", folder.Path);
             string diskFolder = Path.Combine(server.Dav, "top", "sub ä");
             Assert.True(Directory.Exists(diskFolder));
@@ -121,12 +104,11 @@ namespace Tallenia.Tests
             Assert.Equal(0, new FileInfo(Path.Combine(diskFolder, "blank.txt")).Length);
 
             string local = TestEnvironment.NewTempDir("webdav-local");
-            byte[] data = new byte[300 * 1024];
-            new Random(6).NextBytes(data);
+            byte[] data = RandomBytes(300 * 1024, 6);
             string localFile = Path.Combine(local, "file ö.bin");
             File.WriteAllBytes(localFile, data);
             long lastProgress = 0;
-            rt = await wp.UploadLocalFileToServerFolderAsync(Metadata.GenerateLocalMetadata(localFile, false), folder, (done, total) => lastProgress = done);
+            ResultType rt = await wp.UploadLocalFileToServerFolderAsync(Metadata.GenerateLocalMetadata(localFile, false), folder, (done, total) => lastProgress = done);
             Assert.True(rt.Success, rt.Exception?.ToString());
             Assert.Equal(data.Length, lastProgress);
             Metadata uploaded = (Metadata)rt.Data;
