@@ -241,6 +241,7 @@ namespace Tallenia
 
             }
 
+            watcherDeviceChanged.Stop();
             WindowManager.SharedManager().RemoveWindow(this);
         }
 
@@ -1200,12 +1201,12 @@ namespace Tallenia
         private DataTransferManagerHelper dtmHelper;
         /// <summary>
         /// Creates the share helper lazily and only once, subscribing OnDataRequested a single
-        /// time. It is bound to the application's main window handle, not necessarily this window.
+        /// time. It is bound to this window's handle, so each window shares its own items.
         /// </summary>
         private void EnsureDataTransferManager()
         {
             if (dtmHelper == null) {
-                IntPtr hwnd = new WindowInteropHelper(System.Windows.Application.Current.MainWindow).Handle;
+                IntPtr hwnd = new WindowInteropHelper(this).Handle;
 
                 dtmHelper = new DataTransferManagerHelper(hwnd);
                 DataTransferManager dataTransferManager = dtmHelper.DataTransferManager;

@@ -260,9 +260,9 @@ namespace Tallenia.Servers
                     return;
                 }
 
-                // An open-ended range runs to the last byte. For example, "bytes=100-" on a
-                // 1000-byte file gives endPos 999 and rangeLength 900.
-                if (endPos < 0)
+                // An open-ended range, or one past the end, runs to the last byte. For example,
+                // "bytes=100-" on a 1000-byte file gives endPos 999 and rangeLength 900.
+                if (endPos < 0 || endPos >= fileLength)
                 {
                     endPos = fileLength - 1;
                 }

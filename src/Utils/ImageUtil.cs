@@ -155,7 +155,8 @@ namespace Tallenia.Utils
                             {
                                 CommonUtil.LogDebug(@"Convert heic failed: " + e.Message);
                             }
-                        });
+                        // LoadBitmapSource waits on this from the UI thread, so the rest must not need that thread.
+                        }).ConfigureAwait(false);
                         if (convertSucc)
                         {
                             memStream.Position = 0L;
@@ -164,6 +165,7 @@ namespace Tallenia.Utils
                             bitmapImage.CacheOption = BitmapCacheOption.OnLoad;
                             bitmapImage.StreamSource = memStream;
                             bitmapImage.EndInit();
+                            bitmapImage.Freeze();
                             return bitmapImage;
                         }
                     }
