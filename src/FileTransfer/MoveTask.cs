@@ -68,6 +68,9 @@ namespace Tallenia.FileTransfer
 
             sourceWrapper = WrapperHelper.GetWrapper(SourceServerInfo);
             targetWrapper = WrapperHelper.GetWrapper(TargetServerInfo);
+            // One side waits while the other transfers, so neither may time out during the task.
+            (sourceWrapper as BaseWrapper)?.ResetCancelTimerForever();
+            (targetWrapper as BaseWrapper)?.ResetCancelTimerForever();
 
             // With an empty selection the Thumbnail and Title are never set.
             if (SourceMetas.Count > 0)
@@ -380,10 +383,9 @@ namespace Tallenia.FileTransfer
                         break;
                     }
 
-                    // Contains is a plain substring test, so a target whose path merely contains
-                    // the source path text is rejected too. For example, a source of "/a" blocks
-                    // the target "/ab".
-                    if (sourceMeta.Path.Equals(TargetFolderMeta.Path) || TargetFolderMeta.Path.Contains(sourceMeta.Path))
+                    // Only the source itself and the folders below it are refused; a sibling such
+                    // as "/ab" beside "/a" is not.
+                    if (sourceMeta.Path.Equals(TargetFolderMeta.Path) || TargetFolderMeta.Path.Replace('\\', '/').StartsWith(sourceMeta.Path.Replace('\\', '/').TrimEnd('/') + "/"))
                     {
                         result = new ResultType(false, new GenericException(LocalizationUtil.GetString("trans_error_copy_move_to_itself")));
                         break;
@@ -476,7 +478,8 @@ namespace Tallenia.FileTransfer
         /// </summary>
         private ResultType CrossCopy(List<FileTransferNode> allNodes)
         {
-            ResultType result = new ResultType(false);
+            // With every conflict skipped there is nothing to copy, and the task succeeds.
+            ResultType result = new ResultType(true);
 
             foreach (var node in allNodes)
             {

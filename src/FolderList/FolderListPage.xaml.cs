@@ -241,7 +241,8 @@ namespace Tallenia.FolderList
         #region breadcrumb navigation
         /// <summary>
         /// Rebuilds the crumbs for the current folder. Clicking the current crumb reloads it in
-        /// place; any other crumb goes through LoadContents(si, m), which rebuilds them again.
+        /// place; any other crumb goes through LoadContents(si, m), which rebuilds them again,
+        /// and into the history as an opened folder does.
         /// </summary>
         public void BuildBreadCrumbNavigation()
         {
@@ -259,6 +260,7 @@ namespace Tallenia.FolderList
                 else
                 {
                     LoadContents(si, m);
+                    PushNavItemIntoStack(si, m);
                 }
             });
             BCNav.Highlight(active);
@@ -495,7 +497,8 @@ namespace Tallenia.FolderList
                         return;
                     }
                 }
-                FileSystemMonitor.AddMonitorPath(localMeta.Path, meta, folderMeta, serverInfo, UploadChangedFile);
+                // A file opened from search results lies in its own folder, not the one shown.
+                FileSystemMonitor.AddMonitorPath(localMeta.Path, meta, meta.Parent ?? folderMeta, serverInfo, UploadChangedFile);
             }
             try
             {

@@ -126,6 +126,7 @@ namespace Tallenia.FolderList
                 try
                 {
                     var wp = WrapperHelper.GetWrapper(si);
+                    (wp as BaseWrapper)?.ResetCancelTimerForever();
                     long filesCount = 0;
                     long foldersCount = 0;
                     long sizeCount = 0;

@@ -40,6 +40,7 @@ namespace Tallenia.PhotoGallery
         /// Set by StopDownloadThread on the UI thread and read by the download loop between files.
         /// </summary>
         private bool stopDownloadFiles = false;
+        private bool firstPhotoShown = false;
         private IWrapper downloadWrapper;
         private SlideshowState state;
         private bool isFullScreen = false;
@@ -87,8 +88,9 @@ namespace Tallenia.PhotoGallery
                 StartDownloadThread();
             }
 
-            // The first photo is shown at once, whether or not the download thread has cached it
-            // yet. If it cannot be loaded, the screen stays empty until a later slide loads.
+            // The photo opened is shown first: a remote one that isn't cached yet is shown by the
+            // first tick after the download thread has cached it.
+            firstPhotoShown = IsAvailable(currentPhotoMeta);
             DisplayImage(currentPhotoMeta);
 
             timer = new System.Windows.Threading.DispatcherTimer();
@@ -133,7 +135,15 @@ namespace Tallenia.PhotoGallery
             switch (state)
             {
                 case SlideshowState.Playing:
-                    ShowNextSlide();
+                    if (firstPhotoShown)
+                    {
+                        ShowNextSlide();
+                    }
+                    else if (IsAvailable(currentPhotoMeta))
+                    {
+                        DisplayImage(currentPhotoMeta);
+                        firstPhotoShown = true;
+                    }
                     break;
                 case SlideshowState.Ended:
                     StopSlideshow();

@@ -169,7 +169,7 @@ namespace Tallenia.Servers
                     }
                     catch (Exception)
                     {
-                        sharedStreamReader.Close();
+                        sharedStreamReader?.Close();
                     }
                 });
 
@@ -257,6 +257,7 @@ namespace Tallenia.Servers
                     response.StatusCode = 416; // HttpStatusCode.RequestedRangeNotSatisfiable
                     response.ContentType = "text / plain";
                     response.AddHeader("Content-Range", "bytes 0-0/" + fileLength);
+                    response.Close();
                     return;
                 }
 

@@ -133,7 +133,11 @@ namespace Tallenia.Utils
         {
             try
             {
-                File.SetCreationTime(path, creationTime);
+                // FTP and SFTP listings leave the creation time unset, and Windows refuses that value.
+                if (creationTime != default(DateTime))
+                {
+                    File.SetCreationTime(path, creationTime);
+                }
                 File.SetLastWriteTime(path, lastWriteTime);
             }
             catch (Exception ex)

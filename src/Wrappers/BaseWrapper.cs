@@ -26,6 +26,7 @@ namespace Tallenia.Wrappers
         /// cancelTokenSource
         /// </summary>
         private CancellationTokenSource cancelTokenSource;
+        private bool cancelTimerDisabled;
         /// <summary>
         /// Get the meta data of root folder
         /// </summary>
@@ -129,8 +130,8 @@ namespace Tallenia.Wrappers
         public void ResetCancelTimer()
         {
             // Only restarts the timer on an existing source; it does not create one, so before
-            // first use this does nothing.
-            if (cancelTokenSource != null)
+            // first use this does nothing. Once disabled, the timer stays off.
+            if (cancelTokenSource != null && !cancelTimerDisabled)
             {
                 cancelTokenSource.CancelAfter(TimeSpan.FromSeconds(100));
             }
@@ -140,10 +141,8 @@ namespace Tallenia.Wrappers
         /// </summary>
         public void ResetCancelTimerForever()
         {
-            if (cancelTokenSource != null)
-            {
-                cancelTokenSource.CancelAfter(Timeout.Infinite);
-            }
+            cancelTimerDisabled = true;
+            CancellationTokenSource.CancelAfter(Timeout.Infinite);
         }
         /// <summary>
         /// Set cancellation

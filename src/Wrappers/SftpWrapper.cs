@@ -406,6 +406,7 @@ namespace Tallenia.Wrappers
                         // Blocking here keeps the stream open until the transfer ends; it runs on
                         // a pool thread, not the UI thread.
                         result.AsyncWaitHandle.WaitOne();
+                        c.EndDownloadFile(result);
                     }
                     // Keep the server's times, as the FTP download does, so that sync sees the copy unchanged.
                     CommonUtil.UpdateFileTimeStamp(localFile.Path, serverFile.CreationTime, serverFile.LastModifiedTime);
@@ -456,6 +457,7 @@ namespace Tallenia.Wrappers
                         result = c.BeginUploadFile(localStream, serverPath, null, sftpAsnycState, uploadCallback) as SftpUploadAsyncResult;
                         // Waits for the upload to end before the stream is disposed.
                         result.AsyncWaitHandle.WaitOne();
+                        c.EndUploadFile(result);
                     }
                     Metadata metaNew = serverFolder.Clone() as Metadata;
                     metaNew.Name = localFile.Name;

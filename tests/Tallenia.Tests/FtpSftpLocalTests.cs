@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Threading;
 using System.Threading.Tasks;
 using Tallenia.DAO.Model;
 using Tallenia.Exceptions;
@@ -226,14 +227,31 @@ namespace Tallenia.Tests
                     Assert.Equal(data.Skip(50000).Take(200), await Get(50000, 50199));
                     Assert.Equal(data.Skip(100), await Get(100, null));
                     Assert.Equal(data.Skip(10).Take(10), await Get(10, 19));
-                    // A range past the end stops at the last byte.
+                    // A range past the end stops at the last byte; one that starts at the end gets 416.
                     Assert.Equal(data.Skip(data.Length - 5), await Get(data.Length - 5, data.Length + 100));
+                    HttpRequestMessage atEnd = new HttpRequestMessage(HttpMethod.Get, $"http://127.0.0.1:{GlobalConst.HTTP_SERVER_PORT_FOR_THUMBNAIL}/thumb");
+                    atEnd.Headers.Range = new RangeHeaderValue(data.Length, null);
+                    Assert.Equal(HttpStatusCode.RequestedRangeNotSatisfiable, (await http.SendAsync(atEnd, new CancellationTokenSource(10000).Token)).StatusCode);
                 }
             }
             finally
             {
                 await sv.StopServer();
             }
+        }
+
+        [Fact]
+        public async Task SftpTransfersOfWhatIsGoneFail()
+        {
+            IWrapper wp = WrapperHelper.GetWrapper(servers.NewServerInfo("sftp"));
+            Metadata root = wp.GetRootFolderMetadata();
+            Metadata gone = new Metadata { Name = "gone", Path = PathUtil.Combine(root.Path, "gone"), Parent = root };
+            string local = Path.Combine(TestEnvironment.NewTempDir("gone"), "a.bin");
+            Assert.False((await wp.DownloadServerFileToLocalFileAsync(gone, Metadata.GenerateLocalMetadata(local, false), null)).Success);
+
+            File.WriteAllBytes(local, RandomBytes(100));
+            gone.IsDir = true;
+            Assert.False((await wp.UploadLocalFileToServerFolderAsync(Metadata.GenerateLocalMetadata(local, false), gone, null)).Success);
         }
 
         [Fact]

@@ -88,10 +88,14 @@ namespace Tallenia.Players.AudioPlayer
             else
             {
                 // The stream server holds one file at a time, so it is restarted for each track.
-                StreamHttpServer server = StreamHttpServer.GetStreamHttpServerForPlayerInstance();
-                await server.StopServer();
-                server.SetStreamInfo(serverInfo, meta);
-                await Task.Run(server.StartServer);
+                // S3 has no stream reader: its pre-signed URL is played instead.
+                if (serverInfo.ProtocolType != ProtocolType.S3)
+                {
+                    StreamHttpServer server = StreamHttpServer.GetStreamHttpServerForPlayerInstance();
+                    await server.StopServer();
+                    server.SetStreamInfo(serverInfo, meta);
+                    await Task.Run(server.StartServer);
+                }
                 ResultType result = await WrapperHelper.GetWrapper(serverInfo).LoadStreamableURLForFileAsync(meta);
                 if (result.Success && result.Data is string url)
                 {
