@@ -315,6 +315,7 @@ namespace Tallenia.Wrappers
 				{
 					if (!PrepareConfig())
 					{
+						rt = new ResultType(false);
 						return;
 					}
 					Tallenia.NativeLib.Conn c = new Tallenia.NativeLib.Conn(Tallenia.NativeLib.Protocol.ALIYUN, Config);
@@ -412,6 +413,7 @@ namespace Tallenia.Wrappers
 				{
 					if (!PrepareConfig())
 					{
+						rt = new ResultType(false);
 						return;
 					}
 					Tallenia.NativeLib.Conn c = new Tallenia.NativeLib.Conn(Tallenia.NativeLib.Protocol.ALIYUN, Config);
@@ -441,7 +443,7 @@ namespace Tallenia.Wrappers
 			// UI before any work is queued.
 			if (!PrepareConfig())
 			{
-				return rt;
+				return new ResultType(false);
 			};
 			await Task.Run(delegate
 			{
@@ -449,6 +451,7 @@ namespace Tallenia.Wrappers
 				{
 					if (!PrepareConfig())
 					{
+						rt = new ResultType(false);
 						return;
 					}
 					Tallenia.NativeLib.Conn c = new Tallenia.NativeLib.Conn(Tallenia.NativeLib.Protocol.ALIYUN, Config);
@@ -490,6 +493,7 @@ namespace Tallenia.Wrappers
                 {
                     if (!PrepareConfig())
                     {
+                        rt = new ResultType(false);
                         return;
                     }
                     Tallenia.NativeLib.Conn c = new Tallenia.NativeLib.Conn(Tallenia.NativeLib.Protocol.ALIYUN, Config);
@@ -544,6 +548,7 @@ namespace Tallenia.Wrappers
 				{
 					if (!PrepareConfig())
 					{
+						rt = new ResultType(false);
 						return;
 					}
 					Tallenia.NativeLib.Conn c = new Tallenia.NativeLib.Conn(Tallenia.NativeLib.Protocol.ALIYUN, Config);
@@ -575,6 +580,7 @@ namespace Tallenia.Wrappers
 				{
 					if (!PrepareConfig())
 					{
+						rt = new ResultType(false);
 						return;
 					}
 					Tallenia.NativeLib.Conn c = new Tallenia.NativeLib.Conn(Tallenia.NativeLib.Protocol.ALIYUN, Config);
@@ -606,6 +612,7 @@ namespace Tallenia.Wrappers
 				{
 					if (!PrepareConfig())
 					{
+						rt = new ResultType(false);
 						return;
 					}
 					if (!File.Exists(localFile.Path))
@@ -672,7 +679,7 @@ namespace Tallenia.Wrappers
 				{
 					if (!PrepareConfig())
 					{
-						return new ResultType();
+						return new ResultType(false);
 					}
 					Tallenia.NativeLib.Conn c = new Tallenia.NativeLib.Conn(Tallenia.NativeLib.Protocol.ALIYUN, Config);
 					Tallenia.NativeLib.Result result = c.SearchDir("/", searchKey);
@@ -731,6 +738,7 @@ namespace Tallenia.Wrappers
 				{
 					if (!PrepareConfig())
 					{
+						rt = new ResultType(false);
 						return;
 					}
 					Tallenia.NativeLib.Conn c = new Tallenia.NativeLib.Conn(Tallenia.NativeLib.Protocol.ALIYUN, Config);

@@ -173,6 +173,7 @@ namespace Tallenia.Wrappers
                     // A successful reply without access_token or expires_in throws on these casts.
                     // Newtonsoft parses whole JSON numbers as long, which the cast relies on.
                     access_token = (string)authRespMessage["access_token"];
+                    serverInfo.SetPropValue(GlobalConst.ONEDRIVE_ACCESS_TOKEN, access_token);
                     long expiresSeconds = (long)authRespMessage["expires_in"];
                     DateTime tokenExpireTime = DateTime.Now.AddSeconds(expiresSeconds);
                     serverInfo.SetPropValue(GlobalConst.ONEDRIVE_TOKEN_EXPIRE_TIME, tokenExpireTime.Ticks.ToString());                   

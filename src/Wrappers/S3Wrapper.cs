@@ -556,7 +556,7 @@ namespace Tallenia.Wrappers
             catch (Exception ex)
             {
                 CommonUtil.LogDebug(ex);
-                return new ResultType(false, "Failed to list contents: " + ex.Message);
+                return new ResultType(false, "Failed to list contents: " + ex.Message, ex);
             }
 
             return new ResultType(true, contents);

@@ -2,7 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
+using System.Net.Security;
+using System.Net.Sockets;
+using ProtocolType = Tallenia.DAO.Model.ProtocolType;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Tallenia.DAO;
 using Tallenia.DAO.Model;
@@ -57,6 +65,74 @@ namespace Tallenia.Tests
             }
             new ServerInfoDAO().SaveOrUpdateServerInfo(si, true);
             return si;
+        }
+
+        /// <summary>
+        /// OneDriveWrapper refreshes at Microsoft's token endpoint. While this runs, HttpClient's default
+        /// proxy is a listener here that takes the CONNECT, ends TLS with a certificate for that host
+        /// that the test user (HOME is a temp folder) trusts, and answers the refresh with new tokens.
+        /// </summary>
+        private sealed class MicrosoftTokenEndpoint : IDisposable
+        {
+            private const string Host = "login.microsoftonline.com";
+            private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            private readonly IWebProxy previousProxy = HttpClient.DefaultProxy;
+            private readonly X509Certificate2 certificate;
+
+            public MicrosoftTokenEndpoint()
+            {
+                CertificateRequest request = new CertificateRequest("CN=" + Host, RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                SubjectAlternativeNameBuilder names = new SubjectAlternativeNameBuilder();
+                names.AddDnsName(Host);
+                request.CertificateExtensions.Add(names.Build());
+                certificate = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+                using (X509Store store = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+                {
+                    store.Open(OpenFlags.ReadWrite);
+                    store.Add(X509CertificateLoader.LoadCertificate(certificate.RawData));
+                }
+                listener.Start();
+                HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port, true);
+                _ = Serve();
+            }
+
+            private async Task Serve()
+            {
+                while (true)
+                {
+                    using (TcpClient client = await listener.AcceptTcpClientAsync())
+                    using (NetworkStream raw = client.GetStream())
+                    {
+                        await ReadHead(raw);
+                        await raw.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection established\r\n\r\n"));
+                        using (SslStream tls = new SslStream(raw))
+                        {
+                            await tls.AuthenticateAsServerAsync(certificate);
+                            string head = await ReadHead(tls);
+                            await tls.ReadExactlyAsync(new byte[int.Parse(Regex.Match(head, @"Content-Length: (\d+)", RegexOptions.IgnoreCase).Groups[1].Value)]);
+                            string body = "{\"access_token\":\"od-access-2\",\"expires_in\":3600,\"refresh_token\":\"od-refresh-2\"}";
+                            await tls.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Type: application/json\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n{body}"));
+                        }
+                    }
+                }
+            }
+
+            private static async Task<string> ReadHead(Stream stream)
+            {
+                StringBuilder head = new StringBuilder();
+                byte[] one = new byte[1];
+                while (!head.ToString().EndsWith("\r\n\r\n") && await stream.ReadAsync(one) == 1)
+                {
+                    head.Append((char)one[0]);
+                }
+                return head.ToString();
+            }
+
+            public void Dispose()
+            {
+                HttpClient.DefaultProxy = previousProxy;
+                listener.Stop();
+            }
         }
 
         private static async Task<Metadata> Upload(IWrapper wp, string name, int size, Metadata folder)
@@ -120,11 +196,15 @@ namespace Tallenia.Tests
         [Theory]
         [InlineData("Dropbox", GlobalConst.DROPBOX_ACCESS_TOKEN, GlobalConst.DROPBOX_EXPIRE_TIME)]
         [InlineData("Box", GlobalConst.BOX_ACCESS_TOKEN, GlobalConst.BOX_EXPIRED_TIME)]
+        [InlineData("OneDrive", GlobalConst.ONEDRIVE_ACCESS_TOKEN, GlobalConst.ONEDRIVE_TOKEN_EXPIRE_TIME)]
         public async Task ExpiredTokenIsRenewedAndSaved(string cloud, string tokenKey, string expiryKey)
         {
             ServerInfo si = SignedIn(cloud, DateTime.Now.AddMinutes(-5));
             IWrapper wp = WrapperHelper.GetWrapper(si);
-            Assert.True((await wp.ContentsOfDirectoryAsync(wp.GetRootFolderMetadata())).Success);
+            using (cloud == "OneDrive" ? new MicrosoftTokenEndpoint() : null)
+            {
+                Assert.True((await wp.ContentsOfDirectoryAsync(wp.GetRootFolderMetadata())).Success);
+            }
             ServerInfo saved = ServerInfoDAO.GetServerInfoFromServerID(si.ServerID);
             Assert.NotEqual("access", saved.GetPropValue(tokenKey));
             Assert.True(new DateTime(saved.GetLongPropValue(expiryKey)) > DateTime.Now);

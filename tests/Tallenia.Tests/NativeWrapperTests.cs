@@ -177,6 +177,14 @@ namespace Tallenia.Tests
             this.servers = servers;
         }
 
+        [Fact]
+        public async Task AliyunWithoutSignInFails()
+        {
+            // No token means PrepareConfig fails: the call must fail, not succeed with no data.
+            IWrapper wp = WrapperHelper.GetWrapper(new ServerInfo { ProtocolType = ProtocolType.Aliyun });
+            Assert.False((await wp.ContentsOfDirectoryAsync(wp.GetRootFolderMetadata())).Success);
+        }
+
         [Theory]
         [InlineData("smb")]
         [InlineData("nfs")]

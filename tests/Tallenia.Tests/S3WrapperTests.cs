@@ -174,7 +174,8 @@ open(sys.argv[1], 'w').write(k['AccessKeyId'] + ' ' + k['SecretAccessKey'])
             try
             {
                 Metadata root = new Metadata { Path = "/" };
-                Assert.False((await server.NewWrapper("wrong").ContentsOfDirectoryAsync(root)).Success);
+                // The page shows a listing failure only through its exception.
+                Assert.NotNull((await server.NewWrapper("wrong").ContentsOfDirectoryAsync(root)).Exception);
                 Assert.False((await server.NewWrapper("wrong").CreateFolderAsync(bucket, "never")).Success);
                 Assert.True((await server.NewWrapper(server.SecretKey).ContentsOfDirectoryAsync(root)).Success);
             }
