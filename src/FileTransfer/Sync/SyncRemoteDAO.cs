@@ -111,9 +111,10 @@ namespace Tallenia.FileTransfer.Sync
 
 
         /// <summary>
-        /// Name, is_dir, size and timestamp come from the local side; only the two paths come from
-        /// the remote side. remoteMeta.Parent must be set, since its Path is read. Unlike the
-        /// lookups, exceptions from this call are not caught.
+        /// Name and is_dir come from the local side; the two paths, size and timestamp from the
+        /// remote side, so the row holds what the server listing will show. remoteMeta.Parent must
+        /// be set, since its Path is read. Unlike the lookups, exceptions from this call are not
+        /// caught.
         /// </summary>
         public bool AddRemoteItem(Metadata remoteMeta, Metadata localMeta)
         {
@@ -127,8 +128,8 @@ namespace Tallenia.FileTransfer.Sync
                 cmd.Parameters.AddWithValue("@remote_path", remoteMeta.Path);
                 cmd.Parameters.AddWithValue("@parent_remote_path", remoteMeta.Parent.Path);
                 cmd.Parameters.AddWithValue("@is_dir", localMeta.IsDir);
-                cmd.Parameters.AddWithValue("@file_size", localMeta.FileSize);
-                cmd.Parameters.AddWithValue("@timestamp", localMeta.LastModifiedTime);
+                cmd.Parameters.AddWithValue("@file_size", remoteMeta.FileSize);
+                cmd.Parameters.AddWithValue("@timestamp", remoteMeta.LastModifiedTime);
 
                 // Returns true only if SQLite reports at least one row written.
                 if (cmd.ExecuteNonQuery() > 0)

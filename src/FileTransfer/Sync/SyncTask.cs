@@ -670,12 +670,13 @@ namespace Tallenia.FileTransfer.Sync
                         }
                         else    // Local file changed
                         {
-                            // The local file was edited after the remote copy was deleted. The
-                            // edit wins and the file is uploaded again, not deleted.
-                            if (remoteMetaInSyncDB != null && remoteMetaUnderLocal == null)   // Remote file deleted --> Upload changed local file again
+                            // The local file was edited after the remote copy was deleted, or, from
+                            // local to remote, while the remote copy is still there. The edit wins
+                            // and the file is uploaded again, not deleted.
+                            if (remoteMetaInSyncDB != null && (remoteMetaUnderLocal == null || !writeLocal))   // Remote file deleted, or one-way --> Upload changed local file again
                             {
-                                // Upload local file
-                                result = UploadLocalFileToRemote(localMeta, null, item.remoteFolderMeta, false);
+                                // Upload local file, over the remote copy if there is one
+                                result = UploadLocalFileToRemote(localMeta, remoteMetaUnderLocal, item.remoteFolderMeta, remoteMetaUnderLocal != null);
                                 if (!result.Success)
                                 {
                                     break;
