@@ -241,8 +241,7 @@ namespace Tallenia.FolderList
         #region breadcrumb navigation
         /// <summary>
         /// Rebuilds the crumbs for the current folder. Clicking the current crumb reloads it in
-        /// place; any other crumb goes through LoadContents(si, m), which rebuilds them again,
-        /// and into the history as an opened folder does.
+        /// place; any other crumb goes through LoadContents(si, m), which rebuilds them again.
         /// </summary>
         public void BuildBreadCrumbNavigation()
         {
@@ -260,7 +259,6 @@ namespace Tallenia.FolderList
                 else
                 {
                     LoadContents(si, m);
-                    PushNavItemIntoStack(si, m);
                 }
             });
             BCNav.Highlight(active);
