@@ -1366,7 +1366,7 @@ namespace Tallenia.Wrappers
 
         /// <summary>
         /// The listing has no delimiter, so every key below the prefix comes back in flat pages.
-        /// Each page is filtered and reported as it arrives.
+        /// Each page is filtered and reported as it arrives; each result's Parent is its own folder.
         /// </summary>
         public override async Task<ResultType> SearchContentsRecusiveAsync(Metadata startFolder, string searchKey,
                                                         HashSet<string> ignoreFolders, ISearchHandler searchHandler)
@@ -1408,7 +1408,7 @@ namespace Tallenia.Wrappers
                 request.Prefix = key;
 
                 ListObjectsV2Response output = await _s3.ListObjectsV2Async(request, this.CancelToken);
-                List<Metadata> unpacked = UnpackListResponse(output, bucket, startFolder, s3region);
+                List<Metadata> unpacked = UnpackListResponse(output, bucket, null, s3region);
                 
                 SearchResultCallback(searchKey, unpacked, ignoreFolders, searchHandler);
 
@@ -1427,7 +1427,7 @@ namespace Tallenia.Wrappers
                     request.ContinuationToken = output.NextContinuationToken;
 
                     output = await _s3.ListObjectsV2Async(request,  this.CancelToken);
-                    unpacked = UnpackListResponse(output, bucket, startFolder, s3region);
+                    unpacked = UnpackListResponse(output, bucket, null, s3region);
 
                     SearchResultCallback(searchKey, unpacked, ignoreFolders, searchHandler);
                 }

@@ -164,7 +164,9 @@ open(sys.argv[1], 'w').write(k['AccessKeyId'] + ' ' + k['SecretAccessKey'])
             Assert.True((await wp.SearchContentsRecusiveAsync(folder, "needle", new HashSet<string>(), handler)).Success);
             Task done = await Task.WhenAny(handler.Found.Task, Task.Delay(10000));
             Assert.Same(handler.Found.Task, done);
-            Assert.Equal("/bkt/search/deep/Needle.txt", (await handler.Found.Task).Single().Path);
+            Metadata found = (await handler.Found.Task).Single();
+            Assert.Equal("/bkt/search/deep/Needle.txt", found.Path);
+            Assert.Equal("/bkt/search/deep/", found.Parent.Path);
         }
 
         [Fact]
