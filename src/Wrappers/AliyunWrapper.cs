@@ -386,10 +386,10 @@ namespace Tallenia.Wrappers
 				// Clears any old cache copy so the upload sends a zero-length file.
 				CommonUtil.DeleteFileQuietly(cp);
 				System.IO.File.Create(cp).Close();
-				// The upload's ResultType is not checked; only exceptions make this method fail.
-				await UploadLocalFileToServerFolderAsync(localFile, parentFolder, null);
+				// The blank file is made only if the upload succeeds; its result is returned.
+				ResultType rt = await UploadLocalFileToServerFolderAsync(localFile, parentFolder, null);
 				CommonUtil.DeleteFileQuietly(cp);
-				return new ResultType(true);
+				return rt;
 			}
 			catch (Exception e)
 			{

@@ -420,13 +420,12 @@ namespace Tallenia.Wrappers
                 CommonUtil.DeleteFileQuietly(cp);
                 //create empty file on local firstly
                 File.Create(cp).Close();
-                // The upload result is not checked, so this method reports success whenever no
-                // exception is thrown.
-                await this.UploadLocalFileToServerFolderAsync(newMeta, parentFolder, null);
+                // The blank file is made only if the upload succeeds; its result is returned.
+                ResultType rt = await this.UploadLocalFileToServerFolderAsync(newMeta, parentFolder, null);
 
                 //delete local temporary dummy file
                 CommonUtil.DeleteFileQuietly(cp);
-                return new ResultType(true);
+                return rt;
             }
             catch (Exception e)
             {

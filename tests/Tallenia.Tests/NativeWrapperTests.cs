@@ -183,6 +183,7 @@ namespace Tallenia.Tests
             // No token means PrepareConfig fails: the call must fail, not succeed with no data.
             IWrapper wp = WrapperHelper.GetWrapper(new ServerInfo { ProtocolType = ProtocolType.Aliyun });
             Assert.False((await wp.ContentsOfDirectoryAsync(wp.GetRootFolderMetadata())).Success);
+            Assert.False((await wp.CreateBlankFileAsync(wp.GetRootFolderMetadata(), "blank.txt")).Success);
         }
 
         [Theory]
