@@ -401,7 +401,8 @@ namespace Tallenia.PhotoGallery
         /// Runs on the background thread. It walks the playlist from index 0 in order, downloads
         /// entries whose cache is out of date, and stays at most CACHE_SIZE entries ahead of the
         /// current photo. While it is ahead, it polls once a second. It exits after the last entry
-        /// or when asked to stop. Any exception is logged and ends the thread.
+        /// or when asked to stop. A download that fails or throws is retried after a second (a
+        /// throw is logged); any other exception is logged and ends the thread.
         /// </summary>
         private void DownloadFiles()
         {
@@ -419,7 +420,23 @@ namespace Tallenia.PhotoGallery
                         {
                             // Result blocks this thread until the download finishes, so files are
                             // fetched one at a time.
-                            ResultType res = downloadWrapper.DownloadServerFileToLocalFileAsync(metadata_tmp, metadata_tmp.LocalCacheMeta, null).Result;
+                            ResultType res;
+                            try
+                            {
+                                res = downloadWrapper.DownloadServerFileToLocalFileAsync(metadata_tmp, metadata_tmp.LocalCacheMeta, null).Result;
+                            }
+                            catch (Exception e)
+                            {
+                                CommonUtil.LogDebug(e);
+                                res = new ResultType(false, e);
+                            }
+                            // The slideshow waits at this photo until it is cached, so a failed
+                            // download is tried again a second later instead of being passed over.
+                            if (!res.Success)
+                            {
+                                Thread.Sleep(1000);
+                                continue;
+                            }
                         }
 
                         preloadIndex++;
