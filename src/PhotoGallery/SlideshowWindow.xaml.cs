@@ -506,6 +506,14 @@ namespace Tallenia.PhotoGallery
         private void Window_Closed(object sender, EventArgs e)
         {
             WindowManager.SharedManager().RemoveWindow(this);
+            // Closing by the title bar or a shortcut skips StopSlideshow, so downloads and timers
+            // are stopped here too.
+            if (downloadThread != null)
+            {
+                StopDownloadThread();
+            }
+            timer?.Stop();
+            fullScreenTimer?.Stop();
         }
     }
 }
