@@ -39,7 +39,7 @@ namespace Tallenia.Settings
             // type from here.
             serverInfo.IconType = it;
             serverInfo.ProtocolType = ProtocolType.FTP;
-            quickConnBtn.Visibility = Visibility.Collapsed;
+            quickConnBtn.Visibility = Visibility.Visible;
 
 
 

@@ -42,8 +42,8 @@ namespace Tallenia.Settings
             // Selecting index 0 fires the selection handler, which stores that encoding's name on
             // serverInfo.
             this.sftpEncodingComboBox.SelectedIndex = 0;
-            // Quick connect stays hidden for both new and edited servers.
-            this.quickConnBtn.Visibility = Visibility.Collapsed;
+            // Quick connect is offered for a new server only.
+            this.quickConnBtn.Visibility = Visibility.Visible;
             if (si != null)
             {
                 this.quickConnBtn.Visibility = Visibility.Collapsed;

@@ -44,7 +44,7 @@ namespace Tallenia.Settings
 			}
 			if (si != null)
 			{
-				quickConnBtn.Visibility = Visibility.Visible;
+				quickConnBtn.Visibility = Visibility.Collapsed;
 				// DataContext must be reset so the bindings edit si rather than the replaced
 				// instance.
 				this.serverInfo = si;
