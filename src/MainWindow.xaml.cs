@@ -1023,12 +1023,13 @@ namespace Tallenia
 
                             Metadata favoriteMetadata = clickedGroupItem.Favorite.Metadata;
                             List<Metadata> newMetadatas = new List<Metadata>();
-                            // On the same server, items whose path is contained in the target
-                            // folder path are skipped; this covers dropping a folder onto itself
-                            // or onto one of its subfolders.
+                            // On the same server, items that are the target folder or one of
+                            // its parent folders are skipped; this covers dropping a folder onto
+                            // itself or onto one of its subfolders.
                             foreach (Metadata metadata in metadatas) {
                                 if (serverInfo.ServerID.Equals(favoriteServerInfo.ServerID)) {
-                                    if (favoriteMetadata.Path.Contains(metadata.Path)) {
+                                    string itemPath = metadata.Path.TrimEnd('/', '\\');
+                                    if (favoriteMetadata.Path == metadata.Path || favoriteMetadata.Path.StartsWith(itemPath + "/", StringComparison.Ordinal) || favoriteMetadata.Path.StartsWith(itemPath + "\\", StringComparison.Ordinal)) {
                                         continue;
                                     }
                                 }
