@@ -242,6 +242,7 @@ namespace Tallenia
             }
 
             watcherDeviceChanged.Stop();
+            watcherDeviceChanged.Dispose();
             WindowManager.SharedManager().RemoveWindow(this);
         }
 
