@@ -65,6 +65,7 @@ namespace Tallenia.FolderList
         {
             if (StartNumberBox.Text.Length > 9)
             {
+                StartNumberBox.Text = StartNumberBox.Text.Substring(0, 9);
                 return;
             }
 
