@@ -243,7 +243,11 @@ namespace Tallenia.Pikcer
 
       ResultType result = await wrapper.ContentsOfDirectoryAsync(folderMeta);
 
-      HideLoading();
+      // An older load that finishes late leaves the indicator to the newer one still running.
+      if (wp == wrapper)
+      {
+        HideLoading();
+      }
 
       if (wrapper.IsCancellationRequested)
       {
