@@ -351,9 +351,9 @@ namespace Tallenia.Purchase
 
                 // On failure the server's message is shown when there is one. The local login is
                 // cleared only after the server reports success.
-                if(!resp.succ)
+                if(resp == null || !resp.succ)
                 {
-                    if(resp.errorMessage != null)
+                    if(resp?.errorMessage != null)
                     {
                         CommonUtil.ShowError(resp.errorMessage);
                     }
