@@ -434,6 +434,13 @@ namespace Tallenia.PhotoGallery
                             // download is tried again a second later instead of being passed over.
                             if (!res.Success)
                             {
+                                // A wrapper's token cancels itself after 100 s without progress
+                                // (e.g. while paused) and stays cancelled, so a fresh wrapper is
+                                // taken unless a stop was asked for.
+                                if (downloadWrapper.IsCancellationRequested && !stopDownloadFiles)
+                                {
+                                    downloadWrapper = WrapperHelper.GetWrapper(ServerInfo);
+                                }
                                 Thread.Sleep(1000);
                                 continue;
                             }
