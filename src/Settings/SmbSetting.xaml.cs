@@ -49,7 +49,7 @@ namespace Tallenia.Settings
 			quickConnBtn.Visibility = Visibility.Visible;
 			if (si != null)
 			{
-				quickConnBtn.Visibility = Visibility.Visible;
+				quickConnBtn.Visibility = Visibility.Collapsed;
 				// This replaces the XAML-created instance. DataContext must be reset so the
 				// bindings edit si instead.
 				this.serverInfo = si;
