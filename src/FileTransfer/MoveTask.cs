@@ -221,6 +221,13 @@ namespace Tallenia.FileTransfer
 
                                 node.Source.Name = newName;
                             }
+                            else
+                            {
+                                // Without a fresh listing no free name is known, and the old one
+                                // would replace the file the user chose to keep.
+                                result = contentsResult;
+                                break;
+                            }
                         }
                         else if (node.ResolveType == ConflictResolveType.Overwrite)
                         {
