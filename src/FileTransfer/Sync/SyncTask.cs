@@ -390,7 +390,13 @@ namespace Tallenia.FileTransfer.Sync
                                     }
 
                                     // Update sync DB
-                                    List<Metadata> remoteContentList = ContentsOfDirectory(targetWrapper, item.remoteFolderMeta).Data as List<Metadata>;
+                                    ResultType listResult = ContentsOfDirectory(targetWrapper, item.remoteFolderMeta);
+                                    if (!listResult.Success)
+                                    {
+                                        result = listResult;
+                                        break;
+                                    }
+                                    List<Metadata> remoteContentList = listResult.Data as List<Metadata>;
                                     Metadata remoteContent = this.GetMetadataByName(localMetaUnderRemote, remoteContentList);
                                     if (remoteContent != null)
                                     {
@@ -447,7 +453,13 @@ namespace Tallenia.FileTransfer.Sync
                                         break;
                                     }
 
-                                    List<Metadata> remoteContentList = ContentsOfDirectory(targetWrapper, item.remoteFolderMeta).Data as List<Metadata>;
+                                    ResultType listResult = ContentsOfDirectory(targetWrapper, item.remoteFolderMeta);
+                                    if (!listResult.Success)
+                                    {
+                                        result = listResult;
+                                        break;
+                                    }
+                                    List<Metadata> remoteContentList = listResult.Data as List<Metadata>;
                                     Metadata remoteContent = this.GetMetadataByName(localMetaUnderRemote, remoteContentList);
                                     if (remoteContent != null)
                                     {
@@ -505,7 +517,13 @@ namespace Tallenia.FileTransfer.Sync
                                 result = UploadLocalFileToRemote(localMetaUnderRemote, remoteMeta, item.remoteFolderMeta, true);
                                 if (result.Success)
                                 {
-                                    List<Metadata> remoteContentList = ContentsOfDirectory(targetWrapper, item.remoteFolderMeta).Data as List<Metadata>;
+                                    ResultType listResult = ContentsOfDirectory(targetWrapper, item.remoteFolderMeta);
+                                    if (!listResult.Success)
+                                    {
+                                        result = listResult;
+                                        break;
+                                    }
+                                    List<Metadata> remoteContentList = listResult.Data as List<Metadata>;
                                     Metadata remoteContent = this.GetMetadataByName(localMetaUnderRemote, remoteContentList);
                                     if (remoteContent != null)
                                     {
@@ -682,7 +700,13 @@ namespace Tallenia.FileTransfer.Sync
                                     break;
                                 }
 
-                                List<Metadata> remoteContentList = ContentsOfDirectory(targetWrapper, item.remoteFolderMeta).Data as List<Metadata>;
+                                ResultType listResult = ContentsOfDirectory(targetWrapper, item.remoteFolderMeta);
+                                if (!listResult.Success)
+                                {
+                                    result = listResult;
+                                    break;
+                                }
+                                List<Metadata> remoteContentList = listResult.Data as List<Metadata>;
                                 remoteMetaUnderLocal = this.GetMetadataByName(localMeta, remoteContentList);
                                 if (remoteMetaUnderLocal != null)
                                 {
@@ -722,7 +746,13 @@ namespace Tallenia.FileTransfer.Sync
                         // The DB is written only when the file now appears in the remote listing
                         // under the local name. The listing is taken after the upload or download
                         // above.
-                        List<Metadata> remoteContentList = ContentsOfDirectory(targetWrapper, item.remoteFolderMeta).Data as List<Metadata>;
+                        ResultType listResult = ContentsOfDirectory(targetWrapper, item.remoteFolderMeta);
+                        if (!listResult.Success)
+                        {
+                            result = listResult;
+                            break;
+                        }
+                        List<Metadata> remoteContentList = listResult.Data as List<Metadata>;
                         remoteMetaUnderLocal = this.GetMetadataByName(localMeta, remoteContentList);
                         if (remoteMetaUnderLocal != null)
                         {
@@ -779,13 +809,13 @@ namespace Tallenia.FileTransfer.Sync
             if (result.Success)
             {
                 string newPath = System.IO.Path.Combine(localFolderMeta.Path, remoteMeta.Name);
-                // File.Move does not overwrite, so an existing destination is removed first.
-                if (File.Exists(newPath))
-                {
-                    File.Delete(newPath);
-                }
                 try
                 {
+                    // File.Move does not overwrite, so an existing destination is removed first.
+                    if (File.Exists(newPath))
+                    {
+                        File.Delete(newPath);
+                    }
                     File.Move(localTempFilePath, newPath);
                 }
                 catch (Exception ex)
