@@ -144,6 +144,8 @@ namespace Tallenia.Tests
             Assert.True(remote.UpdateRemoteItem(remoteMeta));
             Assert.Equal(9, remote.GetRemoteItemByRemoteMeta(remoteMeta).FileSize);
             Assert.False(remote.UpdateRemoteItem(new Metadata { Path = "/missing" }));
+            Assert.True(db.RunNonQueryCommand("UPDATE local_items SET name={0} WHERE local_path={1}", "Bob's a.txt", localMeta.Path));
+            Assert.Equal("Bob's a.txt", local.GetLocalItemByLocalMeta(localMeta).Name);
 
             Assert.True(local.DeleteLocalItem(localMeta));
             Assert.Null(local.GetLocalItemByLocalMeta(localMeta));

@@ -104,9 +104,15 @@ namespace Tallenia.FileTransfer.Sync
         {
             SQLiteCommand command = new SQLiteCommand();
             command.Connection = conn;
-            // Parameters are pasted into the SQL text with string.Format, not bound, so any braces
-            // in cmdtext must be escaped as {{ and }}.
-            command.CommandText = string.Format(cmdtext, cmdparam);
+            // Each {n} in cmdtext stands for the bound parameter @pn (not quoted in the SQL text),
+            // so any other braces must be escaped as {{ and }}.
+            object[] names = new object[cmdparam.Length];
+            for (int i = 0; i < cmdparam.Length; i++)
+            {
+                names[i] = "@p" + i;
+                command.Parameters.AddWithValue("@p" + i, cmdparam[i]);
+            }
+            command.CommandText = string.Format(cmdtext, names);
             return command;
         }
 
