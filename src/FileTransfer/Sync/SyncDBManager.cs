@@ -168,7 +168,7 @@ namespace Tallenia.FileTransfer.Sync
             cmd.ExecuteNonQuery();
             cmd.CommandText = "CREATE INDEX IF NOT EXISTS remote_items_local_path_idx ON remote_items (local_path)";
             cmd.ExecuteNonQuery();
-            cmd.CommandText = "CREATE INDEX IF NOT EXISTS remote_items_local_path_idx ON remote_items (remote_path)";
+            cmd.CommandText = "CREATE INDEX IF NOT EXISTS remote_items_remote_path_idx ON remote_items (remote_path)";
             cmd.ExecuteNonQuery();
 
             conn.Close();
