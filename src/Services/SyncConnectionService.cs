@@ -137,7 +137,7 @@ namespace Tallenia.Services
 
         private static List<ServerInfo> RetrieveRemoteServerInfosFromResponse(SyncConnResp resp)
         {
-            SyncResp[] syncArray = resp.list;
+            SyncResp[] syncArray = resp.list ?? new SyncResp[0];
             List<ServerInfo> rsis = new List<ServerInfo>();
             for (int i = 0; i < syncArray.Length; i++)
             {
@@ -300,7 +300,7 @@ namespace Tallenia.Services
                     return hasChanged;
                 }
 
-                foreach (SyncResp sr in resp.list)
+                foreach (SyncResp sr in resp.list ?? new SyncResp[0])
                 {
                     if(sr.dt != null)
                     {
