@@ -342,6 +342,8 @@ namespace Tallenia.Services
             catch (Exception e)
             {
                 CommonUtil.LogDebug(e);
+                // The caller then keeps the last sync tick, so the changes are fetched again.
+                throw;
             }
             finally
             {
