@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace Tallenia.Services
@@ -64,10 +65,14 @@ namespace Tallenia.Services
 
         private static async Task<bool> RunSyncBackgroudImpl()
         {
+            // Tested and set in one step, so two runs started at once don't both go on.
+            if (Interlocked.Exchange(ref _connSyncRunning, true))
+            {
+                return false;
+            }
             bool needRefresh = false;
             try
             {
-                _connSyncRunning = true;
                 CommonUtil.LogDebug("[AutoSync] BEGIN connection sync");
 
                 SyncConnResp resp = await FetchRemoteSyncInfos();
