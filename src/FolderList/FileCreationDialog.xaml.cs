@@ -71,7 +71,7 @@ namespace Tallenia.FolderList
                 MessageBox.Show(LocalizationUtil.GetString("folder_list_empty_name"), LocalizationUtil.GetString("error"), MessageBoxButton.OK, MessageBoxImage.Warning);
                 validity = false;
             }
-            else if (PathUtil.IsValidFileName(name))
+            else if (!PathUtil.IsValidFileName(name))
             {
                 MessageBox.Show(LocalizationUtil.GetString("folder_invalide_name"), LocalizationUtil.GetString("error"), MessageBoxButton.OK, MessageBoxImage.Warning);
                 validity = false;

@@ -295,9 +295,9 @@ namespace Tallenia.Utils
         {
             if (fileName.IndexOfAny(invalidNameChars) > -1)
             {
-                return true;
+                return false;
             }
-            return false;
+            return true;
         }
 
         public static string PathForDisplay(ServerInfo si, Metadata meta)

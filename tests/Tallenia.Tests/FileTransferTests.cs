@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Tallenia.DAO.Model;
 using Tallenia.FileTransfer;
+using Tallenia.Utils;
 using Xunit;
 
 namespace Tallenia.Tests
@@ -27,5 +28,18 @@ namespace Tallenia.Tests
 
             Assert.Equal(expected, FileTransferUtil.GetUniqueFileName(contents, name));
         }
+
+        /// <summary>
+        /// New file or folder names: a plain name is valid, one with a forbidden character is not.
+        /// </summary>
+        [Theory]
+        [InlineData("report.txt", true)]
+        [InlineData("a:b.txt", false)]
+        [InlineData("what?", false)]
+        public void IsValidFileName_RejectsForbiddenCharacters(string name, bool expected)
+        {
+            Assert.Equal(expected, PathUtil.IsValidFileName(name));
+        }
+
     }
 }
