@@ -22,7 +22,7 @@ namespace Tallenia.Utils
                 {
                     newLastTask = lastTask.ContinueWith(
                         _ => function(),
-                        cancelToken, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
+                        cancelToken, TaskContinuationOptions.ExecuteSynchronously | TaskContinuationOptions.LazyCancellation, TaskScheduler.Default);
                 }
                 else
                 {
@@ -42,7 +42,7 @@ namespace Tallenia.Utils
                 {
                     newLastTask = lastTask.ContinueWith(
                         _ => asyncAction(),
-                        cancelToken, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default)
+                        cancelToken, TaskContinuationOptions.ExecuteSynchronously | TaskContinuationOptions.LazyCancellation, TaskScheduler.Default)
                             .Unwrap();
                 }
                 else
@@ -63,7 +63,7 @@ namespace Tallenia.Utils
                 {
                     newLastTask = lastTask.ContinueWith(
                         _ => asyncFunction(),
-                        cancelToken, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default)
+                        cancelToken, TaskContinuationOptions.ExecuteSynchronously | TaskContinuationOptions.LazyCancellation, TaskScheduler.Default)
                             .Unwrap();
                 }
                 else

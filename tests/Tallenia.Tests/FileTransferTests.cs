@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Tallenia.DAO.Model;
 using Tallenia.FileTransfer;
 using Tallenia.Utils;
@@ -41,5 +43,25 @@ namespace Tallenia.Tests
             Assert.Equal(expected, PathUtil.IsValidFileName(name));
         }
 
+        /// <summary>
+        /// The thumbnail queue runs one job at a time: a cancelled job in the middle still lets the
+        /// next one start only after the running one ends.
+        /// </summary>
+        [Fact]
+        public async Task SerialTaskQueue_KeepsOrderPastACancelledJob()
+        {
+            SerialTaskQueue queue = new SerialTaskQueue();
+            ManualResetEventSlim release = new ManualResetEventSlim();
+            bool firstDone = false;
+            CancellationTokenSource cancel = new CancellationTokenSource();
+            queue.Enqueue(() => { release.Wait(); firstDone = true; }, CancellationToken.None);
+            queue.Enqueue(() => { }, cancel.Token);
+            cancel.Cancel();
+            var third = queue.Enqueue(() => firstDone, CancellationToken.None);
+
+            Assert.NotSame(third, await Task.WhenAny(third, Task.Delay(300)));
+            release.Set();
+            Assert.True(await third);
+        }
     }
 }
