@@ -34,56 +34,62 @@ namespace Tallenia.Services
 
         public static void RemoveAllMonitors()
         {
-            foreach (KeyValuePair<string, FSValue> kv in map)
+            lock (map)
             {
-                var fsv = kv.Value;
-                if (fsv != null && fsv.watcher != null)
+                foreach (KeyValuePair<string, FSValue> kv in map)
                 {
-                    fsv.watcher.EnableRaisingEvents = false;
+                    var fsv = kv.Value;
+                    if (fsv != null && fsv.watcher != null)
+                    {
+                        fsv.watcher.EnableRaisingEvents = false;
+                    }
                 }
-            }
 
-            map.Clear();
+                map.Clear();
+            }
         }
 
         public static void AddMonitorPath(string localPath, Metadata meta, Metadata remoteFolder, ServerInfo si, FileSystemChangedHandler handler)
         {
-            var path = Utils.PathUtil.ConvertToWindowsPathFormat(localPath);
-
-            // Adding a path again replaces the earlier watcher and handler. The old watcher is
-            // switched off first so it stops raising events.
-            if (map.ContainsKey(path))
+            lock (map)
             {
-                var fsv = map[path];
-                if (fsv != null && fsv.watcher != null)
+                var path = Utils.PathUtil.ConvertToWindowsPathFormat(localPath);
+
+                // Adding a path again replaces the earlier watcher and handler. The old watcher is
+                // switched off first so it stops raising events.
+                if (map.ContainsKey(path))
                 {
-                    fsv.watcher.EnableRaisingEvents = false;
+                    var fsv = map[path];
+                    if (fsv != null && fsv.watcher != null)
+                    {
+                        fsv.watcher.EnableRaisingEvents = false;
+                    }
+                    map.Remove(path);
                 }
-                map.Remove(path);
+
+                var watcher = new FileSystemWatcher();
+                // LastWrite catches saves; Security also catches permission changes. The filter limits
+                // events to this one file in its directory.
+                watcher.NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.Security;
+
+                watcher.Path = Path.GetDirectoryName(path);
+                watcher.Filter = Path.GetFileName(path);
+
+                watcher.Changed += new FileSystemEventHandler(Watcher_Changed);
+
+                var t = new FSValue();
+                t.watcher = watcher;
+                t.localPath = localPath;
+                t.meta = meta;
+                t.remoteFolder = remoteFolder;
+                t.si = si;
+                t.handler = handler;
+                map.Add(path, t);
+
+                // Raising is enabled only after the entry is in the map, so the first event can always
+                // find it.
+                watcher.EnableRaisingEvents = true;
             }
-
-            var watcher = new FileSystemWatcher();
-            // LastWrite catches saves; Security also catches permission changes. The filter limits
-            // events to this one file in its directory.
-            watcher.NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.Security;
-
-            watcher.Path = Path.GetDirectoryName(path);
-            watcher.Filter = Path.GetFileName(path);
-
-            watcher.Changed += new FileSystemEventHandler(Watcher_Changed);
-
-            var t = new FSValue();
-            t.watcher = watcher;
-            t.localPath = localPath;
-            t.meta = meta;
-            t.remoteFolder = remoteFolder;
-            t.si = si;
-            t.handler = handler;
-            map.Add(path, t);
-
-            // Raising is enabled only after the entry is in the map, so the first event can always
-            // find it.
-            watcher.EnableRaisingEvents = true;
         }
 
         private static void Watcher_Changed(object sender, FileSystemEventArgs e)
@@ -94,23 +100,29 @@ namespace Tallenia.Services
             }
 
             var key = Utils.PathUtil.ConvertToWindowsPathFormat(e.FullPath);
-            if (e.ChangeType == WatcherChangeTypes.Changed && map.ContainsKey(key))
+            // Watcher events arrive on pool threads while AddMonitorPath and RemoveAllMonitors may
+            // change the map, so the lookup takes the lock; the handler runs outside it.
+            FSValue fsv = null;
+            lock (map)
             {
-                var fsv = map[key];
-                if (fsv != null && fsv.handler != null)
+                if (e.ChangeType == WatcherChangeTypes.Changed && map.ContainsKey(key))
                 {
-                    // Editors often raise several Changed events for one save. Only the first
-                    // within a second reaches the handler; for example, events at 0.0 s and 0.4 s
-                    // give one call, and an event at 1.2 s gives another.
-                    if (DateTime.Now.Subtract(fsv.lastInvokeHandlerTime).TotalSeconds >= 1)
-                    {
-                        fsv.lastInvokeHandlerTime = DateTime.Now;
-                        fsv.handler.Invoke(fsv.meta, fsv.remoteFolder, fsv.si);
-                    }
-                    else
-                    {
-                        Utils.CommonUtil.LogDebug("Ignore too quickly changes");
-                    }
+                    fsv = map[key];
+                }
+            }
+            if (fsv != null && fsv.handler != null)
+            {
+                // Editors often raise several Changed events for one save. Only the first
+                // within a second reaches the handler; for example, events at 0.0 s and 0.4 s
+                // give one call, and an event at 1.2 s gives another.
+                if (DateTime.Now.Subtract(fsv.lastInvokeHandlerTime).TotalSeconds >= 1)
+                {
+                    fsv.lastInvokeHandlerTime = DateTime.Now;
+                    fsv.handler.Invoke(fsv.meta, fsv.remoteFolder, fsv.si);
+                }
+                else
+                {
+                    Utils.CommonUtil.LogDebug("Ignore too quickly changes");
                 }
             }
         }
