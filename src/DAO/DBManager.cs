@@ -241,21 +241,21 @@ namespace Tallenia.DAO
                     while (reader.Read())
                     {
                         ProtocolType protocolType = (ProtocolType)Convert.ToInt32(reader["protocol_type"]);
-                        // GetString throws on a NULL column; one such row ends the loop, and the
-                        // favourites read so far are still returned.
-                        string serverID = reader.GetString(reader.GetOrdinal("server_uuid"));
+                        // Text columns are read with "as string", so a NULL column (e.g. an empty
+                        // server ID) reads as null instead of ending the loop.
+                        string serverID = reader["server_uuid"] as string;
                         Metadata parentMetadata = new Metadata()
                         {
-                            Name = reader.GetString(reader.GetOrdinal("parent_name")),
-                            Path = reader.GetString(reader.GetOrdinal("parent_path")),
+                            Name = reader["parent_name"] as string,
+                            Path = reader["parent_path"] as string,
                             IsDir = true,
                             ProtocolType = protocolType,
                             ServerID = serverID,
                         };
                         Metadata metadata = new Metadata()
                         {
-                            Name = reader.GetString(reader.GetOrdinal("name")),
-                            Path = reader.GetString(reader.GetOrdinal("path")),
+                            Name = reader["name"] as string,
+                            Path = reader["path"] as string,
                             IsDir = true,
                             ProtocolType = protocolType,
                             ServerID = serverID,
@@ -298,7 +298,7 @@ namespace Tallenia.DAO
                 }
                 catch (Exception ex)
                 {
-                    CommonUtil.LogDebug(ex);
+                    CommonUtil.LogError(ex);
                 }
                 finally
                 {
