@@ -218,6 +218,9 @@ namespace Tallenia.Utils
                 bitmapImage.UriSource = new Uri(path);
                 bitmapImage.Rotation = rotation;
                 bitmapImage.EndInit();
+                // Frozen because after a failed HEIC conversion this runs on a pool thread, and
+                // LoadBitmapSource hands the image to the UI thread.
+                bitmapImage.Freeze();
                 return bitmapImage;
             }
             catch (Exception e)
