@@ -401,7 +401,6 @@ public class ThumbnailUtil
         {
             await Task.Run(async () =>
             {
-                Thread.CurrentThread.Priority = ThreadPriority.Lowest; //降低优先级，防止抢占主线程的IO
                 if (CancelTokenSourceWholeQueue.IsCancellationRequested)
                     return;
 
@@ -409,6 +408,10 @@ public class ThumbnailUtil
 
                 var deletepngflag = false;
                 BitmapSource? img = null;
+                // The pool thread is lowered only for this job and gets its priority back in finally.
+                var poolThread = Thread.CurrentThread;
+                var poolPriority = poolThread.Priority;
+                poolThread.Priority = ThreadPriority.Lowest; //降低优先级，防止抢占主线程的IO
 
                 try
                 {
@@ -520,6 +523,7 @@ public class ThumbnailUtil
                 }
                 finally
                 {
+                    poolThread.Priority = poolPriority;
                     // Failed jobs may leave large decoded buffers behind, so a collection is
                     // forced.
                     if (img == null) GC.Collect();
