@@ -101,6 +101,10 @@ namespace Tallenia.Utils
 
         public async Task<bool> FoundItemsAsync(List<Metadata> items)
         {
+            if (cancelSearchTokenSource.IsCancellationRequested)
+            {
+                return false;
+            }
             try
             {
                 if (folderList.ContentListView.Items.Count <= 0 && items.Count > 0)

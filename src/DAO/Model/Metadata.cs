@@ -279,8 +279,8 @@ namespace Tallenia.DAO.Model
         {
             get
             {
-                // When SyncInfo is null, filename stays null and the URI points at the images
-                // folder itself. StatusImageVisibility collapses the image in that case.
+                // When SyncInfo is null there is no status image; StatusImageVisibility also
+                // collapses the image in that case.
                 string filename = null;
                 if (SyncInfo != null)
                 {
@@ -303,6 +303,10 @@ namespace Tallenia.DAO.Model
                                 break;
                             }
                     }
+                }
+                if (filename == null)
+                {
+                    return null;
                 }
                 return new System.Windows.Media.Imaging.BitmapImage(new Uri("/Tallenia;component/Resources/Images/" + filename, UriKind.RelativeOrAbsolute));
             }
