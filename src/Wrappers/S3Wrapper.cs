@@ -401,6 +401,8 @@ namespace Tallenia.Wrappers
             // TryBucketList again.
             _tryingBucketList = true;
             ResultType ret = new ResultType(false);
+            // The retry's client is kept only when its host is saved; otherwise the shared one comes back.
+            AmazonS3Client shared = _s3;
             try
             {
                 Uri u = new Uri(serverInfo.Host);
@@ -437,6 +439,7 @@ namespace Tallenia.Wrappers
                     // bucket leaves the settings unchanged.
                     if (list != null && list.Count > 0)
                     {
+                        shared = _s3;
                         serverInfo.SetPropValue(GlobalConst.S3_HOST_LINK, hst);
                         serverInfo.SetPropValue(GlobalConst.S3_BUCKET_NAME, buc);
                         ServerInfoDAO infoDAO = new ServerInfoDAO();
@@ -453,6 +456,7 @@ namespace Tallenia.Wrappers
             } finally
             {
                 _tryingBucketList = false;
+                _s3 = shared;
             }
 
             return ret;

@@ -122,6 +122,10 @@ open(sys.argv[1], 'w').write(k['AccessKeyId'] + ' ' + k['SecretAccessKey'])
 
             Assert.True((await wp.DeleteFileOrFoldersAsync(new List<Metadata> { top, other })).Success);
             Assert.DoesNotContain(await List(wp, bucket), m => m.Path.StartsWith("/bkt/manage"));
+
+            // A failed listing retries the host as a bucket endpoint; later calls still reach the server.
+            Assert.False((await wp.ContentsOfDirectoryAsync(new Metadata { Path = "/no-such-bucket/", IsDir = true })).Success);
+            Assert.Contains(await List(wp, root), m => m.Path == "/bkt/");
         }
 
         [Fact]
