@@ -29,9 +29,9 @@ namespace Tallenia.Wrappers
 
         protected async Task<AmazonS3Client> s3(Metadata meta)
         {
-            // The client is built once per wrapper and then reused for every path. The region
-            // worked out for the first bucket therefore stays in effect for later calls too.
-            if (_s3 != null) return _s3;
+            // The client is built once per wrapper and then reused for every path, except on the
+            // global AWS endpoint, where each bucket's region picks its own regional endpoint.
+            if (_s3 != null && (_tryingBucketList || !serverInfo.Host.Equals("https://s3.amazonaws.com"))) return _s3;
 
             try
             {
@@ -120,6 +120,9 @@ namespace Tallenia.Wrappers
             ub.Host = dhost.Host;
             ub.Port = dhost.Port;
 
+            // A client already aimed at this endpoint is kept.
+            if (_s3 != null && ub.Uri.ToString().Equals(_s3.Config.ServiceURL)) return;
+
             var config = new AmazonS3Config
             {
                 ServiceURL = ub.Uri.ToString()
@@ -204,11 +207,11 @@ namespace Tallenia.Wrappers
                 GetBucketLocationRequest req = new GetBucketLocationRequest();
                 req.BucketName = bucket;
                 S3Region region = (await s3.GetBucketLocationAsync(req, this.CancelToken)).Location;
-                // The location comes back empty for buckets in us-east-1. Null is returned then,
-                // and the caller falls back to us-east-1.
+                // The location comes back empty for buckets in us-east-1. That is cached too, null
+                // is returned, and the caller falls back to us-east-1.
+                bucket_to_region[key] = region;
                 if (CommonUtil.IsEmpty(region)) return null;
 
-                bucket_to_region[key] = region;
                 return region;
             }
             catch (Exception ex)
