@@ -1007,7 +1007,7 @@ namespace Tallenia.Wrappers
         }
 
         /// <summary>
-        /// Deletes in a single batch request, using the bucket of the first file for all of them,
+        /// Deletes in batch requests of up to 1000 keys, using the bucket of the first file for all of them,
         /// so every file must be in the same bucket.
         /// </summary>
         protected async Task<bool> DeleteFiles(List<Metadata> files)
@@ -1037,6 +1037,14 @@ namespace Tallenia.Wrappers
                     string key = SplitBucketAndKey(m)[GlobalConst.KEY_KEY];
 
                     request.AddKey(key);
+                    // A request takes at most 1000 keys, so each full batch is sent on its own.
+                    if (request.Objects.Count == 1000 && i + 1 < files.Count)
+                    {
+                        if (IsCancellationRequested) return false;
+                        await _s3.DeleteObjectsAsync(request);
+                        request = new DeleteObjectsRequest();
+                        request.BucketName = bucket;
+                    }
                 }
 
                 if (IsCancellationRequested) return false;
