@@ -1347,10 +1347,10 @@ namespace Tallenia.Wrappers
         }
 
         /// <summary>
-        /// This is async void, so callers can't await it. Reporting matches can overlap with
-        /// fetching the next page, and exceptions are not seen by the caller.
+        /// Callers await it, so each page's matches are reported before the next page is fetched,
+        /// and the handler's exceptions reach the caller.
         /// </summary>
-        protected async void SearchResultCallback(string keyword, List<Metadata> unpacked, 
+        protected async Task SearchResultCallback(string keyword, List<Metadata> unpacked, 
                                                     HashSet<string> ignoreFolders, ISearchHandler searchHandler)
         {
             List<Metadata> matches = new List<Metadata>();
@@ -1425,7 +1425,7 @@ namespace Tallenia.Wrappers
                 ListObjectsV2Response output = await _s3.ListObjectsV2Async(request, this.CancelToken);
                 List<Metadata> unpacked = UnpackListResponse(output, bucket, null, s3region);
                 
-                SearchResultCallback(searchKey, unpacked, ignoreFolders, searchHandler);
+                await SearchResultCallback(searchKey, unpacked, ignoreFolders, searchHandler);
 
                 // Cancellation is checked between pages, so a cancel takes effect after the
                 // current page at the latest.
@@ -1444,7 +1444,7 @@ namespace Tallenia.Wrappers
                     output = await _s3.ListObjectsV2Async(request,  this.CancelToken);
                     unpacked = UnpackListResponse(output, bucket, null, s3region);
 
-                    SearchResultCallback(searchKey, unpacked, ignoreFolders, searchHandler);
+                    await SearchResultCallback(searchKey, unpacked, ignoreFolders, searchHandler);
                 }
 
                 return new ResultType(true);

@@ -90,7 +90,7 @@ open(sys.argv[1], 'w').write(k['AccessKeyId'] + ' ' + k['SecretAccessKey'])
         private class NameSearch : ISearchHandler
         {
             public TaskCompletionSource<List<Metadata>> Found = new TaskCompletionSource<List<Metadata>>();
-            public Task<bool> FoundItemsAsync(List<Metadata> items) { Found.TrySetResult(items); return Task.FromResult(true); }
+            public async Task<bool> FoundItemsAsync(List<Metadata> items) { await Task.Delay(200); Found.TrySetResult(items); return true; }
             public Metadata FilterMetadata(Metadata metadata) { return metadata; }
             public bool ShouldCancelSearch() { return false; }
         }
@@ -166,8 +166,8 @@ open(sys.argv[1], 'w').write(k['AccessKeyId'] + ' ' + k['SecretAccessKey'])
 
             NameSearch handler = new NameSearch();
             Assert.True((await wp.SearchContentsRecusiveAsync(folder, "needle", new HashSet<string>(), handler)).Success);
-            Task done = await Task.WhenAny(handler.Found.Task, Task.Delay(10000));
-            Assert.Same(handler.Found.Task, done);
+            // The handler reports after an await: the search returns only once the report is done.
+            Assert.True(handler.Found.Task.IsCompleted);
             Metadata found = (await handler.Found.Task).Single();
             Assert.Equal("/bkt/search/deep/Needle.txt", found.Path);
             Assert.Equal("/bkt/search/deep/", found.Parent.Path);
