@@ -1071,9 +1071,8 @@ namespace Tallenia.Wrappers
 
                     if (m.IsDir)
                     {
-                        // The result of a folder delete is not checked, so a failed folder here
-                        // doesn't make the whole call fail.
-                        await this.DeleteFolder(m);
+                        // A failed folder delete makes the whole call fail.
+                        if (!await this.DeleteFolder(m)) return new ResultType(false);
                     }
                     else
                     {

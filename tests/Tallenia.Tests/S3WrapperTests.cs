@@ -183,6 +183,7 @@ open(sys.argv[1], 'w').write(k['AccessKeyId'] + ' ' + k['SecretAccessKey'])
                 // The page shows a listing failure only through its exception.
                 Assert.NotNull((await server.NewWrapper("wrong").ContentsOfDirectoryAsync(root)).Exception);
                 Assert.False((await server.NewWrapper("wrong").CreateFolderAsync(bucket, "never")).Success);
+                Assert.False((await server.NewWrapper("wrong").DeleteFileOrFoldersAsync(new List<Metadata> { new Metadata { Path = "/bkt/never/", IsDir = true } })).Success);
                 Assert.True((await server.NewWrapper(server.SecretKey).ContentsOfDirectoryAsync(root)).Success);
             }
             finally
