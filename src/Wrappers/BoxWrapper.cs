@@ -386,14 +386,11 @@ namespace Tallenia.Wrappers
                     long finished = 0;
                     int buflen = 256 * 1024;
                     byte[] buf = new byte[buflen];
-                    int bufcnt = 0;
                     using (FileStream fs = new FileStream(localFile.Path, FileMode.Create))
                     {
-                        // The number of bytes read comes from the listed FileSize, not from the
-                        // stream. If the server sends more, the extra is dropped. If it sends
-                        // less, the loop ends at end of stream and still reports success. A zero
-                        // size gives an empty local file.
-                        while (finished < total)
+                        // The stream is read to its end. The listed FileSize only scales the
+                        // progress, as it can be stale.
+                        while (true)
                         {
                             if (IsCancellationRequested)
                             {
@@ -402,16 +399,7 @@ namespace Tallenia.Wrappers
                                 return new ResultType(false);
                             }
 
-                            long remainedBytes = total - finished;
-                            if (remainedBytes < buflen)
-                            {
-                                bufcnt = (int)remainedBytes;
-                            }
-                            else
-                            {
-                                bufcnt = buflen;
-                            }
-                            var readcnt = await downstream.ReadAsync(buf, 0, bufcnt);
+                            var readcnt = await downstream.ReadAsync(buf, 0, buflen);
                             if (readcnt <= 0)
                             {
                                 break;

@@ -344,19 +344,16 @@ namespace Tallenia.Wrappers
                 {
                     using (Stream ds = await resp.GetContentAsStreamAsync())
                     {
-                        // The loop is bounded by the size in the metadata, not by the end of the
-                        // stream. A read of 0 bytes ends it early. Bytes past the recorded size
-                        // are not read.
+                        // The loop reads to the end of the stream; a read of 0 bytes ends it.
+                        // The size in the metadata, which can be stale, only scales the progress.
                         long total = (long)serverFile.FileSize;
                         long finished = 0;
-                        // Each read asks for at most 256 KB, or just the bytes that remain. For a
-                        // 600 KB file, that is reads of 256, 256 and 88 KB.
+                        // Each read asks for at most 256 KB.
                         int buflen = 256 * 1024;
                         byte[] buf = new byte[buflen];
-                        int readlen = 0;
                         using (FileStream fs = new FileStream(localFile.Path, FileMode.Create))
                         {
-                            while (finished < total)
+                            while (true)
                             {
                                 // On cancel, the partly written local file stays on disk, and
                                 // false is returned.
@@ -364,16 +361,7 @@ namespace Tallenia.Wrappers
                                 {
                                     return new ResultType(false);
                                 }
-                                long todown = total - finished;
-                                if (todown < buflen)
-                                {
-                                    readlen = (int)todown;
-                                }
-                                else
-                                {
-                                    readlen = buflen;
-                                }
-                                int ret = await ds.ReadAsync(buf, 0, readlen);
+                                int ret = await ds.ReadAsync(buf, 0, buflen);
                                 if (ret > 0)
                                 {
                                     await fs.WriteAsync(buf, 0, ret);

@@ -404,29 +404,19 @@ namespace Tallenia.Wrappers
                     const int buflen = 256 * 1024;
                     byte[] buf = new byte[buflen];
 
-                    int req;
                     // load data
                     using (var fs = new System.IO.FileStream(localFile.Path, System.IO.FileMode.Create))
                     {
-                        // The loop is bounded by the listed FileSize, not by the stream end. A
-                        // stale size can truncate the file or stop early at EOF.
-                        while (finished < total)
+                        // The loop reads to the stream end. The listed FileSize, which can be
+                        // stale, only scales the progress.
+                        while (true)
                         {
                             if (IsCancellationRequested)
                             {
                                 // On cancel, the partly written local file is left in place.
                                 return new ResultType(false);
                             }
-                            long remaining = total - finished;
-                            if (remaining < buflen)
-                            {
-                                req = (int)remaining;
-                            }
-                            else
-                            {
-                                req = buflen;
-                            }
-                            int rd = await stream.ReadAsync(buf, 0, req);
+                            int rd = await stream.ReadAsync(buf, 0, buflen);
                             if (rd <= 0)
                             {
                                 // EOF

@@ -174,6 +174,11 @@ namespace Tallenia.Tests
             List<Metadata> files = await List(wp, docs);
             Assert.Equal(new[] { "blank.txt", "data.bin" }, files.Select(m => m.Name).OrderBy(n => n));
             Assert.All(files, m => Assert.Equal(0, m.FileSize));
+            // blank.txt gets content after it was listed empty: the download takes all of it.
+            await Upload(wp, "blank.txt", 1000, docs);
+            string downBlank = Path.Combine(Path.GetDirectoryName(down), "blank.txt");
+            Assert.True((await wp.DownloadServerFileToLocalFileAsync(files.Single(m => m.Name == "blank.txt"), Metadata.GenerateLocalMetadata(downBlank, false), null)).Success);
+            Assert.Equal(RandomBytes(1000), File.ReadAllBytes(downBlank));
 
             Assert.True((await wp.RenameFileOrFolderAsync(files.Single(m => m.Name == "data.bin"), new Metadata { Name = "renamed.bin" })).Success);
             Metadata renamed = (await List(wp, docs)).Single(m => m.Name == "renamed.bin");
