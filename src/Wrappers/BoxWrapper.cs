@@ -34,8 +34,8 @@ namespace Tallenia.Wrappers
 
         /// <summary>
         /// Runs the interactive OAuth code flow and saves the resulting tokens and expiry on
-        /// serverInfo. An empty code from the auth window returns false. The method also returns
-        /// true after any exception during the exchange or save, because the catch only logs.
+        /// serverInfo. An empty code from the auth window, or any exception during the exchange or
+        /// save, returns false.
         /// </summary>
         public async Task<bool> Login()
         {
@@ -115,6 +115,7 @@ namespace Tallenia.Wrappers
             catch (Exception ex)
             {
                 CommonUtil.LogDebug(ex);
+                return false;
             }
 
             return true;
