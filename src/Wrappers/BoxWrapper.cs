@@ -215,15 +215,13 @@ namespace Tallenia.Wrappers
                 {
                     Metadata tmp = new Metadata();
                     tmp.Name = item.Name;
-                    // Anything that is not a folder is cast to BoxFile, so a web link or other
-                    // item type would throw here and fail the whole listing.
+                    // Items that are neither a folder nor a file, such as web links, are skipped.
                     if (item.Type.Equals("folder"))
                     {
                         tmp.IsDir = true;
                     }
-                    else
+                    else if (item is BoxFile x)
                     {
-                        BoxFile x = (BoxFile)item;
                         tmp.IsDir = false;
                         if (item.Size.HasValue)
                         {
@@ -247,6 +245,10 @@ namespace Tallenia.Wrappers
                         {
                             tmp.CreationTime = item.CreatedAt.Value;
                         }
+                    }
+                    else
+                    {
+                        continue;
                     }
                     tmp.Path = item.Id;
                     tmp.Parent = folderMeta;
@@ -721,9 +723,8 @@ namespace Tallenia.Wrappers
                     {
                         tmp.IsDir = true;
                     }
-                    else
+                    else if (item is BoxFile x)
                     {
-                        BoxFile x = (BoxFile)item;
                         tmp.IsDir = false;
                         if (item.Size.HasValue)
                         {
@@ -745,6 +746,10 @@ namespace Tallenia.Wrappers
                         {
                             tmp.CreationTime = item.CreatedAt.Value;
                         }
+                    }
+                    else
+                    {
+                        continue;
                     }
                     tmp.Path = item.Id;
                     tmp.Parent = null;
