@@ -25,6 +25,7 @@ namespace Tallenia.Wrappers
 
         private bool canceled = false;
         private string authorizationCode = null;
+        private Dictionary<string, object> redirectError = null;
 
         /// <summary>
         /// Builds the authorise URL once. The redirect URI is URL-encoded, and the scope is
@@ -49,8 +50,8 @@ namespace Tallenia.Wrappers
         /// <summary>
         /// Shows the sign-in page and polls every 500 ms on a worker thread. The loop ends when the
         /// token response arrives or the window closes. It returns null on cancel, and otherwise
-        /// the parsed token JSON, which may be an error body. The token request is repeated on each
-        /// tick until a non-null result comes back.
+        /// the parsed token JSON, which may be an error body, or the error the redirect carried. The
+        /// token request is repeated on each tick until a non-null result comes back.
         /// </summary>
         public async Task<Dictionary<string, object>> AuthorizeAsync()
         {
@@ -69,6 +70,10 @@ namespace Tallenia.Wrappers
                     if (null != authorizationCode)
                     {
                         authResults = await RetrieveAccessToken();
+                    }
+                    else if (null != redirectError)
+                    {
+                        authResults = redirectError;
                     }
 
                     if (authResults != null)
@@ -103,14 +108,18 @@ namespace Tallenia.Wrappers
         {
             string addressAbsoluteString = e.Uri;
             // The redirect is caught as navigation starts, so the code is taken before the page
-            // loads. If the query has no "code" parameter, Get returns null and the polling loop
-            // keeps waiting.
+            // loads. If the query has no "code" parameter, its error (e.g. consent declined) goes
+            // to the polling loop as the result.
             if (addressAbsoluteString.StartsWith(GlobalConst.ONEDRIVE_REDIRECT_URI))
             {
                 Uri uri = new Uri(addressAbsoluteString);
                 string query = uri.Query;
                 var queries = HttpUtility.ParseQueryString(query);
                 authorizationCode = queries.Get("code");
+                if (authorizationCode == null)
+                {
+                    redirectError = new Dictionary<string, object> { { "error", queries.Get("error") }, { "error_description", queries.Get("error_description") ?? queries.Get("error") } };
+                }
                 WebView.Visibility = Visibility.Collapsed;
                 BusyIndicator.IsActive = true;
             }
