@@ -136,7 +136,7 @@ namespace Tallenia.Wrappers
         private async Task<Dictionary<string, object>> RetrieveAccessToken()
         {
             Dictionary<string, object> auth_results = new Dictionary<string, object>();
-            HttpClient client = new HttpClient();
+            using HttpClient client = new HttpClient();
             string endpoint = ACCESS_TOKEN_URL;
             FormUrlEncodedContent formEncoded = new FormUrlEncodedContent(new Dictionary<string, string>
             {
