@@ -193,6 +193,8 @@ namespace Tallenia.Tests
 
             Assert.True((await wp.DeleteFileOrFoldersAsync(new List<Metadata> { docs, sub })).Success);
             Assert.Empty(await List(wp, root));
+            // A blank file in the deleted folder fails; only Dropbox makes the missing folder, as its server does.
+            Assert.Equal(cloud == "Dropbox", (await wp.CreateBlankFileAsync(docs, "late.txt")).Success);
         }
 
         /// <summary>
