@@ -141,7 +141,7 @@ namespace Tallenia.Wrappers
             string refreshToken = serverInfo.GetPropValue(GlobalConst.ONEDRIVE_REFRESH_TOKEN);
             if(refreshToken!=null)
             {
-                HttpClient httpClient = new HttpClient();
+                using HttpClient httpClient = new HttpClient();
                 string scopes = "User.Read Files.ReadWrite";
                 // The offline_access scope is only requested once the refresh token is older than
                 // 80 days or its creation time is unknown, which is what lets the server issue a
