@@ -185,10 +185,10 @@ namespace Tallenia.Wrappers
                 CommonUtil.DeleteFileQuietly(tmpupload);
                 File.Create(tmpupload).Close();
 
-                // The upload result is ignored; only an exception marks the creation as failed.
-                await UploadLocalFileToServerFolderAsync(createMeta, parentFolder, null);
+                // The blank file is made only if the upload succeeds; its result is returned.
+                ResultType rt = await UploadLocalFileToServerFolderAsync(createMeta, parentFolder, null);
                 CommonUtil.DeleteFileQuietly(tmpupload);
-                return new ResultType(true);
+                return rt;
             }
             catch (Exception ex)
             {

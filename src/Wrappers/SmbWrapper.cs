@@ -143,13 +143,13 @@ namespace Tallenia.Wrappers
                 CommonUtil.DeleteFileQuietly(cp);
                 System.IO.File.Create(cp).Close();
 
-                // The upload's ResultType is not checked, so a failed upload still returns
-                // success. The cache file is left behind only if an exception is thrown.
-                await UploadLocalFileToServerFolderAsync(file, parentFolder, null);
+                // The blank file is made only if the upload succeeds; its result is returned. The
+                // cache file is left behind only if an exception is thrown.
+                ResultType rt = await UploadLocalFileToServerFolderAsync(file, parentFolder, null);
 
                 CommonUtil.DeleteFileQuietly(cp);
 
-                return new ResultType(true);
+                return rt;
             }
             catch (Exception e)
             {

@@ -112,12 +112,13 @@ namespace Tallenia.Wrappers
                 CommonUtil.DeleteFileQuietly(filePath);
                 System.IO.File.Create(filePath).Close();
 
-                // A null progress callback is allowed, since the upload invokes it with ?.
-                await this.UploadLocalFileToServerFolderAsync(uploadFileTempMeta, parentFolder, null);
+                // A null progress callback is allowed, since the upload invokes it with ?. The
+                // blank file is made only if the upload succeeds; its result is returned.
+                ResultType rt = await this.UploadLocalFileToServerFolderAsync(uploadFileTempMeta, parentFolder, null);
 
                 CommonUtil.DeleteFileQuietly(filePath);
 
-                return new ResultType(true);
+                return rt;
             }
             catch (Exception e)
             {

@@ -138,6 +138,8 @@ namespace Tallenia.Tests
             Metadata work = await NewFolder(wp, root, "work-" + kind);
             Metadata sub = (Metadata)(await wp.CreateFolderAsync(work, "sub")).Data;
             Assert.True((await wp.CreateBlankFileAsync(work, "blank.txt")).Success);
+            Metadata gone = new Metadata { Name = "gone", Path = PathUtil.Combine(work.Path, "gone"), Parent = work, IsDir = true };
+            Assert.False((await wp.CreateBlankFileAsync(gone, "blank.txt")).Success);
 
             // Upload a file with a non-ASCII name: on the server it is named in the chosen encoding.
             byte[] data = RandomBytes(300000);

@@ -206,6 +206,12 @@ namespace Tallenia.Tests
             Metadata work = await NewFolder(wp, top, "work-" + kind);
             Metadata sub = (Metadata)(await wp.CreateFolderAsync(work, "sub")).Data;
             Assert.True((await wp.CreateBlankFileAsync(work, "blank.txt")).Success);
+            if (fileServer)
+            {
+                // Into a folder that is not there: it fails.
+                Metadata gone = new Metadata { Name = "gone", Path = PathUtil.Combine(work.Path, "gone"), Parent = work, IsDir = true };
+                Assert.False((await wp.CreateBlankFileAsync(gone, "blank.txt")).Success);
+            }
 
             byte[] data = RandomBytes(3000000, kind.Length);
             string local = Path.Combine(TestEnvironment.NewTempDir("up"), "data.bin");
