@@ -190,8 +190,7 @@ namespace Tallenia.Wrappers
         }
 
         /// <summary>
-        /// Deletes items in order and stops at the first file that fails. A folder result
-        /// overwrites rt, so a later item can replace an earlier outcome.
+        /// Deletes items in order and stops at the first file or folder that fails.
         /// </summary>
         public override async Task<ResultType> DeleteFileOrFoldersAsync(List<Metadata> serverFileFolderList)
         {
@@ -204,9 +203,12 @@ namespace Tallenia.Wrappers
                     {
                         if (serverFileFolderList[i].IsDir)
                         {
-                            // DeleteFolderImpl returns a failed result only when it is cancelled
-                            // before it starts.
+                            // A failed folder delete stops the list, as a failed file delete does.
                             rt = await DeleteFolderImpl(conn, serverFileFolderList[i]);
+                            if (!rt.Success)
+                            {
+                                return;
+                            }
                         }
                         else
                         {
@@ -465,8 +467,7 @@ namespace Tallenia.Wrappers
             if (IsCancellationRequested)
             {
                 // On cancellation partway through, folder removal still runs over whatever was
-                // collected. Errors on individual deletes are ignored, and an exception is only
-                // logged, so the result is success either way.
+                // collected. The first failed listing or delete, or an exception, fails the result.
                 return new ResultType(false);
             }
             try
@@ -486,7 +487,7 @@ namespace Tallenia.Wrappers
                     var parentFolder = sq.Dequeue();
                     // Each level is listed through the same public listing, so it also skips "$"
                     // names. Any such entries stay behind and make their parent folder's delete
-                    // fail without notice.
+                    // fail.
                     ResultType rt = await ContentsOfDirectoryAsync(parentFolder);
                     if (rt.Success)
                     {
@@ -508,24 +509,37 @@ namespace Tallenia.Wrappers
                                     }
                                     else
                                     {
-                                        conn.DeleteRemoteFile(child.Path);
+                                        var r = conn.DeleteRemoteFile(child.Path);
+                                        if (r.IsError)
+                                        {
+                                            return new ResultType(false, new GenericException(r.ErrorMessage));
+                                        }
                                     }
                                 }
                             }
                         }
 
                     }
+                    else
+                    {
+                        return rt;
+                    }
                 }
 
                 while (folders.Count > 0)
                 {
                     var f = folders.Pop();
-                    conn.DeleteRemoteFolder(f.Path);
+                    var r = conn.DeleteRemoteFolder(f.Path);
+                    if (r.IsError)
+                    {
+                        return new ResultType(false, new GenericException(r.ErrorMessage));
+                    }
                 }
             }
             catch (Exception e)
             {
                 CommonUtil.LogDebug(e);
+                return new ResultType(false, e);
             }
 
             return new ResultType(true);

@@ -159,8 +159,7 @@ namespace Tallenia.Wrappers
         }
 
         /// <summary>
-        /// Deletes items in list order and stops at the first file that fails. The result of a
-        /// folder delete is overwritten by later items, so only the last folder's outcome survives.
+        /// Deletes items in list order and stops at the first file or folder that fails.
         /// An empty list returns the default ResultType.
         /// </summary>
         public override async Task<ResultType> DeleteFileOrFoldersAsync(List<Metadata> serverFileFolderList)
@@ -179,6 +178,10 @@ namespace Tallenia.Wrappers
                         if (serverFileFolderList[i].IsDir)
                         {
                             resultType = await DeleteFolderImpl(conn, serverFileFolderList[i]);
+                            if (!resultType.Success)
+                            {
+                                return;
+                            }
                         }
                         else
                         {
@@ -426,8 +429,7 @@ namespace Tallenia.Wrappers
         /// <summary>
         /// Walks the tree breadth-first. Files are deleted as they are found. Every folder is
         /// pushed onto a stack, so popping deletes the deepest folders first, after they are
-        /// emptied. Delete errors and listing failures are ignored, and the result is always
-        /// success unless cancelled before the start.
+        /// emptied. The first failed listing or delete, or an exception, fails the result.
         /// </summary>
         private async Task<ResultType> DeleteFolderImpl(Conn conn, Metadata startFolder)
         {
@@ -481,10 +483,18 @@ namespace Tallenia.Wrappers
                                 }
                                 else
                                 {
-                                    conn.DeleteRemoteFile(item.Path);
+                                    Result r = conn.DeleteRemoteFile(item.Path);
+                                    if (r.IsError)
+                                    {
+                                        return new ResultType(false, new GenericException(r.ErrorMessage));
+                                    }
                                 }
                             }
                         }
+                    }
+                    else
+                    {
+                        return result;
                     }
                 }
 
@@ -492,12 +502,17 @@ namespace Tallenia.Wrappers
                 while (folders.Count > 0)
                 {
                     Metadata folder = folders.Pop();
-                    conn.DeleteRemoteFolder(folder.Path);
+                    Result r = conn.DeleteRemoteFolder(folder.Path);
+                    if (r.IsError)
+                    {
+                        return new ResultType(false, new GenericException(r.ErrorMessage));
+                    }
                 }
             }
             catch (Exception e)
             {
                 CommonUtil.LogDebug(e);
+                return new ResultType(false, e);
             }
             return new ResultType(true);
         }

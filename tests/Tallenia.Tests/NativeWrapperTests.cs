@@ -208,9 +208,10 @@ namespace Tallenia.Tests
             Assert.True((await wp.CreateBlankFileAsync(work, "blank.txt")).Success);
             if (fileServer)
             {
-                // Into a folder that is not there: it fails.
+                // Into, or of, a folder that is not there: both fail.
                 Metadata gone = new Metadata { Name = "gone", Path = PathUtil.Combine(work.Path, "gone"), Parent = work, IsDir = true };
                 Assert.False((await wp.CreateBlankFileAsync(gone, "blank.txt")).Success);
+                Assert.False((await wp.DeleteFileOrFoldersAsync(new List<Metadata> { gone })).Success);
             }
 
             byte[] data = RandomBytes(3000000, kind.Length);
