@@ -107,6 +107,8 @@ namespace Tallenia.Wrappers
                     if (rstream == null)
                     {
                         this.InitConn();
+                        // InitConn made a new source, so the token of a closed reader is replaced.
+                        token = this.cancellationTokenSource.Token;
                         rstream = sftp.OpenRead(m.Path);
                     }
                     
