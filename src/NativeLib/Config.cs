@@ -266,12 +266,12 @@ namespace Tallenia.NativeLib
         /// <param name="cfg">Copy Config object.</param>
         public Config(Tallenia.NativeLib.Config cfg)
         {
+            // cfg is passed on as a C++ reference, so null is rejected, before anything is allocated.
+            if (ReferenceEquals(cfg, null))
+                throw new global::System.ArgumentNullException("cfg", "Cannot be null because it is a C++ reference (&).");
             __Instance = Marshal.AllocHGlobal(96);
             __ownsNativeInstance = true;
             NativeToManagedMap[__Instance] = this;
-            // cfg is passed on as a C++ reference, so null is rejected rather than forwarded.
-            if (ReferenceEquals(cfg, null))
-                throw new global::System.ArgumentNullException("cfg", "Cannot be null because it is a C++ reference (&).");
             var __arg0 = cfg.__Instance;
             Tallenia.NativeLib.Config.__Internal.cctor((__Instance), __arg0);
         }
@@ -282,8 +282,8 @@ namespace Tallenia.NativeLib
         }
 
         /// <summary>
-        /// When disposing is false, the native destructor is skipped, but an owned block is still
-        /// freed.
+        /// When disposing is false, or the block is borrowed, the native destructor is skipped; an
+        /// owned block is still freed.
         /// </summary>
         public virtual void Dispose(bool disposing)
         {
@@ -291,7 +291,7 @@ namespace Tallenia.NativeLib
                 return;
             Tallenia.NativeLib.Config __dummy;
             NativeToManagedMap.TryRemove(__Instance, out __dummy);
-            if (disposing)
+            if (disposing && __ownsNativeInstance)
             {
                 Tallenia.NativeLib.Config.__Internal.dtor(__Instance, 0);
             }

@@ -205,15 +205,13 @@ namespace Tallenia.NativeLib
         /// </summary>
         public Conn(Protocol proto, Config config)
         {
-            // Memory is reserved before the null check. If config is null, the throw leaves this
-            // block allocated and still registered in NativeToManagedMap.
+            // The native side takes the Config by value and copies from a reference, so a null
+            // config cannot be passed through; it is rejected before memory is reserved.
+            if (ReferenceEquals(config, null))
+                throw new global::System.ArgumentNullException("config", "Cannot be null because it is passed by value.");
             __Instance = Marshal.AllocHGlobal(sizeof(Conn.__Internal));
             __ownsNativeInstance = true;
             NativeToManagedMap[__Instance] = this;
-            // The native side takes the Config by value and copies from a reference, so a null
-            // config cannot be passed through.
-            if (ReferenceEquals(config, null))
-                throw new global::System.ArgumentNullException("config", "Cannot be null because it is passed by value.");
             var __arg1 = config.__Instance;
             // The native object is not valid until this call returns. Any method used before this
             // point reads an unconstructed block.
@@ -226,11 +224,11 @@ namespace Tallenia.NativeLib
         /// </summary>
         public Conn(global::Tallenia.NativeLib.Conn _0)
         {
+            if (ReferenceEquals(_0, null))
+                throw new global::System.ArgumentNullException("_0", "Cannot be null because it is a C++ reference (&).");
             __Instance = Marshal.AllocHGlobal(sizeof(global::Tallenia.NativeLib.Conn.__Internal));
             __ownsNativeInstance = true;
             NativeToManagedMap[__Instance] = this;
-            if (ReferenceEquals(_0, null))
-                throw new global::System.ArgumentNullException("_0", "Cannot be null because it is a C++ reference (&).");
             var __arg0 = _0.__Instance;
             Conn.__Internal.cctor((__Instance), __arg0);
         }
@@ -241,8 +239,9 @@ namespace Tallenia.NativeLib
         }
 
         /// <summary>
-        /// The native destructor runs only when disposing is true. The block is still freed
-        /// whenever it is owned, so Dispose(false) releases memory without running native cleanup.
+        /// The native destructor runs only when disposing is true and the block is owned. The block
+        /// is still freed whenever it is owned, so Dispose(false) releases memory without running
+        /// native cleanup.
         /// </summary>
         public virtual void Dispose(bool disposing)
         {
@@ -255,7 +254,7 @@ namespace Tallenia.NativeLib
             // Unregister before freeing, so the map never holds an address that may be reused by a
             // later allocation.
             NativeToManagedMap.TryRemove(__Instance, out __dummy);
-            if (disposing)
+            if (disposing && __ownsNativeInstance)
             {
                 Conn.__Internal.dtor(__Instance, 0);
             }

@@ -240,16 +240,15 @@ namespace Tallenia.NativeLib
         }
 
         /// <summary>
-        /// The block is allocated and registered before the null check, so a null argument throws
-        /// after the allocation and leaves a map entry behind.
+        /// A null argument throws before the block is allocated and registered.
         /// </summary>
         public FileMeta(global::Tallenia.NativeLib.FileMeta fm)
         {
+            if (ReferenceEquals(fm, null))
+                throw new global::System.ArgumentNullException("fm", "Cannot be null because it is a C++ reference (&).");
             __Instance = Marshal.AllocHGlobal(88);
             __ownsNativeInstance = true;
             NativeToManagedMap[__Instance] = this;
-            if (ReferenceEquals(fm, null))
-                throw new global::System.ArgumentNullException("fm", "Cannot be null because it is a C++ reference (&).");
             var __arg0 = fm.__Instance;
             __Internal.cctor((__Instance), __arg0);
         }
@@ -260,9 +259,10 @@ namespace Tallenia.NativeLib
         }
 
         /// <summary>
-        /// Only disposing is true runs the native destructor, so disposing with false frees the raw
-        /// block but leaves the native strings it points to unreleased. Calling Dispose again is a
-        /// no-op because __Instance is cleared at the end.
+        /// Only disposing is true runs the native destructor, and only on an owned block, so a
+        /// wrapper over a borrowed pointer leaves the object to its owner. Disposing with false
+        /// frees the raw block but leaves the native strings it points to unreleased. Calling
+        /// Dispose again is a no-op because __Instance is cleared at the end.
         /// </summary>
         public virtual void Dispose(bool disposing)
         {
@@ -271,7 +271,7 @@ namespace Tallenia.NativeLib
             // The map entry is removed before the memory is freed, so a concurrent lookup cannot
             // return a wrapper whose block has already been released.
             NativeToManagedMap.TryRemove(__Instance, out var inst);
-            if (disposing)
+            if (disposing && __ownsNativeInstance)
             {
                 __Internal.dtor((__Instance), 0);
             }

@@ -279,6 +279,17 @@ namespace Tallenia.Tests
         }
 
         [Fact]
+        public void DisposingABorrowedNativeMetaLeavesItsOwnerIntact()
+        {
+            using (Tallenia.NativeLib.FileMeta owner = new Tallenia.NativeLib.FileMeta())
+            {
+                owner.SetName("a.txt");
+                Tallenia.NativeLib.FileMeta.__CreateInstance(owner.__Instance).Dispose();
+                Assert.Equal("a.txt", owner.Name);
+            }
+        }
+
+        [Fact]
         public async Task BaiduSearchWithoutSignInFails()
         {
             ServerInfo si = servers.NewServerInfo("baidu");
