@@ -185,6 +185,7 @@ namespace Tallenia.Wrappers
         /// </summary>
         private string PreparePrivateKeyFile(ServerInfo serverInfo)
         {
+            string passwordfile = null;
             try
             {
                 if (!File.Exists(serverInfo.SftpKeyfilePath) ) return "";
@@ -220,8 +221,8 @@ namespace Tallenia.Wrappers
                 string result = cacheOriginalKeyfilePath;
 
                 // The passphrase is handed to the converter through a temporary file, which is
-                // deleted once the conversion finishes.
-                string passwordfile = cacheFolder + "\\" + serverInfo.ServerID + ".pass";
+                // deleted when this method leaves, also on an error.
+                passwordfile = cacheFolder + "\\" + serverInfo.ServerID + ".pass";
                 CommonUtil.DeleteFileQuietly(passwordfile);
 
                 if (serverInfo.Password == null) serverInfo.Password = "";
@@ -239,8 +240,6 @@ namespace Tallenia.Wrappers
                     CommonUtil.DeleteFileQuietly(newKeyfilePath);
                 }
 
-                CommonUtil.DeleteFileQuietly(passwordfile);
-
                 return result;
             }
             catch(Exception ex)
@@ -248,6 +247,10 @@ namespace Tallenia.Wrappers
                 CommonUtil.LogDebug(ex);
                 return null;
             }            
+            finally
+            {
+                CommonUtil.DeleteFileQuietly(passwordfile);
+            }
         }
 
         /// <summary>
