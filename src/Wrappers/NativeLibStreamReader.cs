@@ -159,8 +159,9 @@ namespace Tallenia.Wrappers
                 });
 
                 if (res.IsError) {
-                    // Dropping the connection makes the next call open a new one; the old file
-                    // handle is not closed here.
+                    // The old file handle is closed, then dropping the connection makes the next
+                    // call open a new one.
+                    try { conn.CloseFile(fh); } catch { }
                     conn = null;
                     return null;
                 }
