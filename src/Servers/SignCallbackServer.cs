@@ -155,6 +155,7 @@ namespace Tallenia.Servers
                 HttpListenerRequest request = context.Request;
                 if (request.RawUrl.Equals("/favicon.ico"))
                 {
+                    response.Close();
                     return;
                 }
                 byte[] buffer;
@@ -173,6 +174,7 @@ namespace Tallenia.Servers
                 buffer = Encoding.ASCII.GetBytes(SuccRespHtml);
                 response.ContentLength64 = buffer.Length;
                 response.OutputStream.Write(buffer, 0, buffer.Length);
+                response.OutputStream.Close();
             }
             catch (Exception exception)
             {
