@@ -99,7 +99,7 @@ namespace Tallenia.Wrappers
 
         /// <summary>
         /// Does nothing if no read ever opened a connection; otherwise it marks the reader
-        /// cancelled before closing, and that flag is never cleared.
+        /// cancelled before closing. The next read opens a new connection and clears the flag.
         /// </summary>
         public void Close()
         {
@@ -117,6 +117,7 @@ namespace Tallenia.Wrappers
             { 
 
             }
+            conn = null;
         }
 
         /// <summary>
@@ -127,6 +128,7 @@ namespace Tallenia.Wrappers
         {
             if (conn == null)
             {
+                canncelled = false;
                 InitConn();
             }
 

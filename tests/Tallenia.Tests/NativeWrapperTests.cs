@@ -250,6 +250,9 @@ namespace Tallenia.Tests
                 Assert.Equal(data.Skip(10).Take(100), Read(reader, 10, 100));
                 Assert.Equal(data.Skip(data.Length - 50), Read(reader, data.Length - 50, 100));
                 reader.Close();
+                // A closed reader opens again on the next read.
+                Assert.Equal(data.Skip(10).Take(100), Read(reader, 10, 100));
+                reader.Close();
             }
 
             // A sync renames the uploaded file through the Metadata its upload returned.
