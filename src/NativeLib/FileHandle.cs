@@ -143,15 +143,15 @@ namespace Tallenia.NativeLib
         }
 
         /// <summary>
-        /// The destructor runs only when disposing is true; freeing the block happens only for
-        /// wrappers that own it.
+        /// The destructor runs only when disposing is true and the block is owned; freeing the
+        /// block happens only for wrappers that own it.
         /// </summary>
         public virtual void Dispose(bool disposing)
         {
             if (__Instance == IntPtr.Zero)
                 return;
             NativeToManagedMap.TryRemove(__Instance, out var inst);
-            if (disposing)
+            if (disposing && __ownsNativeInstance)
             {
                 __Internal.dtor((__Instance), 0);
             }

@@ -138,9 +138,9 @@ namespace Tallenia.NativeLib
                 return;
             global::Tallenia.NativeLib.NbtServer __dummy;
             NativeToManagedMap.TryRemove(__Instance, out __dummy);
-            if (disposing)
+            if (disposing && __ownsNativeInstance)
             {
-                // The native destructor runs only when disposing is true.
+                // The native destructor runs only when disposing is true and the block is owned.
                 __Internal.dtor(__Instance, 0);
             }
             // A pointer supplied from outside is not freed here, because this wrapper does not own

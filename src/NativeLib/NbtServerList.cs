@@ -126,8 +126,8 @@ namespace Tallenia.NativeLib
         }
 
         /// <summary>
-        /// Same order as NbtServer: unregister first, run the native destructor when disposing,
-        /// free only an owned buffer, then zero the pointer.
+        /// Same order as NbtServer: unregister first, run the native destructor when disposing an
+        /// owned block, free only an owned buffer, then zero the pointer.
         /// </summary>
         public virtual void Dispose(bool disposing)
         {
@@ -135,7 +135,7 @@ namespace Tallenia.NativeLib
                 return;
             global::Tallenia.NativeLib.NbtServerList __dummy;
             NativeToManagedMap.TryRemove(__Instance, out __dummy);
-            if (disposing)
+            if (disposing && __ownsNativeInstance)
             {
                 __Internal.dtor(__Instance, 0);
             }

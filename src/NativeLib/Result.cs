@@ -222,7 +222,7 @@ namespace Tallenia.NativeLib
         }
 
         /// <summary>
-        /// Only disposing is true runs the native destructor, which releases the vector and strings
+        /// Only disposing an owned block runs the native destructor, which releases the vector and strings
         /// this object holds.
         /// </summary>
         public virtual void Dispose(bool disposing)
@@ -230,7 +230,7 @@ namespace Tallenia.NativeLib
             if (__Instance == IntPtr.Zero)
                 return;
             NativeToManagedMap.TryRemove(__Instance, out var inst);
-            if (disposing)
+            if (disposing && __ownsNativeInstance)
             {
                 __Internal.dtor((__Instance), 0);
             }
