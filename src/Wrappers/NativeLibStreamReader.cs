@@ -161,10 +161,9 @@ namespace Tallenia.Wrappers
                 });
 
                 if (res.IsError) {
-                    // The old file handle is closed, then dropping the connection makes the next
-                    // call open a new one.
-                    try { conn.CloseFile(fh); } catch { }
-                    conn = null;
+                    // Close shuts the old file handle and drops the connection, so the next call
+                    // opens a new one.
+                    Close();
                     return null;
                 }
 
