@@ -44,7 +44,7 @@ namespace Tallenia.FileTransfer.Sync
                 File.SetAttributes(path, File.GetAttributes(path) | FileAttributes.Hidden);
             }
             // open and get object
-            conn = (SQLiteConnection)conn.OpenAndReturn();
+            conn = conn.OpenAndReturn();
             // check open
             if (conn.State != ConnectionState.Open)
             {
@@ -66,7 +66,7 @@ namespace Tallenia.FileTransfer.Sync
             // query both lead to DatabaseReleaseUpgrade.
             bool upgrade;
             try {
-                SQLiteDataReader re = (SQLiteDataReader)cmd.ExecuteReader();
+                SQLiteDataReader re = cmd.ExecuteReader();
                 if (!re.Read())
                 {
                     upgrade = false;
