@@ -64,26 +64,26 @@ namespace Tallenia.FileTransfer.Sync
             cmd.CommandText = string.Format("SELECT ver FROM db_version where ver={0}", DB_VERSION);
             // True when a db_version row matching DB_VERSION exists; a missing row or a failed
             // query both lead to DatabaseReleaseUpgrade.
-            bool upgrade;
+            bool isCurrentVersion;
             try {
-                SQLiteDataReader re = cmd.ExecuteReader();
-                if (!re.Read())
+                SQLiteDataReader reader = cmd.ExecuteReader();
+                if (!reader.Read())
                 {
-                    upgrade = false;
+                    isCurrentVersion = false;
                 }
                 else
                 {
-                    upgrade = true;
+                    isCurrentVersion = true;
                 }
-                re.Close();
+                reader.Close();
             }
             catch (Exception ex)
             {
                 CommonUtil.LogError(ex);
-                upgrade = false;
+                isCurrentVersion = false;
             }
             
-            if (!upgrade)
+            if (!isCurrentVersion)
             {
                 DatabaseReleaseUpgrade();
             }
