@@ -28,7 +28,7 @@ namespace Tallenia.FileTransfer.Sync
         /// <returns>Metadata of the stored local item.</returns>
         public Metadata GetLocalItemByLocalMeta(Metadata localMeta)
         {
-            Metadata remoteMeta = null;
+            Metadata item = null;
             using (var cmd = dbManager.GetDBConnection().CreateCommand())
             {
                 cmd.CommandText = "SELECT name, local_path, is_dir,"
@@ -42,7 +42,7 @@ namespace Tallenia.FileTransfer.Sync
                     sqlite_datareader = cmd.ExecuteReader();
                     if (sqlite_datareader.Read())
                     {
-                        remoteMeta = new Metadata
+                        item = new Metadata
                         {
                             Name = sqlite_datareader.GetString(sqlite_datareader.GetOrdinal("name")),
                             Path = sqlite_datareader.GetString(sqlite_datareader.GetOrdinal("local_path")),
@@ -62,7 +62,7 @@ namespace Tallenia.FileTransfer.Sync
                 }
             }
             // End retrieve data
-            return remoteMeta;
+            return item;
         }
 
 
