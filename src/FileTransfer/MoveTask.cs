@@ -126,7 +126,7 @@ namespace Tallenia.FileTransfer
                         node.TargetParent = TargetFolderMeta;
 
                         // Create folder in target
-                        ResultType resultCF = targetWrapper.CreateFolderAsync(node.TargetParent, sourceMeta.Name).Result;
+                        ResultType createFolderResult = targetWrapper.CreateFolderAsync(node.TargetParent, sourceMeta.Name).Result;
 
                         List<Metadata> contentsInNewFolder = targetWrapper.ContentsOfDirectoryAsync(node.TargetParent).Result.Data as List<Metadata> ?? new List<Metadata>();
 
@@ -169,7 +169,7 @@ namespace Tallenia.FileTransfer
 
                 // A conflict stops here until the user has answered the dialog. With no conflict
                 // the transfer goes on at once on this same thread.
-                ResloveConflictAndStarTransfer();
+                ResolveConflictAndStartTransfer();
             });
         }
 
@@ -263,14 +263,14 @@ namespace Tallenia.FileTransfer
 
                         if (node.Source.IsDir)
                         {
-                            ResultType rf = targetWrapper.CreateFolderAsync(node.TargetParent, node.Target.Name).Result;
-                            if (rf.Success)
+                            ResultType createFolderResult = targetWrapper.CreateFolderAsync(node.TargetParent, node.Target.Name).Result;
+                            if (createFolderResult.Success)
                             {
                                 result = CollectCopyingNodes(node);
                             }
                             else
                             {
-                                result = rf;
+                                result = createFolderResult;
                                 break;
                             }
                         }
@@ -408,7 +408,7 @@ namespace Tallenia.FileTransfer
         /// conflict while it is open joins its list. The task goes on only when the dialog calls
         /// back into ResumeTransfer.
         /// </summary>
-        private void ResloveConflictAndStarTransfer()
+        private void ResolveConflictAndStartTransfer()
         {
             bool hasConflict = false;
             foreach (FileTransferNode node in nodes)
@@ -616,9 +616,9 @@ namespace Tallenia.FileTransfer
                         {
                             childnode.Source = meta;
                             childnode.TargetParent = node.Target;
-                            ResultType resultCF = targetWrapper.CreateFolderAsync(childnode.TargetParent, meta.Name).Result;
+                            ResultType createFolderResult = targetWrapper.CreateFolderAsync(childnode.TargetParent, meta.Name).Result;
                             // A folder that already exists in the target is taken from its listing.
-                            childnode.Target = resultCF.Data as Metadata ?? contentsInTargetMetas.Find(m => m.IsDir && m.Name == meta.Name);
+                            childnode.Target = createFolderResult.Data as Metadata ?? contentsInTargetMetas.Find(m => m.IsDir && m.Name == meta.Name);
 
                             ContentsOfDirectory(childnode);
                         }
