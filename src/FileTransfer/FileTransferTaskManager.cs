@@ -111,7 +111,7 @@ namespace Tallenia.FileTransfer
                         if (CanRunMoreTask())
                         {
                             //task complete handler
-                            Action<bool> comletionAction = (bool succeeded) =>
+                            Action<bool> completionAction = (bool succeeded) =>
                             {
                                 // Runs first so that the next pending task can start before the
                                 // window checks whether everything is done.
@@ -124,7 +124,7 @@ namespace Tallenia.FileTransfer
                                     }
                                 }
                             };
-                            task.AddCompletionHandler(comletionAction);
+                            task.AddCompletionHandler(completionAction);
                             task.StartTransfer();
                         }
                         // The loop stops at the first pending task even when no slot is free, so
