@@ -1042,7 +1042,7 @@ namespace Tallenia
                                 // The callback comes from the drag source; it can be absent, in
                                 // which case the cast yields null.
                                 Action<bool> callback = data.GetData("DATAOBJ_CALLBACK") as Action<bool>;
-                                FileTransferUtil.HandleInteralFileDrop(newMetadatas, serverInfo, callback, favoriteMetadata, favoriteServerInfo, null);
+                                FileTransferUtil.HandleInternalFileDrop(newMetadatas, serverInfo, callback, favoriteMetadata, favoriteServerInfo, null);
                                 ShowFileTransferWindow();
                             }
                         }

@@ -9,7 +9,7 @@ namespace Tallenia.FileTransfer
 {
     public class FileTransferUtil
     {
-        public static void HandleInteralFileDrop(List<Metadata> sourceItems, ServerInfo sourceServerInfo, Action<bool> sourceCallback, Metadata targetFolderMeta, ServerInfo targetServerInfo, Action<bool> targetCallback) {
+        public static void HandleInternalFileDrop(List<Metadata> sourceItems, ServerInfo sourceServerInfo, Action<bool> sourceCallback, Metadata targetFolderMeta, ServerInfo targetServerInfo, Action<bool> targetCallback) {
             //if the source and target are in same server, set it as move action. e.g. cut and paste
             bool moveAction = false;
             // Source and target servers are compared by ServerID; a match means a move, as with
@@ -17,14 +17,14 @@ namespace Tallenia.FileTransfer
             if (sourceServerInfo.ServerID.Equals(targetServerInfo.ServerID)) {
                 moveAction = true;
             }
-            HandleInteralFileDrop(sourceItems, sourceServerInfo, sourceCallback, targetFolderMeta, targetServerInfo, targetCallback, moveAction);
+            HandleInternalFileDrop(sourceItems, sourceServerInfo, sourceCallback, targetFolderMeta, targetServerInfo, targetCallback, moveAction);
         }
 
         /// <summary>
         /// A move runs both callbacks, target first, so both views can refresh; a copy changes only
         /// the target, so only the target callback runs.
         /// </summary>
-        public static void HandleInteralFileDrop(List<Metadata> sourceItems, ServerInfo sourceServerInfo, Action<bool> sourceCallback, Metadata targetFolderMeta, ServerInfo targetServerInfo, Action<bool> targetCallback, bool moveAction)
+        public static void HandleInternalFileDrop(List<Metadata> sourceItems, ServerInfo sourceServerInfo, Action<bool> sourceCallback, Metadata targetFolderMeta, ServerInfo targetServerInfo, Action<bool> targetCallback, bool moveAction)
         {
             FileTransferTaskManager taskManager = FileTransferTaskManager.SharedInstance();
             if (moveAction)

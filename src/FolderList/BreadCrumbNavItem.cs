@@ -114,7 +114,7 @@ namespace Tallenia.FolderList
                 Action<bool> callback = dataObj.GetData("DATAOBJ_CALLBACK") as Action<bool>;
                 if (fromList.Count > 0)
                 {
-                    FileTransferUtil.HandleInteralFileDrop(fromList, sourceServerInfo, callback, metadata, serverInfo, null);
+                    FileTransferUtil.HandleInternalFileDrop(fromList, sourceServerInfo, callback, metadata, serverInfo, null);
                     taskAdded = true;
                 }
             }

@@ -753,7 +753,7 @@ namespace Tallenia.FolderList
                 return;
             }
             bool moveAction = DATAOBJ_CUT_ACTION_VALUE.Equals(GetData(DATAOBJ_CUT_ACTION));
-            FileTransferUtil.HandleInteralFileDrop(items, sourceServerInfo, GetData(DATAOBJ_CALLBACK) as Action<bool>, folderMeta, serverInfo, reloadCallback, moveAction);
+            FileTransferUtil.HandleInternalFileDrop(items, sourceServerInfo, GetData(DATAOBJ_CALLBACK) as Action<bool>, folderMeta, serverInfo, reloadCallback, moveAction);
             ShowFileTransferWindow();
         }
 
@@ -879,7 +879,7 @@ namespace Tallenia.FolderList
                 {
                     return;
                 }
-                FileTransferUtil.HandleInteralFileDrop(items, e.Data.GetData(DATAOBJ_SERVER_INFO) as ServerInfo,
+                FileTransferUtil.HandleInternalFileDrop(items, e.Data.GetData(DATAOBJ_SERVER_INFO) as ServerInfo,
                     e.Data.GetData(DATAOBJ_CALLBACK) as Action<bool>, target, serverInfo, reloadCallback);
             }
             else if (e.Data.GetData(DataFormats.FileDrop) is string[] paths)
