@@ -150,8 +150,7 @@ namespace Tallenia.FileTransfer
                     runningCount++;
                 }
             }
-            int MAX_COUNT = Tallenia.Properties.Settings.Default.MaxTransferCount;
-            if (runningCount < MAX_COUNT)
+            if (runningCount < Tallenia.Properties.Settings.Default.MaxTransferCount)
             {
                 result = true;
             }

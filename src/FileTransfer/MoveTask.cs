@@ -109,8 +109,7 @@ namespace Tallenia.FileTransfer
                 }
                 if (contentsInTargetMetas == null)
                 {
-                    Exception exception = contentsResult.Exception;
-                    CompleteTransfer(false, exception);
+                    CompleteTransfer(false, contentsResult.Exception);
                     return;
                 }
 
@@ -972,7 +971,7 @@ namespace Tallenia.FileTransfer
 
                 // If totalBytes is 0, for example with only empty files, this division gives NaN
                 // or infinity.
-                Progress = (double)total / (double)totalBytes * 100;
+                Progress = (double)total / totalBytes * 100;
             });
         }
 

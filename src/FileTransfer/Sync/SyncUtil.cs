@@ -26,8 +26,7 @@ namespace Tallenia.FileTransfer.Sync
         /// </summary>
         public static string GetSyncFolderPath(string folderName)
         {
-            string folderPath = Path.Combine(GetSyncBaseFolderPath(), folderName);
-            return folderPath;
+            return Path.Combine(GetSyncBaseFolderPath(), folderName);
         }
 
         /// <summary>
