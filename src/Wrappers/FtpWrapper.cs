@@ -45,7 +45,7 @@ namespace Tallenia.Wrappers
         /// Takes a client from the pool only when none is held; it is valid until the next
         /// ReturnClient.
         /// </summary>
-        protected FtpClient Cient()
+        protected FtpClient Client()
         {
             if (_ftp == null)
             {
@@ -68,7 +68,7 @@ namespace Tallenia.Wrappers
         {
             try
             {
-                FtpClient conn = Cient();
+                FtpClient conn = Client();
                 // SizeModify asks the server for sizes and times of each item, which the metadata
                 // fields below are filled from.
                 var ftpItems = await conn.GetListingAsync(folderMeta.Path, FtpListOption.SizeModify, base.CancelToken);
@@ -208,7 +208,7 @@ namespace Tallenia.Wrappers
 
             try
             {
-                var ok = await Cient().CreateDirectoryAsync(newFolderMeta.Path, base.CancelToken);
+                var ok = await Client().CreateDirectoryAsync(newFolderMeta.Path, base.CancelToken);
                 if (ok)
                 {
                     return new ResultType(true, newFolderMeta);
@@ -234,7 +234,7 @@ namespace Tallenia.Wrappers
             // Remote server(s)
             try
             {
-                FtpClient conn = Cient();
+                FtpClient conn = Client();
                 // Stops at the first failing item; items already deleted stay deleted.
                 for (int i = 0, lenth = serverFileFolderList.Count; i < lenth; i++)
                 {
@@ -267,7 +267,7 @@ namespace Tallenia.Wrappers
         {
             try
             {
-                FtpClient conn = Cient();
+                FtpClient conn = Client();
                 // Every progress report also restarts the idle cancel timer so a long but active
                 // transfer is not cut off.
                 var progressHandler = new Progress<FtpProgress>(p => 
@@ -313,7 +313,7 @@ namespace Tallenia.Wrappers
         {
             try
             {
-                FtpClient conn = Cient();
+                FtpClient conn = Client();
                 // Read before the transfer; the total shown in progress is the local size at the
                 // start.
                 long total = CommonUtil.GetFileSize(localFile.Path);
@@ -386,7 +386,7 @@ namespace Tallenia.Wrappers
         {
             try
             {
-                FtpClient conn = Cient();
+                FtpClient conn = Client();
                 // A move is a rename into the target folder keeping the same name.
                 string to = PathUtil.Combine(toParentFolder.Path, from.Name);
                 await conn.RenameAsync(from.Path, to, this.CancelToken);
@@ -406,7 +406,7 @@ namespace Tallenia.Wrappers
         {
             try
             {
-                FtpClient conn = Cient();
+                FtpClient conn = Client();
                 // The new name replaces only the last path part, so a rename never moves the item
                 // to another folder.
                 string newPath = PathUtil.Combine(PathUtil.RemoveLastPathComponentUnix(from.Path), to.Name);

@@ -42,7 +42,7 @@ namespace Tallenia.Wrappers
             }
         }
 
-        protected SftpClient Cient()
+        protected SftpClient Client()
         {
             if (_sftp == null)
             {
@@ -99,7 +99,7 @@ namespace Tallenia.Wrappers
             {
                 try
                 {
-                    SftpClient conn = Cient();
+                    SftpClient conn = Client();
                     var files = conn.ListDirectory(folderMeta.Path);
                     // Count() walks the listing; ListDirectory returns an enumerable, not a sized
                     // list.
@@ -174,7 +174,7 @@ namespace Tallenia.Wrappers
             {
                 try
                 {
-                    var conn = Cient();
+                    var conn = Client();
                     string serverPath = PathUtil.Combine(parentFolder.Path, newFileName);
                     // Create opens a remote stream; closing it right away leaves a zero-length
                     // file.
@@ -198,7 +198,7 @@ namespace Tallenia.Wrappers
             {
                 try
                 {
-                    var conn = Cient();
+                    var conn = Client();
                     string serverPath = PathUtil.Combine(parentFolder.Path, newFolderName);
                     conn.CreateDirectory(serverPath);
                     var newFolderMeta = parentFolder.Clone() as Metadata;
@@ -282,7 +282,7 @@ namespace Tallenia.Wrappers
                 try
                 {
                     ResultType rt = new ResultType(true);
-                    var conn = Cient();
+                    var conn = Client();
                     for (int i = 0, lenth = serverFileFolderList.Count; i < lenth; i++)
                     {
                         // Cancellation stops the loop but still reports success for the items
@@ -326,7 +326,7 @@ namespace Tallenia.Wrappers
             {
                 try
                 {
-                    var conn = Cient();
+                    var conn = Client();
                     string to = PathUtil.Combine(toParentFolder.Path, from.Name);
                     // RenameFile into another folder moves the item, keeping its name.
                     conn.RenameFile(from.Path, to);
@@ -349,7 +349,7 @@ namespace Tallenia.Wrappers
             {
                 try
                 {
-                    var conn = Cient();
+                    var conn = Client();
                     // Only the last path part changes, so the item stays in its folder.
                     string to1 = PathUtil.Combine(PathUtil.RemoveLastPathComponentUnix(from.Path), to.Name);
                     conn.RenameFile(from.Path, to1);
@@ -377,7 +377,7 @@ namespace Tallenia.Wrappers
                 try
                 {
                     long total = serverFile.FileSize;
-                    var c = Cient();
+                    var c = Client();
                     // File.Create truncates an existing local file before the download writes to
                     // it.
                     using (var tarStream = File.Create(localFile.Path))
@@ -431,7 +431,7 @@ namespace Tallenia.Wrappers
             {
                 try
                 {
-                    var c = Cient();
+                    var c = Client();
                     // Sent to progress as the total; it is the local size read before the upload
                     // starts.
                     long total = CommonUtil.GetFileSize(localFile.Path);
