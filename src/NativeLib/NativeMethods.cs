@@ -29,5 +29,5 @@ namespace Tallenia.NativeLib
     [SuppressUnmanagedCodeSecurity]
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     [return: MarshalAs(UnmanagedType.I1)]
-    public delegate bool ProgressHandler(long finished, long totol);
+    public delegate bool ProgressHandler(long finished, long total);
 }

@@ -236,7 +236,7 @@ namespace Tallenia.Wrappers
             {
                 FtpClient conn = Client();
                 // Stops at the first failing item; items already deleted stay deleted.
-                for (int i = 0, lenth = serverFileFolderList.Count; i < lenth; i++)
+                for (int i = 0, length = serverFileFolderList.Count; i < length; i++)
                 {
                     if (serverFileFolderList[i].IsDir)
                     {

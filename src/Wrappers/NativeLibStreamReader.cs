@@ -29,7 +29,7 @@ namespace Tallenia.Wrappers
         /// <summary>
         /// Set by Close so that a read still running stops at its next chunk.
         /// </summary>
-        private bool canncelled;
+        private bool cancelled;
 
         /// <summary>
         /// The connection is not opened here; the first ReadSomeData call opens it lazily.
@@ -108,7 +108,7 @@ namespace Tallenia.Wrappers
                 return;
             }
 
-            canncelled = true;
+            cancelled = true;
             try
             {
                 conn.CloseFile(fh);
@@ -128,7 +128,7 @@ namespace Tallenia.Wrappers
         {
             if (conn == null)
             {
-                canncelled = false;
+                cancelled = false;
                 InitConn();
             }
 
@@ -146,7 +146,7 @@ namespace Tallenia.Wrappers
                 {
                     // Returning false asks the native reader to stop, both at end of data and
                     // after Close.
-                    if (length <= 0 || canncelled)
+                    if (length <= 0 || cancelled)
                     {
                         return false;
                     }

@@ -283,7 +283,7 @@ namespace Tallenia.Wrappers
                 {
                     ResultType rt = new ResultType(true);
                     var conn = Client();
-                    for (int i = 0, lenth = serverFileFolderList.Count; i < lenth; i++)
+                    for (int i = 0, length = serverFileFolderList.Count; i < length; i++)
                     {
                         // Cancellation stops the loop but still reports success for the items
                         // handled so far.
@@ -384,7 +384,7 @@ namespace Tallenia.Wrappers
                     {
                         // The state object is only passed through; the wait below relies on the
                         // wait handle.
-                        object sftpAsnycState = new object();
+                        object sftpAsyncState = new object();
                         SftpDownloadAsyncResult result = null;
                         Action<ulong> downloadCallback = done => {
                             if (IsCancellationRequested)
@@ -402,7 +402,7 @@ namespace Tallenia.Wrappers
                         };
                         // The result is assigned before the callback can run, because the callback
                         // reads it to cancel.
-                        result = c.BeginDownloadFile(serverFile.Path, tarStream, null, sftpAsnycState, downloadCallback) as SftpDownloadAsyncResult;
+                        result = c.BeginDownloadFile(serverFile.Path, tarStream, null, sftpAsyncState, downloadCallback) as SftpDownloadAsyncResult;
                         // Blocking here keeps the stream open until the transfer ends; it runs on
                         // a pool thread, not the UI thread.
                         result.AsyncWaitHandle.WaitOne();
@@ -438,7 +438,7 @@ namespace Tallenia.Wrappers
                     string serverPath = PathUtil.Combine(serverFolder.Path, localFile.Name);
                     using (var localStream = File.OpenRead(localFile.Path))
                     {
-                        object sftpAsnycState = new object();
+                        object sftpAsyncState = new object();
                         SftpUploadAsyncResult result = null;
                         Action<ulong> uploadCallback = done => {
                             if (IsCancellationRequested)
@@ -454,7 +454,7 @@ namespace Tallenia.Wrappers
                         };
                         // Existing remote files are overwritten; cancellation sets the flag in the
                         // callback and the upload stops.
-                        result = c.BeginUploadFile(localStream, serverPath, null, sftpAsnycState, uploadCallback) as SftpUploadAsyncResult;
+                        result = c.BeginUploadFile(localStream, serverPath, null, sftpAsyncState, uploadCallback) as SftpUploadAsyncResult;
                         // Waits for the upload to end before the stream is disposed.
                         result.AsyncWaitHandle.WaitOne();
                         c.EndUploadFile(result);
