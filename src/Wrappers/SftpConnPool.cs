@@ -202,12 +202,12 @@ namespace Tallenia.Wrappers
                 string cacheOriginalKeyfilePath = cacheFolder + "\\" + serverInfo.ServerID + ".ppk";
                 string newKeyfilePath = cacheFolder + "\\" + serverInfo.ServerID + ".opk";
 
-                DateTime lwf1 = File.GetLastWriteTime(serverInfo.SftpKeyfilePath);
+                DateTime keyfileWriteTime = File.GetLastWriteTime(serverInfo.SftpKeyfilePath);
                 // The cached conversion is reused only when the cached copy has the same write
                 // time and size as the source and the converted file exists. Otherwise both are
                 // rebuilt.
                 if (File.Exists(cacheOriginalKeyfilePath) &&
-                    lwf1.Equals(File.GetLastWriteTime(cacheOriginalKeyfilePath)) &&
+                    keyfileWriteTime.Equals(File.GetLastWriteTime(cacheOriginalKeyfilePath)) &&
                     CommonUtil.GetFileSize(serverInfo.SftpKeyfilePath) == CommonUtil.GetFileSize(cacheOriginalKeyfilePath) &&
                     File.Exists(newKeyfilePath))
                 {

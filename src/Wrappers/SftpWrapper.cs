@@ -351,8 +351,8 @@ namespace Tallenia.Wrappers
                 {
                     var conn = Client();
                     // Only the last path part changes, so the item stays in its folder.
-                    string to1 = PathUtil.Combine(PathUtil.RemoveLastPathComponentUnix(from.Path), to.Name);
-                    conn.RenameFile(from.Path, to1);
+                    string toPath = PathUtil.Combine(PathUtil.RemoveLastPathComponentUnix(from.Path), to.Name);
+                    conn.RenameFile(from.Path, toPath);
                     return new ResultType(true);
                 }
                 catch (Exception ex)

@@ -24,11 +24,11 @@ namespace Tallenia.Wrappers
         public SmbWrapper(ServerInfo si)
         {
             this.serverInfo = si;
-            var bind = Properties.Settings.Default.NetworkDiscovery;
+            var networkDiscovery = Properties.Settings.Default.NetworkDiscovery;
             var lanString = NetworkUtil.LanIPString();
             // Native SMB settings are pushed before the first Conn is built, so the discovery
             // setting and LAN address are in effect for every later call.
-            NativeUtils.SmbParams(bind, lanString);
+            NativeUtils.SmbParams(networkDiscovery, lanString);
             nativecfg = new Config(si.UserName, si.Password, si.Host, (uint)si.Port, si.Path, "");
         }
 
