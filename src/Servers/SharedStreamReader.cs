@@ -11,10 +11,10 @@ namespace Tallenia.Servers
         Wrappers.IContentStreamReader reader;
         private readonly object oplock = new object();
 
-        public SharedStreamReader(Wrappers.IWrapper wp, DAO.Model.Metadata m)
+        public SharedStreamReader(Wrappers.IWrapper wrapper, DAO.Model.Metadata meta)
         {
-            wrapper = wp;
-            meta = m;
+            this.wrapper = wrapper;
+            this.meta = meta;
             reader = wrapper.GetContentStreamReader(meta);
         }
 

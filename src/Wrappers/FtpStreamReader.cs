@@ -17,8 +17,8 @@ namespace Tallenia.Wrappers
     /// </summary>
     class FtpStreamReader : IContentStreamReader
     {
-        private FtpWrapper wp;
-        private Metadata m;
+        private FtpWrapper wrapper;
+        private Metadata meta;
         private FtpClient ftp;
         CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
         Stream rstream;
@@ -26,8 +26,8 @@ namespace Tallenia.Wrappers
 
         public FtpStreamReader(FtpWrapper wrapper, Metadata meta)
         {
-            wp = wrapper;
-            m = meta;
+            this.wrapper = wrapper;
+            this.meta = meta;
             curpos = 0; 
         }
         /// <summary>
@@ -40,7 +40,7 @@ namespace Tallenia.Wrappers
         }
         public long ContentLength()
         {
-            return m.FileSize;
+            return meta.FileSize;
         }
 
         private void InitConn()
@@ -48,7 +48,7 @@ namespace Tallenia.Wrappers
             try
             {
                 cancellationTokenSource = new CancellationTokenSource();
-                this.ftp = FtpConnPool.SharedPool().GetClient(wp.serverInfo);
+                this.ftp = FtpConnPool.SharedPool().GetClient(wrapper.serverInfo);
                 // Blocks until connected. On failure ftp is set to null, and the read that follows
                 // throws and is handled in ReadSomeData. A pooled client is already connected:
                 // connecting it again would keep its cached transfer type, which the new session
@@ -116,7 +116,7 @@ namespace Tallenia.Wrappers
                     }
                     InitConn();
                     token = cancellationTokenSource.Token;
-                    rstream = ftp.OpenReadAsync(m.Path, FtpDataType.Binary, fromPos, false, token).Result;
+                    rstream = ftp.OpenReadAsync(meta.Path, FtpDataType.Binary, fromPos, false, token).Result;
                     curpos = fromPos;
                     if (token.IsCancellationRequested)
                     {

@@ -22,8 +22,8 @@ namespace Tallenia.Wrappers
         /// </summary>
         private List<byte> buf = new List<byte>(512 * 1024);
 
-        private BaseWrapper wp;
-        private Metadata m;
+        private BaseWrapper wrapper;
+        private Metadata meta;
         private Conn conn;
         private FileHandle fh;
         /// <summary>
@@ -36,14 +36,14 @@ namespace Tallenia.Wrappers
         /// </summary>
         public NativeLibStreamReader(BaseWrapper wrapper, Metadata meta)
         {
-            wp = wrapper;
-            m = meta;
+            this.wrapper = wrapper;
+            this.meta = meta;
             curpos = 0;
         }
 
         public long ContentLength()
         {
-            return m.FileSize;
+            return meta.FileSize;
         }
 
         /// <summary>
@@ -55,19 +55,19 @@ namespace Tallenia.Wrappers
             try
             {
                 Protocol protocol = Protocol.SMB;
-                if (wp.serverInfo.ProtocolType == ProtocolType.SMB)
+                if (wrapper.serverInfo.ProtocolType == ProtocolType.SMB)
                 {
                     protocol = Protocol.SMB;
                 }
-                else if (wp.serverInfo.ProtocolType == ProtocolType.SFTP)
+                else if (wrapper.serverInfo.ProtocolType == ProtocolType.SFTP)
                 {
                     protocol = Protocol.SFTP;
                 }
-                else if (wp.serverInfo.ProtocolType == ProtocolType.Baidu)
+                else if (wrapper.serverInfo.ProtocolType == ProtocolType.Baidu)
                 {
                     protocol = Protocol.BAIDU;
                 }
-                else if (wp.serverInfo.ProtocolType == ProtocolType.Nfs)
+                else if (wrapper.serverInfo.ProtocolType == ProtocolType.Nfs)
                 {
                     protocol = Protocol.NFS;
                 }
@@ -79,11 +79,11 @@ namespace Tallenia.Wrappers
                     return;
                 }
 
-                this.conn = new Conn(protocol, wp.nativecfg);
-                var rt = conn.OpenFile(this.m.Path);
+                this.conn = new Conn(protocol, wrapper.nativecfg);
+                var rt = conn.OpenFile(this.meta.Path);
                 if (rt.IsError)
                 {
-                    Tallenia.Utils.CommonUtil.LogDebug("Failed to open remote file " + m.Path);
+                    Tallenia.Utils.CommonUtil.LogDebug("Failed to open remote file " + meta.Path);
                     fh = null;
                     return;
                 }

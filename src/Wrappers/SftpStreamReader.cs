@@ -14,8 +14,8 @@ namespace Tallenia.Wrappers
     /// </summary>
     class SftpStreamReader : IContentStreamReader
     {
-        SftpWrapper wp;
-        Metadata m;
+        SftpWrapper wrapper;
+        Metadata meta;
 
         SftpClient sftp = null;
         SftpFileStream rstream = null;
@@ -23,8 +23,8 @@ namespace Tallenia.Wrappers
         CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
         public SftpStreamReader(SftpWrapper wrapper, Metadata meta)
         {
-            this.wp = wrapper;
-            this.m = meta;
+            this.wrapper = wrapper;
+            this.meta = meta;
             curpos = 0;
         }
 
@@ -39,7 +39,7 @@ namespace Tallenia.Wrappers
 
         public long ContentLength()
         {
-            return m.FileSize;
+            return meta.FileSize;
         }
 
         private void InitConn()
@@ -47,7 +47,7 @@ namespace Tallenia.Wrappers
             try
             {
                 this.cancellationTokenSource = new CancellationTokenSource();
-                this.sftp = SftpConnPool.SharedPool().GetClient(wp.serverInfo);
+                this.sftp = SftpConnPool.SharedPool().GetClient(wrapper.serverInfo);
             }
             catch (Exception ex)
             {
@@ -109,7 +109,7 @@ namespace Tallenia.Wrappers
                         this.InitConn();
                         // InitConn made a new source, so the token of a closed reader is replaced.
                         token = this.cancellationTokenSource.Token;
-                        rstream = sftp.OpenRead(m.Path);
+                        rstream = sftp.OpenRead(meta.Path);
                     }
                     
                     rstream.Seek(fromPos, System.IO.SeekOrigin.Begin);

@@ -16,8 +16,8 @@ namespace Tallenia.Wrappers
     /// </summary>
     class WebdavStreamReader : IContentStreamReader
     {
-        private WebdavWrapper wp;
-        private Metadata m;
+        private WebdavWrapper wrapper;
+        private Metadata meta;
         CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
         HttpResponseMessage response;
         Stream rstream;
@@ -25,8 +25,8 @@ namespace Tallenia.Wrappers
 
         public WebdavStreamReader(WebdavWrapper wrapper, Metadata meta)
         {
-            wp = wrapper;
-            m = meta;
+            this.wrapper = wrapper;
+            this.meta = meta;
             curpos = 0;
         }
 
@@ -41,7 +41,7 @@ namespace Tallenia.Wrappers
 
         public long ContentLength()
         {
-            return m.FileSize;
+            return meta.FileSize;
         }
 
         /// <summary>
@@ -90,9 +90,9 @@ namespace Tallenia.Wrappers
                     }
                     cancellationTokenSource = new CancellationTokenSource();
                     token = cancellationTokenSource.Token;
-                    HttpRequestMessage req = wp.NewRequest(HttpMethod.Get, m.Path, false);
+                    HttpRequestMessage req = wrapper.NewRequest(HttpMethod.Get, meta.Path, false);
                     req.Headers.Range = new RangeHeaderValue(fromPos, null);
-                    response = wp.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, token).Result;
+                    response = wrapper.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, token).Result;
                     // A server that ignores Range answers 200 with the file from its first byte.
                     if (fromPos > 0 && response.StatusCode != HttpStatusCode.PartialContent)
                     {
