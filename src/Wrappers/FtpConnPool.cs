@@ -104,7 +104,7 @@ namespace Tallenia.Wrappers
             {
                 // A new client is returned unconnected, and the caller must connect it. Its
                 // deadline is set again when it is returned to the pool.
-                ftp = new FtpClientEx(si.Host, (int)si.Port, si.UserName, si.Password);
+                ftp = new FtpClientEx(si.Host, si.Port, si.UserName, si.Password);
                 ((FtpClientEx)ftp).ExpiredTime = now + TimeSpan.FromSeconds(60);
                 if (si.FtpProtocolType == FtpProtocolType.Plain)
                 {

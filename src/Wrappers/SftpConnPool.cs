@@ -132,20 +132,20 @@ namespace Tallenia.Wrappers
                         if(pkfile != null && pkfile.HostKey != null && "ssh-rsa".Equals(pkfile.HostKey.Name))
                         {
                             RsaSha256Util.ConvertToKeyWithSha256Signature(pkfile);
-                            PrivateKeyConnectionInfo pkf = new PrivateKeyConnectionInfo(si.Host, (int)si.Port, si.UserName, pkfile);
+                            PrivateKeyConnectionInfo pkf = new PrivateKeyConnectionInfo(si.Host, si.Port, si.UserName, pkfile);
                             RsaSha256Util.SetupConnection(pkf);
 
                             ftp = new SftpClientEx(pkf);
                         }
                         else
                         {
-                            ftp = new SftpClientEx(new PrivateKeyConnectionInfo(si.Host, (int)si.Port, si.UserName, pkfile));
+                            ftp = new SftpClientEx(new PrivateKeyConnectionInfo(si.Host, si.Port, si.UserName, pkfile));
                         }
                     }
                     else
                     {
                         if(si.Port == 0) si.Port = 22;
-                        ftp = new SftpClientEx(si.Host, (int)si.Port, si.UserName, si.Password);
+                        ftp = new SftpClientEx(si.Host, si.Port, si.UserName, si.Password);
                     }
 
                     // A new client gets the same 60-second idle window that ReturnClient sets.

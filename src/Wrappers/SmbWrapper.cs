@@ -29,7 +29,7 @@ namespace Tallenia.Wrappers
             // Native SMB settings are pushed before the first Conn is built, so the discovery
             // setting and LAN address are in effect for every later call.
             NativeUtils.SmbParams(networkDiscovery, lanString);
-            nativecfg = new Config(si.UserName, si.Password, si.Host, (uint)si.Port, si.Path, "");
+            nativecfg = new Config(si.UserName, si.Password, si.Host, si.Port, si.Path, "");
         }
 
         /// <summary>

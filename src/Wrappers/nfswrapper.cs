@@ -18,9 +18,8 @@ namespace Tallenia.Wrappers
         public NfsWrapper(ServerInfo si)
         {
             this.serverInfo = si;
-            // The domain is always empty for NFS. The port is cast to uint, so a negative port in
-            // ServerInfo would wrap around to a large value.
-            this.nativecfg = new Config(si.UserName, si.Password, si.Host, (uint)si.Port, "");
+            // The domain is always empty for NFS.
+            this.nativecfg = new Config(si.UserName, si.Password, si.Host, si.Port, "");
         }
 
         /// <summary>
