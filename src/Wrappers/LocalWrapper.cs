@@ -136,7 +136,7 @@ namespace Tallenia.Wrappers
                     newFolderMeta.Name = newFolderName;
                     newFolderMeta.Path = newFolderPath;
 
-                    DirectoryInfo di = System.IO.Directory.CreateDirectory(newFolderPath);
+                    System.IO.Directory.CreateDirectory(newFolderPath);
 
                     rt = new ResultType(true, newFolderMeta);
 
@@ -337,8 +337,7 @@ namespace Tallenia.Wrappers
         private async Task<bool> IsReadyNonblock(DriveInfo di)
         {
             var readyTask = Task.Run(() => {
-                bool isReady = di.IsReady;
-                return isReady;
+                return di.IsReady;
             });
             var task = await Task.WhenAny(readyTask, Task.Delay(300)); //Wait for the read operation for 300ms. If the drive takes longer than this, we assume the drive isn't ready at all.
             if (task != readyTask)

@@ -137,7 +137,6 @@ namespace Tallenia.Wrappers
                 return null;
             }
 
-            byte[] rt = null;
             try
             {
                 buf.Clear();
@@ -179,7 +178,7 @@ namespace Tallenia.Wrappers
                 Tallenia.Utils.CommonUtil.LogDebug(ex);
             }
 
-            return rt;
+            return null;
         }
     }
 }

@@ -416,8 +416,7 @@ namespace Tallenia.Wrappers
 
         public override IContentStreamReader GetContentStreamReader(Metadata metadata)
         {
-            var reader = new NativeLibStreamReader(this, metadata);
-            return reader;
+            return new NativeLibStreamReader(this, metadata);
         }
 
         /// <summary>
