@@ -159,7 +159,7 @@ namespace Tallenia.Servers
                     return;
                 }
                 byte[] buffer;
-                response.StatusCode = 200;
+                response.StatusCode = (int)HttpStatusCode.OK;
                 response.SendChunked = false;
                 response.ContentType = "text/html; charset=UTF-8";
                 if (serverType == ServerType.Baidu)

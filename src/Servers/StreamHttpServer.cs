@@ -254,7 +254,7 @@ namespace Tallenia.Servers
                 // Also catches an empty file: with fileLength 0, every start position gets 416.
                 if (startPos >= fileLength)
                 {
-                    response.StatusCode = 416; // HttpStatusCode.RequestedRangeNotSatisfiable
+                    response.StatusCode = (int)HttpStatusCode.RequestedRangeNotSatisfiable;
                     response.ContentType = "text / plain";
                     response.AddHeader("Content-Range", "bytes 0-0/" + fileLength);
                     response.Close();
@@ -283,7 +283,7 @@ namespace Tallenia.Servers
                 }
                 else
                 {
-                    response.StatusCode = 206; // HttpStatusCode.PartialContent;
+                    response.StatusCode = (int)HttpStatusCode.PartialContent;
                 }
 
                 response.AddHeader("Content-Range", "bytes " + startPos + "-" + endPos + "/" + fileLength);
