@@ -145,12 +145,11 @@ namespace Tallenia.Servers
                 }
             }
         }
-        private void HandleRequest(object state)
+        private void HandleRequest(HttpListenerContext context)
         {
             String cred = "";
             try
             {
-                HttpListenerContext context = (HttpListenerContext)state;
                 HttpListenerResponse response = context.Response;
                 HttpListenerRequest request = context.Request;
                 if (request.RawUrl.Equals("/favicon.ico"))

@@ -189,11 +189,10 @@ namespace Tallenia.Servers
         /// Answers every request with the whole file, or with one byte range of it, written in
         /// chunks. Only a single "bytes=start-end" or "bytes=start-" range is parsed.
         /// </summary>
-        private void HandleRequest(object state)
+        private void HandleRequest(HttpListenerContext context)
         {
             try
             {
-                HttpListenerContext context = (HttpListenerContext)state;
                 System.Threading.Thread.CurrentThread.Name = "HandleRequest Thread";
 
                 HttpListenerResponse response = context.Response;
