@@ -86,7 +86,7 @@ namespace Tallenia.Utils
                 wp = WrapperHelper.GetWrapper(serverInfo.ServerID);
                 HashSet<String> visitedFolders = new HashSet<string>();
 
-                await wp.SearchContentsRecusiveAsync(startFolderMeta, key, visitedFolders, this);
+                await wp.SearchContentsRecursiveAsync(startFolderMeta, key, visitedFolders, this);
 
                 folderList.HideLoading();
                 return true;

@@ -670,7 +670,7 @@ namespace Tallenia.Wrappers
 		/// Found items are reported through the handler; the returned ResultType tells whether the
 		/// search ran.
 		/// </summary>
-		public override async Task<ResultType> SearchContentsRecusiveAsync(Metadata startFolder, String searchKey, HashSet<string> ignoreFolders, ISearchHandler searchHandler)
+		public override async Task<ResultType> SearchContentsRecursiveAsync(Metadata startFolder, String searchKey, HashSet<string> ignoreFolders, ISearchHandler searchHandler)
 		{
 			List<Metadata> metadatas = new List<Metadata>();
 			ResultType rt = await Task.Run(delegate

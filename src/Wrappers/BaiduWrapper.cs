@@ -764,7 +764,7 @@ namespace Tallenia.Wrappers
             return new ResultType(true);
         }
 
-        public async override Task<ResultType> SearchContentsRecusiveAsync(Metadata startFolder, string searchKey, HashSet<string> ignoreFolders, ISearchHandler searchHandler)
+        public async override Task<ResultType> SearchContentsRecursiveAsync(Metadata startFolder, string searchKey, HashSet<string> ignoreFolders, ISearchHandler searchHandler)
         {
             var metadatas = new List<Metadata>();
             ResultType rt = await Task.Run(() =>

@@ -181,7 +181,7 @@ namespace Tallenia.Wrappers
         /// <param name="ignoreFolders">folders to ignore</param>
         /// <param name="searchHandler">search callback</param>
         /// <returns>ResultType</returns>
-        public virtual async Task<ResultType> SearchContentsRecusiveAsync(Metadata startFolder, string searchKey, HashSet<string> ignoreFolders, ISearchHandler searchHandler)
+        public virtual async Task<ResultType> SearchContentsRecursiveAsync(Metadata startFolder, string searchKey, HashSet<string> ignoreFolders, ISearchHandler searchHandler)
         {
             // Search switches off the 100 s timeout because a long recursive walk is stopped by
             // the user through the handler, not by time.

@@ -703,7 +703,7 @@ namespace Tallenia.Wrappers
         /// ignoreFolders. It takes the first 200 results only, and each result has Parent null
         /// because search does not provide the folder chain.
         /// </summary>
-        public override async Task<ResultType> SearchContentsRecusiveAsync(Metadata startFolder, string searchKey, HashSet<string> ignoreFolders, ISearchHandler searchHandler)
+        public override async Task<ResultType> SearchContentsRecursiveAsync(Metadata startFolder, string searchKey, HashSet<string> ignoreFolders, ISearchHandler searchHandler)
         {
             BoxClient client = await api();
             if (client == null)

@@ -517,7 +517,7 @@ namespace Tallenia.Wrappers
         /// consulted here. Results arrive in pages of up to 1000 and go to the handler one page at
         /// a time.
         /// </summary>
-        public async override Task<ResultType> SearchContentsRecusiveAsync(Metadata startFolder, String searchKey, HashSet<String> ignoreFolders, ISearchHandler searchHandler)
+        public async override Task<ResultType> SearchContentsRecursiveAsync(Metadata startFolder, String searchKey, HashSet<String> ignoreFolders, ISearchHandler searchHandler)
         {
             var db = await api();
             if (db == null)

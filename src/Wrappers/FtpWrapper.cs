@@ -425,12 +425,12 @@ namespace Tallenia.Wrappers
         #endregion
 
         #region ------> Search
-        public override Task<ResultType> SearchContentsRecusiveAsync(Metadata startFolder, 
+        public override Task<ResultType> SearchContentsRecursiveAsync(Metadata startFolder, 
                                                                      string searchKey, 
                                                                      HashSet<string> ignoreFolders,
                                                                      ISearchHandler searchHandler)
         {
-            return base.SearchContentsRecusiveAsync(startFolder, searchKey, ignoreFolders, searchHandler);
+            return base.SearchContentsRecursiveAsync(startFolder, searchKey, ignoreFolders, searchHandler);
         }
         #endregion
 

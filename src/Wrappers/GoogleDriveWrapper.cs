@@ -576,7 +576,7 @@ namespace Tallenia.Wrappers
         /// words): startFolder and ignoreFolders are not used, and each result has Parent null. It
         /// runs without the 100 s timeout, as the user stops a search through the handler.
         /// </summary>
-        public override async Task<ResultType> SearchContentsRecusiveAsync(Metadata startFolder, string searchKey, HashSet<string> ignoreFolders, ISearchHandler searchHandler)
+        public override async Task<ResultType> SearchContentsRecursiveAsync(Metadata startFolder, string searchKey, HashSet<string> ignoreFolders, ISearchHandler searchHandler)
         {
             DriveService service = await api();
             if (service == null)

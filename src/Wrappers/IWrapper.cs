@@ -65,6 +65,6 @@ namespace Tallenia.Wrappers
         /// <summary>
         /// Folders listed in ignoreFolders are skipped during the recursive walk.
         /// </summary>
-        Task<ResultType> SearchContentsRecusiveAsync(Metadata startFolder, string searchKey, HashSet<string> ignoreFolders, ISearchHandler searchHandler);
+        Task<ResultType> SearchContentsRecursiveAsync(Metadata startFolder, string searchKey, HashSet<string> ignoreFolders, ISearchHandler searchHandler);
     }
 }

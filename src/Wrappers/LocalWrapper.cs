@@ -268,9 +268,9 @@ namespace Tallenia.Wrappers
             });
         }
 
-        public override Task<ResultType> SearchContentsRecusiveAsync(Metadata startFolder, string searchKey, HashSet<string> ignoreFolders, ISearchHandler searchHandler)
+        public override Task<ResultType> SearchContentsRecursiveAsync(Metadata startFolder, string searchKey, HashSet<string> ignoreFolders, ISearchHandler searchHandler)
         {
-            return base.SearchContentsRecusiveAsync(startFolder, searchKey, ignoreFolders, searchHandler);
+            return base.SearchContentsRecursiveAsync(startFolder, searchKey, ignoreFolders, searchHandler);
         }
 
         public override Task<ResultType> UploadLocalFileToServerFolderAsync(Metadata localFile, Metadata serverFolder, ProgressCallback progress)

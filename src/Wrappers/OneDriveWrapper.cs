@@ -672,7 +672,7 @@ namespace Tallenia.Wrappers
             }
         }
 
-        public async override Task<ResultType> SearchContentsRecusiveAsync(Metadata startFolder, string searchKey, HashSet<string> ignoreFolders, ISearchHandler searchHandler)
+        public async override Task<ResultType> SearchContentsRecursiveAsync(Metadata startFolder, string searchKey, HashSet<string> ignoreFolders, ISearchHandler searchHandler)
         {
             try
             {

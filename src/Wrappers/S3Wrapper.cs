@@ -1382,7 +1382,7 @@ namespace Tallenia.Wrappers
         /// The listing has no delimiter, so every key below the prefix comes back in flat pages.
         /// Each page is filtered and reported as it arrives; each result's Parent is its own folder.
         /// </summary>
-        public override async Task<ResultType> SearchContentsRecusiveAsync(Metadata startFolder, string searchKey,
+        public override async Task<ResultType> SearchContentsRecursiveAsync(Metadata startFolder, string searchKey,
                                                         HashSet<string> ignoreFolders, ISearchHandler searchHandler)
         {
             try

@@ -341,9 +341,9 @@ namespace Tallenia.Wrappers
             return resultType;
         }
 
-        public override Task<ResultType> SearchContentsRecusiveAsync(Metadata startFolder, string searchKey, HashSet<string> ignoreFolders, ISearchHandler searchHandler)
+        public override Task<ResultType> SearchContentsRecursiveAsync(Metadata startFolder, string searchKey, HashSet<string> ignoreFolders, ISearchHandler searchHandler)
         {
-            return base.SearchContentsRecusiveAsync(startFolder, searchKey, ignoreFolders, searchHandler);
+            return base.SearchContentsRecursiveAsync(startFolder, searchKey, ignoreFolders, searchHandler);
         }
 
         /// <summary>

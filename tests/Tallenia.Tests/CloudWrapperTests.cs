@@ -188,7 +188,7 @@ namespace Tallenia.Tests
             Assert.Equal("renamed.bin", moved.Name);
 
             NameSearch search = new NameSearch();
-            Assert.True((await wp.SearchContentsRecusiveAsync(root, "renamed", new HashSet<string>(), search)).Success);
+            Assert.True((await wp.SearchContentsRecursiveAsync(root, "renamed", new HashSet<string>(), search)).Success);
             Assert.Equal(moved.Path, search.Found.Single().Path, ignoreCase: true);
 
             Assert.True((await wp.DeleteFileOrFoldersAsync(new List<Metadata> { docs, sub })).Success);

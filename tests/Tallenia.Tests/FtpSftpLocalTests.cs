@@ -179,7 +179,7 @@ namespace Tallenia.Tests
             Assert.Equal(data, File.ReadAllBytes(Path.Combine(onDisk, "sub", "renamed.bin")));
 
             NameSearch search = new NameSearch { Key = "renamed" };
-            Assert.True((await wp.SearchContentsRecusiveAsync(work, "renamed", new HashSet<string>(), search)).Success);
+            Assert.True((await wp.SearchContentsRecursiveAsync(work, "renamed", new HashSet<string>(), search)).Success);
             Assert.Equal("sub", PathUtil.GetLastPathComponent(PathUtil.RemoveLastPathComponentUnix(Assert.Single(search.Found).Path)));
 
             Assert.True((await wp.DeleteFileOrFoldersAsync(new List<Metadata> { work })).Success);

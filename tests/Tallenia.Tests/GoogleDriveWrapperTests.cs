@@ -66,7 +66,7 @@ namespace Tallenia.Tests
             Assert.Equal(file.Path, (await List(wp, sub)).Single().Path);
 
             NameSearch search = new NameSearch();
-            Assert.True((await wp.SearchContentsRecusiveAsync(root, "DATA", new HashSet<string>(), search)).Success);
+            Assert.True((await wp.SearchContentsRecursiveAsync(root, "DATA", new HashSet<string>(), search)).Success);
             Assert.Equal(file.Path, search.Found.Single().Path);
 
             Assert.True((await wp.DeleteFileOrFoldersAsync(new List<Metadata> { top })).Success);

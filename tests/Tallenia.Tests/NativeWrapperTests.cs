@@ -263,7 +263,7 @@ namespace Tallenia.Tests
             Assert.Equal(data, File.ReadAllBytes(Path.Combine(onDisk, "sub", "renamed.bin")));
 
             NameSearch search = new NameSearch { Key = "renamed" };
-            Assert.True((await wp.SearchContentsRecusiveAsync(work, "renamed", new HashSet<string>(), search)).Success);
+            Assert.True((await wp.SearchContentsRecursiveAsync(work, "renamed", new HashSet<string>(), search)).Success);
             Assert.Equal("renamed.bin", Assert.Single(search.Found).Name);
 
             Assert.True((await wp.DeleteFileOrFoldersAsync(new List<Metadata> { work })).Success);
@@ -299,7 +299,7 @@ namespace Tallenia.Tests
             si.Props.Clear();
             IWrapper wp = WrapperHelper.GetWrapper(si);
             NameSearch search = new NameSearch { Key = "x" };
-            Assert.False((await wp.SearchContentsRecusiveAsync(wp.GetRootFolderMetadata(), "x", new HashSet<string>(), search)).Success);
+            Assert.False((await wp.SearchContentsRecursiveAsync(wp.GetRootFolderMetadata(), "x", new HashSet<string>(), search)).Success);
         }
 
         [Fact]

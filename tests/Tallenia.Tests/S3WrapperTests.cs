@@ -165,7 +165,7 @@ open(sys.argv[1], 'w').write(k['AccessKeyId'] + ' ' + k['SecretAccessKey'])
             Assert.True((await wp.CreateBlankFileAsync(folder, "hay.txt")).Success);
 
             NameSearch handler = new NameSearch();
-            Assert.True((await wp.SearchContentsRecusiveAsync(folder, "needle", new HashSet<string>(), handler)).Success);
+            Assert.True((await wp.SearchContentsRecursiveAsync(folder, "needle", new HashSet<string>(), handler)).Success);
             // The handler reports after an await: the search returns only once the report is done.
             Assert.True(handler.Found.Task.IsCompleted);
             Metadata found = (await handler.Found.Task).Single();

@@ -144,7 +144,7 @@ namespace Tallenia.Tests
             Assert.Equal(data, File.ReadAllBytes(Path.Combine(diskFolder, "renamed ü.bin")));
 
             NameSearch search = new NameSearch { Key = "ü" };
-            Assert.True((await wp.SearchContentsRecusiveAsync(root, "ü", new HashSet<string>(), search)).Success);
+            Assert.True((await wp.SearchContentsRecursiveAsync(root, "ü", new HashSet<string>(), search)).Success);
             Assert.Equal(new[] { "/top/renamed%20%C3%BC.bin", "/top/sub%20%C3%A4/renamed%20%C3%BC.bin" }, search.Found.Select(m => m.Path));
 
             Assert.True((await wp.DeleteFileOrFoldersAsync(new List<Metadata> { moved, folder })).Success);
