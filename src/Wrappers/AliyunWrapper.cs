@@ -301,8 +301,7 @@ namespace Tallenia.Wrappers
 				ProtocolType = ProtocolType.Aliyun,
 				ServerID = serverInfo.ServerID,
 			};
-			String? driveId = serverInfo.GetPropValue("ALIYUN_DRIVE_ID");
-			result.SharedDriveID = driveId;
+			result.SharedDriveID = serverInfo.GetPropValue("ALIYUN_DRIVE_ID");
 			return result;
 		}
 
@@ -617,7 +616,7 @@ namespace Tallenia.Wrappers
 					}
 					if (!File.Exists(localFile.Path))
 					{
-						rt = new ResultType(false, (Exception)new GenericException("File Not Exist:" + localFile.Path));
+						rt = new ResultType(false, new GenericException("File Not Exist:" + localFile.Path));
 						return;
 					}
 					long fileSize = new System.IO.FileInfo(localFile.Path).Length;
@@ -750,8 +749,7 @@ namespace Tallenia.Wrappers
 						rt = new ResultType(false, new GenericException(result.ErrorMessage));
 						return;
 					}
-					string url = result.StringValue;
-					rt = new ResultType(true, url);
+					rt = new ResultType(true, result.StringValue);
 				}
 				catch (Exception e)
 				{
