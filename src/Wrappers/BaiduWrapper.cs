@@ -35,10 +35,10 @@ namespace Tallenia.Wrappers
             {
                 double expireTime = si.GetDoublePropValue(GlobalConst.BAIDU_EXPIRE_TIME) ;
                 // The account's UserName is passed to the native config as its user name.
-                string?checkOutKey = si.UserName;
+                string? userName = si.UserName;
                 int vipType = si.GetIntPropValue(GlobalConst.BAIDU_VIP_TYPE);
                 this.nativecfg = new NativeLib.Config(accessToken,
-                    refreshToken, expireTime, vipType, checkOutKey);
+                    refreshToken, expireTime, vipType, userName);
             }
         }
 
@@ -77,10 +77,10 @@ namespace Tallenia.Wrappers
                     refreshToken = serverInfo.GetPropValue(GlobalConst.BAIDU_REFRESH_TOKEN);
                     expireTime = serverInfo.GetDoublePropValue(GlobalConst.BAIDU_EXPIRE_TIME);
                 }
-                var checkOutKey = this.serverInfo.UserName;
+                var userName = this.serverInfo.UserName;
                 int vipType = this.serverInfo.GetIntPropValue(GlobalConst.BAIDU_VIP_TYPE);
                 this.nativecfg = new NativeLib.Config(accessToken, refreshToken,
-                    expireTime, vipType, checkOutKey);
+                    expireTime, vipType, userName);
             }
         }
 
