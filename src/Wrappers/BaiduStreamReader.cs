@@ -14,16 +14,16 @@ namespace Tallenia.Wrappers
         /// constructing a new reader or calling Close on any instance empties it for all.
         /// </summary>
         private static readonly object oplock = new object();
-        private static byte[] bs;
+        private static byte[] contents;
         public BaiduStreamReader()
         {
-            bs = new byte[0];
+            contents = new byte[0];
         }
         public static void SetContents(string m3u8Content)
         {
             lock (oplock)
             {
-                bs = System.Text.Encoding.UTF8.GetBytes(m3u8Content);
+                contents = System.Text.Encoding.UTF8.GetBytes(m3u8Content);
             }
         }
         /// <summary>
@@ -33,7 +33,7 @@ namespace Tallenia.Wrappers
         {
             lock (oplock)
             {
-                bs = new byte[0];
+                contents = new byte[0];
             }
         }
         /// <summary>
@@ -47,15 +47,15 @@ namespace Tallenia.Wrappers
             lock (oplock)
             {
                 // A start at or past the end gives an empty array instead of throwing.
-                if (fromPos >= bs.Length)
+                if (fromPos >= contents.Length)
                 {
                     return new byte[0];
                 }
                 // Clamps the read to the bytes left: with 10 bytes, fromPos 8 and maxReadCount 5
                 // this returns 2 bytes.
-                int readCount = (int)Math.Min(bs.Length - fromPos, maxReadCount);
+                int readCount = (int)Math.Min(contents.Length - fromPos, maxReadCount);
                 byte[] ret = new byte[readCount];
-                Array.ConstrainedCopy(bs, (int)fromPos, ret, 0, readCount);
+                Array.ConstrainedCopy(contents, (int)fromPos, ret, 0, readCount);
                 return ret;
             }
         }
@@ -65,7 +65,7 @@ namespace Tallenia.Wrappers
         /// <returns>Total Length</returns>
         public long ContentLength()
         {
-            return bs.Length;
+            return contents.Length;
         }
     }
 }
