@@ -278,12 +278,11 @@ namespace Tallenia.Wrappers
                 // Creates an empty file by uploading a zero-length stream.
                 using (MemoryStream stream = new MemoryStream(new byte[0]))
                 {
-                    var rootRequest = new BoxFileRequest()
+                    BoxFileRequest request = new BoxFileRequest()
                     {
                         Name = newFileName,
                         Parent = new BoxRequestEntity() { Id = parentFolder.Path }
                     };
-                    BoxFileRequest request = rootRequest as BoxFileRequest;
 
                     file = await client.FilesManager.UploadAsync(request, stream);
                 }
@@ -309,12 +308,11 @@ namespace Tallenia.Wrappers
             }
             try
             {
-                var rootFolderRequest = new BoxFolderRequest()
+                BoxFolderRequest folderRequest = new BoxFolderRequest()
                 {
                     Name = newFolderName,
                     Parent = new BoxRequestEntity() { Id = parentFolder.Path }
                 };
-                BoxFolderRequest folderRequest = rootFolderRequest as BoxFolderRequest;
                 BoxFolder folder = await client.FoldersManager.CreateAsync(folderRequest);
                 if (string.IsNullOrWhiteSpace(folder.Id))
                 {
@@ -488,12 +486,11 @@ namespace Tallenia.Wrappers
                         // a chunked upload session, and only the session paths report progress.
                         if (totalLength <= 20 * 1048576L)
                         {
-                            var rootRequest = new BoxFileRequest()
+                            BoxFileRequest request = new BoxFileRequest()
                             {
                                 Name = localFile.Name,
                                 Parent = new BoxRequestEntity() { Id = serverFolder.Path }
                             };
-                            BoxFileRequest request = rootRequest as BoxFileRequest;
 
                             BoxFile remote = await client.FilesManager.UploadAsync(request, stream, new string[] { "id" });
                             objID = remote.Id;
@@ -530,8 +527,7 @@ namespace Tallenia.Wrappers
                                 ContentCreatedAt = cretDt,
                                 ContentModifiedAt = modifyDt
                             };
-                            var tmprst = await client.FilesManager.UpdateInformationAsync(update);
-                            var tmpid = tmprst?.Id;
+                            await client.FilesManager.UpdateInformationAsync(update);
                         }
                         catch { }
                     }
