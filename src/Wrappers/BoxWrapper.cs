@@ -60,10 +60,10 @@ namespace Tallenia.Wrappers
                 {
                     return false;
                 }
-                var obj = await client.Auth.AuthenticateAsync(code);
-                string acct = obj.AccessToken;
-                string reft = obj.RefreshToken;
-                int expin = obj.ExpiresIn;
+                var session = await client.Auth.AuthenticateAsync(code);
+                string accessToken = session.AccessToken;
+                string refreshToken = session.RefreshToken;
+                int expin = session.ExpiresIn;
                 // The expiry is stored as an absolute local time so that api() can later compute
                 // the seconds remaining. For example, ExpiresIn 3600 at 10:00 becomes 11:00, kept
                 // as Ticks.
@@ -93,13 +93,13 @@ namespace Tallenia.Wrappers
                 this.serverInfo.DisplayName = dispname;
 
                 this.serverInfo.ProtocolType = ProtocolType.Box;
-                if (!string.IsNullOrWhiteSpace(acct))
+                if (!string.IsNullOrWhiteSpace(accessToken))
                 {
-                    this.serverInfo.SetPropValue(GlobalConst.BOX_ACCESS_TOKEN, acct);
+                    this.serverInfo.SetPropValue(GlobalConst.BOX_ACCESS_TOKEN, accessToken);
                 }
-                if (!string.IsNullOrWhiteSpace(reft))
+                if (!string.IsNullOrWhiteSpace(refreshToken))
                 {
-                    this.serverInfo.SetPropValue(GlobalConst.BOX_REFRESH_TOKEN, reft);
+                    this.serverInfo.SetPropValue(GlobalConst.BOX_REFRESH_TOKEN, refreshToken);
                 }
                 if (expin > 0)
                 {
@@ -220,7 +220,7 @@ namespace Tallenia.Wrappers
                     {
                         tmp.IsDir = true;
                     }
-                    else if (item is BoxFile x)
+                    else if (item is BoxFile file)
                     {
                         tmp.IsDir = false;
                         if (item.Size.HasValue)
@@ -229,17 +229,17 @@ namespace Tallenia.Wrappers
                         }
                         // Prefers the content timestamps, which record when the file itself was
                         // made or edited. The Box item timestamps are the fallback.
-                        if (x.ContentModifiedAt.HasValue)
+                        if (file.ContentModifiedAt.HasValue)
                         {
-                            tmp.LastModifiedTime = x.ContentModifiedAt.Value;
+                            tmp.LastModifiedTime = file.ContentModifiedAt.Value;
                         }
                         else if (item.ModifiedAt.HasValue)
                         {
                             tmp.LastModifiedTime = item.ModifiedAt.Value;
                         }
-                        if (x.ContentCreatedAt.HasValue)
+                        if (file.ContentCreatedAt.HasValue)
                         {
-                            tmp.CreationTime = x.ContentCreatedAt.Value;
+                            tmp.CreationTime = file.ContentCreatedAt.Value;
                         }
                         else if (item.CreatedAt.HasValue)
                         {
@@ -719,24 +719,24 @@ namespace Tallenia.Wrappers
                     {
                         tmp.IsDir = true;
                     }
-                    else if (item is BoxFile x)
+                    else if (item is BoxFile file)
                     {
                         tmp.IsDir = false;
                         if (item.Size.HasValue)
                         {
                             tmp.FileSize = item.Size.Value;
                         }
-                        if (x.ContentModifiedAt.HasValue)
+                        if (file.ContentModifiedAt.HasValue)
                         {
-                            tmp.LastModifiedTime = x.ContentModifiedAt.Value;
+                            tmp.LastModifiedTime = file.ContentModifiedAt.Value;
                         }
                         else if (item.ModifiedAt.HasValue)
                         {
                             tmp.LastModifiedTime = item.ModifiedAt.Value;
                         }
-                        if (x.ContentCreatedAt.HasValue)
+                        if (file.ContentCreatedAt.HasValue)
                         {
-                            tmp.CreationTime = x.ContentCreatedAt.Value;
+                            tmp.CreationTime = file.ContentCreatedAt.Value;
                         }
                         else if (item.CreatedAt.HasValue)
                         {
