@@ -223,7 +223,7 @@ namespace Tallenia.Wrappers
 
                     list = await db.Files.ListFolderContinueAsync(list.Cursor);
                 }
-                return new ResultType(true, (object)metadatas);
+                return new ResultType(true, metadatas);
             }catch(Exception ex)
             {
                 Tallenia.Utils.CommonUtil.LogDebug(ex);
@@ -299,7 +299,7 @@ namespace Tallenia.Wrappers
                 meta.Parent = parentFolder;
                 meta.Name = newFolderName;
                 meta.Path = remotePath;
-                return new ResultType(true, (object)meta);
+                return new ResultType(true, meta);
             }catch(Exception ex)
             {
                 Tallenia.Utils.CommonUtil.LogDebug(ex);
@@ -346,7 +346,7 @@ namespace Tallenia.Wrappers
                     {
                         // The loop reads to the end of the stream; a read of 0 bytes ends it.
                         // The size in the metadata, which can be stale, only scales the progress.
-                        long total = (long)serverFile.FileSize;
+                        long total = serverFile.FileSize;
                         long finished = 0;
                         // Each read asks for at most 256 KB.
                         int buflen = 256 * 1024;
@@ -479,7 +479,7 @@ namespace Tallenia.Wrappers
                 // The item keeps its name, and only its parent changes.
                 String toPath = PathUtil.Combine(toParentPath, from.Name);
 
-                var move = await db.Files.MoveV2Async(from.Path, toPath);
+                await db.Files.MoveV2Async(from.Path, toPath);
                 return new ResultType(true);
             }
             catch (Exception ex)
@@ -502,7 +502,7 @@ namespace Tallenia.Wrappers
                 String dir = PathUtil.RemoveLastPathComponentUnix(from.Path);
                 String toPath = PathUtil.Combine(dir, to.Name);
 
-                var move = await db.Files.MoveV2Async(from.Path, toPath);
+                await db.Files.MoveV2Async(from.Path, toPath);
                 return new ResultType(true);
             }
             catch (Exception ex)
