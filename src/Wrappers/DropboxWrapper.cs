@@ -552,19 +552,19 @@ namespace Tallenia.Wrappers
                             return new ResultType(true);
                         }
                         Metadata meta = new Metadata();
-                        var item1 = item.Metadata;
-                        meta.Name = item1.Name;
-                        if (item1.IsFolder)
+                        var entry = item.Metadata;
+                        meta.Name = entry.Name;
+                        if (entry.IsFolder)
                         {
                             meta.IsDir = true;
                         }
-                        else if (item1.IsFile)
+                        else if (entry.IsFile)
                         {
                             meta.IsDir = false;
-                            meta.LastModifiedTime = item1.AsFile.ClientModified;
-                            meta.FileSize = (long)item1.AsFile.Size;
+                            meta.LastModifiedTime = entry.AsFile.ClientModified;
+                            meta.FileSize = (long)entry.AsFile.Size;
                         }
-                        meta.Path = item1.PathLower;
+                        meta.Path = entry.PathLower;
                         // Search results have no parent, because matches come from anywhere in the
                         // drive.
                         meta.Parent = null;
@@ -826,8 +826,8 @@ namespace Tallenia.Wrappers
                 // ServerID is cleared, so the save below tests an empty ID and passes true for
                 // that flag.
                 this.serverInfo.ServerID = null;
-                var at = result.AccessToken;
-                var rt = result.RefreshToken;
+                var accessToken = result.AccessToken;
+                var refreshToken = result.RefreshToken;
                 uid = result.Uid;
                 if (uid != null)
                 {
@@ -835,14 +835,14 @@ namespace Tallenia.Wrappers
                     this.serverInfo.DisplayName = uid;
                 }
 
-                if (at != null)
+                if (accessToken != null)
                 {
-                    this.serverInfo.SetPropValue(GlobalConst.DROPBOX_ACCESS_TOKEN, at);
+                    this.serverInfo.SetPropValue(GlobalConst.DROPBOX_ACCESS_TOKEN, accessToken);
                 }
 
                 if (result.RefreshToken != null)
                 {
-                    this.serverInfo.SetPropValue(GlobalConst.DROPBOX_REFRESH_TOKEN, rt);
+                    this.serverInfo.SetPropValue(GlobalConst.DROPBOX_REFRESH_TOKEN, refreshToken);
                 }
                 if (result.ExpiresAt != null)
                 {
