@@ -618,19 +618,19 @@ namespace Tallenia.Wrappers
     /// </summary>
     class GoogleDriveStreamReader : IContentStreamReader
     {
-        GoogleDriveWrapper wp;
-        Metadata m;
+        GoogleDriveWrapper wrapper;
+        Metadata meta;
         DriveService service;
 
         public GoogleDriveStreamReader(GoogleDriveWrapper wrapper, Metadata meta)
         {
-            this.wp = wrapper;
-            this.m = meta;
+            this.wrapper = wrapper;
+            this.meta = meta;
         }
 
         public long ContentLength()
         {
-            return m.FileSize;
+            return meta.FileSize;
         }
 
         public byte[] ReadSomeData(long fromPos, long maxReadCount)
@@ -639,7 +639,7 @@ namespace Tallenia.Wrappers
             {
                 if (service == null)
                 {
-                    service = wp.api().Result;
+                    service = wrapper.api().Result;
                     if (service == null)
                     {
                         return null;
@@ -647,7 +647,7 @@ namespace Tallenia.Wrappers
                 }
                 using (MemoryStream ms = new MemoryStream())
                 {
-                    IDownloadProgress result = service.Files.Get(m.Path).DownloadRange(ms, new RangeHeaderValue(fromPos, fromPos + maxReadCount - 1));
+                    IDownloadProgress result = service.Files.Get(meta.Path).DownloadRange(ms, new RangeHeaderValue(fromPos, fromPos + maxReadCount - 1));
                     if (result.Status != DownloadStatus.Completed)
                     {
                         CommonUtil.LogDebug(result.Exception?.Message);
