@@ -137,7 +137,6 @@ namespace Tallenia.Wrappers
         {
             Dictionary<string, object> auth_results = new Dictionary<string, object>();
             using HttpClient client = new HttpClient();
-            string endpoint = ACCESS_TOKEN_URL;
             FormUrlEncodedContent formEncoded = new FormUrlEncodedContent(new Dictionary<string, string>
             {
                 {"client_id", GlobalConst.ONEDRIVE_CLIENT_ID},
@@ -147,7 +146,7 @@ namespace Tallenia.Wrappers
                 {"grant_type", "authorization_code"},
             });
 
-            using (HttpResponseMessage response = await client.PostAsync(endpoint, formEncoded))
+            using (HttpResponseMessage response = await client.PostAsync(ACCESS_TOKEN_URL, formEncoded))
             {
                 auth_results = JsonConvert.DeserializeObject<Dictionary<string, object>>(await response.Content.ReadAsStringAsync());
             }
