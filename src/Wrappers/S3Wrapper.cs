@@ -36,19 +36,19 @@ namespace Tallenia.Wrappers
             try
             {
                 string host = serverInfo.Host;
-                string key = serverInfo.UserName;
-                string access = serverInfo.Password;
+                string accessKey = serverInfo.UserName;
+                string secretKey = serverInfo.Password;
 
-                if (IsCancellationRequested || CommonUtil.IsEmpty(host) || CommonUtil.IsEmpty(key) || CommonUtil.IsEmpty(access))
+                if (IsCancellationRequested || CommonUtil.IsEmpty(host) || CommonUtil.IsEmpty(accessKey) || CommonUtil.IsEmpty(secretKey))
                     return null;
 
-                credentials = new BasicAWSCredentials(key, access);
+                credentials = new BasicAWSCredentials(accessKey, secretKey);
 
                 //a host saved by an earlier bucket list attempt takes precedence
-                string unexpected_host = serverInfo.GetPropValue(GlobalConst.S3_HOST_LINK);
-                if (CommonUtil.IsNotEmpty(unexpected_host))
+                string savedHost = serverInfo.GetPropValue(GlobalConst.S3_HOST_LINK);
+                if (CommonUtil.IsNotEmpty(savedHost))
                 {
-                    initS3Client(unexpected_host);
+                    initS3Client(savedHost);
                     return _s3;
                 }
 
@@ -67,8 +67,8 @@ namespace Tallenia.Wrappers
                         {
                             // Paths look like "/bucket/key...", so element 1 of the split is the
                             // bucket name.
-                            string buck = meta.Path.Split('/')[1];
-                            region = await GetBucketRegion(buck);
+                            string bucket = meta.Path.Split('/')[1];
+                            region = await GetBucketRegion(bucket);
 
                             if (CommonUtil.IsEmpty(region))
                             {
