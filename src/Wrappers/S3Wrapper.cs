@@ -470,8 +470,8 @@ namespace Tallenia.Wrappers
             List<Metadata> contents = new List<Metadata>();
             try
             {
-                AmazonS3Client _s3 = await this.s3(folder);
-                if (_s3 == null)
+                AmazonS3Client client = await this.s3(folder);
+                if (client == null)
                 {
                     return new ResultType(false);
                 }
@@ -481,7 +481,7 @@ namespace Tallenia.Wrappers
                     ListBucketsResponse lbresp = null;
                     try
                     {
-                        lbresp = await _s3.ListBucketsAsync(this.CancelToken);
+                        lbresp = await client.ListBucketsAsync(this.CancelToken);
                     }
                     catch (Exception)
                     {
@@ -525,7 +525,7 @@ namespace Tallenia.Wrappers
                     ListObjectsV2Response output = null;
                     try
                     {
-                        output = await _s3.ListObjectsV2Async(request, this.CancelToken);
+                        output = await client.ListObjectsV2Async(request, this.CancelToken);
                     }
                     catch (Exception)
                     {
@@ -549,7 +549,7 @@ namespace Tallenia.Wrappers
 
                             // Errors on later pages are not caught here. They go to the outer
                             // catch and fail the whole listing.
-                            output = await _s3.ListObjectsV2Async(request, this.CancelToken);
+                            output = await client.ListObjectsV2Async(request, this.CancelToken);
                             contents.AddRange(UnpackListResponse(output, bucket, folder, folder.S3Region));
                         }
                     }
@@ -573,8 +573,8 @@ namespace Tallenia.Wrappers
         {
             try
             {
-                AmazonS3Client _s3 = await this.s3(parentFolder);
-                if (_s3 == null)
+                AmazonS3Client client = await this.s3(parentFolder);
+                if (client == null)
                 {
                     return new ResultType(false);
                 }
@@ -591,7 +591,7 @@ namespace Tallenia.Wrappers
                 req.BucketName = bucket;
                 req.Key = key;
 
-                await _s3.PutObjectAsync(req, this.CancelToken);
+                await client.PutObjectAsync(req, this.CancelToken);
 
                 return new ResultType(true);
             } catch (Exception ex)
@@ -606,8 +606,8 @@ namespace Tallenia.Wrappers
         {
             try
             {
-                AmazonS3Client _s3 = await this.s3(parentFolder);
-                if (_s3 == null)
+                AmazonS3Client client = await this.s3(parentFolder);
+                if (client == null)
                 {
                     return new ResultType(false);
                 }
@@ -622,7 +622,7 @@ namespace Tallenia.Wrappers
                 PutObjectRequest req = new PutObjectRequest();
                 req.BucketName = bucket;
                 req.Key = key;
-                await _s3.PutObjectAsync(req, this.CancelToken);
+                await client.PutObjectAsync(req, this.CancelToken);
 
                 string np = parentFolder.Path + newFolderName + GlobalConst.URL_STRING_SEPARATOR;
                 Metadata newf = parentFolder.Clone() as Metadata;
@@ -641,8 +641,8 @@ namespace Tallenia.Wrappers
 
         public override async Task<ResultType> DownloadServerFileToLocalFileAsync(Metadata serverFile, Metadata localFile, ProgressCallback progress)
         {
-            AmazonS3Client _s3 = await this.s3(serverFile);
-            if (_s3 == null)
+            AmazonS3Client client = await this.s3(serverFile);
+            if (client == null)
             {
                 return new ResultType(false);
             }
@@ -657,7 +657,7 @@ namespace Tallenia.Wrappers
                 request.BucketName = bucket;
                 request.Key = key;
 
-                GetObjectResponse response = await _s3.GetObjectAsync(request, this.CancelToken);
+                GetObjectResponse response = await client.GetObjectAsync(request, this.CancelToken);
 
                 // The old file is deleted first, because File.OpenWrite doesn't truncate. A
                 // shorter download would otherwise leave stale bytes at the end.
@@ -724,8 +724,8 @@ namespace Tallenia.Wrappers
                     return new ResultType(false);
                 }
 
-                AmazonS3Client _s3 = await this.s3(serverFolder);
-                if (_s3 == null)
+                AmazonS3Client client = await this.s3(serverFolder);
+                if (client == null)
                 {
                     return new ResultType(false);
                 }
@@ -750,7 +750,7 @@ namespace Tallenia.Wrappers
                     req.BucketName = bucket;
                     req.Key = newfilekey;
 
-                    await _s3.PutObjectAsync(req, this.CancelToken);
+                    await client.PutObjectAsync(req, this.CancelToken);
 
                     return new ResultType(true, newf);
                 }
@@ -759,7 +759,7 @@ namespace Tallenia.Wrappers
                 initreq.BucketName = bucket;
                 initreq.Key = newfilekey;
 
-                InitiateMultipartUploadResponse initresponse = await _s3.InitiateMultipartUploadAsync(initreq, this.CancelToken);
+                InitiateMultipartUploadResponse initresponse = await client.InitiateMultipartUploadAsync(initreq, this.CancelToken);
                 string uploadId = initresponse.UploadId;
 
                 long partSize = 0;
@@ -811,7 +811,7 @@ namespace Tallenia.Wrappers
                         partreq.FilePath = localFile.Path;
                         partreq.Key = newfilekey;
 
-                        var part = await _s3.UploadPartAsync(partreq, this.CancelToken);
+                        var part = await client.UploadPartAsync(partreq, this.CancelToken);
 
                         // The part numbers and ETags collected here must all reach the complete
                         // request, in order, for the server to assemble the object.
@@ -858,7 +858,7 @@ namespace Tallenia.Wrappers
                         abortreq.Key = newfilekey;
                         abortreq.UploadId = uploadId;
 
-                        await _s3.AbortMultipartUploadAsync(abortreq, this.CancelToken);
+                        await client.AbortMultipartUploadAsync(abortreq, this.CancelToken);
                     }
                     catch (Exception)
                     {
@@ -873,7 +873,7 @@ namespace Tallenia.Wrappers
                     compreq.Key = newfilekey;
                     compreq.PartETags = partETags;
 
-                    await _s3.CompleteMultipartUploadAsync(compreq, this.CancelToken);
+                    await client.CompleteMultipartUploadAsync(compreq, this.CancelToken);
                 }
 
                 return new ResultType(true, newf);
@@ -904,8 +904,8 @@ namespace Tallenia.Wrappers
             {
                 try
                 {
-                    AmazonS3Client _s3 = await this.s3(meta);
-                    if (_s3 == null)
+                    AmazonS3Client client = await this.s3(meta);
+                    if (client == null)
                     {
                         return new ResultType(false);
                     }
@@ -921,9 +921,9 @@ namespace Tallenia.Wrappers
                     // makes no request.
                     req.Expires = DateTime.Now.AddDays(1);
                     // The link takes the scheme of the endpoint the client talks to (http or https).
-                    req.Protocol = _s3.Config.ServiceURL.StartsWith("http:", StringComparison.OrdinalIgnoreCase) ? Protocol.HTTP : Protocol.HTTPS;
+                    req.Protocol = client.Config.ServiceURL.StartsWith("http:", StringComparison.OrdinalIgnoreCase) ? Protocol.HTTP : Protocol.HTTPS;
 
-                    string url = _s3.GetPreSignedURL(req);
+                    string url = client.GetPreSignedURL(req);
 
                     return new ResultType(true, url);
                 }
@@ -982,8 +982,8 @@ namespace Tallenia.Wrappers
                     return false;
                 }
 
-                AmazonS3Client _s3 = await this.s3(folder);
-                if (null == _s3)
+                AmazonS3Client client = await this.s3(folder);
+                if (null == client)
                 {
                     return false;
                 }
@@ -996,7 +996,7 @@ namespace Tallenia.Wrappers
                 request.BucketName = bucket;
                 request.Key = key;
 
-                await _s3.DeleteObjectAsync(request, this.CancelToken);
+                await client.DeleteObjectAsync(request, this.CancelToken);
 
                 return true;
             } catch (Exception ex)
@@ -1020,8 +1020,8 @@ namespace Tallenia.Wrappers
             {
                 if (IsCancellationRequested) return false;
 
-                AmazonS3Client _s3 = await this.s3(files[0]);
-                if (null == _s3)
+                AmazonS3Client client = await this.s3(files[0]);
+                if (null == client)
                 {
                     return false;
                 }
@@ -1041,7 +1041,7 @@ namespace Tallenia.Wrappers
                     if (request.Objects.Count == 1000 && i + 1 < files.Count)
                     {
                         if (IsCancellationRequested) return false;
-                        await _s3.DeleteObjectsAsync(request);
+                        await client.DeleteObjectsAsync(request);
                         request = new DeleteObjectsRequest();
                         request.BucketName = bucket;
                     }
@@ -1049,7 +1049,7 @@ namespace Tallenia.Wrappers
 
                 if (IsCancellationRequested) return false;
 
-                await _s3.DeleteObjectsAsync(request);
+                await client.DeleteObjectsAsync(request);
 
                 return true;
             } catch (Exception ex)
@@ -1101,8 +1101,8 @@ namespace Tallenia.Wrappers
 
             try
             {
-                AmazonS3Client _s3 = await this.s3(fromMeta);
-                if (_s3 == null)
+                AmazonS3Client client = await this.s3(fromMeta);
+                if (client == null)
                 {
                     return false;
                 }
@@ -1121,7 +1121,7 @@ namespace Tallenia.Wrappers
                 request.DestinationBucket = to_bucket;
                 request.DestinationKey = to_key;
 
-                await _s3.CopyObjectAsync(request, this.CancelToken);
+                await client.CopyObjectAsync(request, this.CancelToken);
 
             }
             catch (Exception ex)
@@ -1148,8 +1148,8 @@ namespace Tallenia.Wrappers
             
             try
             {
-                AmazonS3Client _s3 = await this.s3(fromMeta);
-                if (_s3 == null)
+                AmazonS3Client client = await this.s3(fromMeta);
+                if (client == null)
                 {
                     return false;
                 }
@@ -1172,7 +1172,7 @@ namespace Tallenia.Wrappers
                 // marker object. That failure is ignored so the contents are still copied.
                 try
                 {
-                    await _s3.CopyObjectAsync(request, this.CancelToken);
+                    await client.CopyObjectAsync(request, this.CancelToken);
                 }
                 catch (Exception)
                 {
@@ -1411,8 +1411,8 @@ namespace Tallenia.Wrappers
                 }
                 s3region = startFolder.S3Region;
 
-                AmazonS3Client _s3 = await this.s3(startFolder);
-                if (_s3 == null)
+                AmazonS3Client client = await this.s3(startFolder);
+                if (client == null)
                 {
                     return new ResultType(false);
                 }
@@ -1421,7 +1421,7 @@ namespace Tallenia.Wrappers
                 request.BucketName = bucket;
                 request.Prefix = key;
 
-                ListObjectsV2Response output = await _s3.ListObjectsV2Async(request, this.CancelToken);
+                ListObjectsV2Response output = await client.ListObjectsV2Async(request, this.CancelToken);
                 List<Metadata> unpacked = UnpackListResponse(output, bucket, null, s3region);
                 
                 await SearchResultCallback(searchKey, unpacked, ignoreFolders, searchHandler);
@@ -1440,7 +1440,7 @@ namespace Tallenia.Wrappers
                     request.Prefix = key;
                     request.ContinuationToken = output.NextContinuationToken;
 
-                    output = await _s3.ListObjectsV2Async(request,  this.CancelToken);
+                    output = await client.ListObjectsV2Async(request,  this.CancelToken);
                     unpacked = UnpackListResponse(output, bucket, null, s3region);
 
                     await SearchResultCallback(searchKey, unpacked, ignoreFolders, searchHandler);
