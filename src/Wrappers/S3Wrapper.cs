@@ -534,8 +534,7 @@ namespace Tallenia.Wrappers
 
                     if (output != null)
                     {
-                        List<Metadata> pull = UnpackListResponse(output, bucket, folder, folder.S3Region);
-                        contents.AddRange(pull);
+                        contents.AddRange(UnpackListResponse(output, bucket, folder, folder.S3Region));
 
                         // Listing returns a limited number of keys per page. Every continuation
                         // page is read until the listing is no longer truncated.
@@ -624,10 +623,9 @@ namespace Tallenia.Wrappers
                 req.Key = key;
                 await client.PutObjectAsync(req, this.CancelToken);
 
-                string np = parentFolder.Path + newFolderName + GlobalConst.URL_STRING_SEPARATOR;
                 Metadata newf = parentFolder.Clone() as Metadata;
                 newf.Parent = parentFolder;
-                newf.Path = np;
+                newf.Path = parentFolder.Path + newFolderName + GlobalConst.URL_STRING_SEPARATOR;
                 newf.Name = newFolderName;
 
                 return new ResultType(true, newf);
@@ -1299,8 +1297,7 @@ namespace Tallenia.Wrappers
             {
                 if (IsCancellationRequested) return new ResultType(false);
 
-                string tp = PathUtil.Combine(PathUtil.RemoveLastPathComponentUnix(from.Path), toMeta.Name);
-                toMeta.Path = tp;
+                toMeta.Path = PathUtil.Combine(PathUtil.RemoveLastPathComponentUnix(from.Path), toMeta.Name);
                 toMeta.IsDir = from.IsDir;
 
                 if (from.IsDir)
