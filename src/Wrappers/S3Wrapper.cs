@@ -774,7 +774,7 @@ namespace Tallenia.Wrappers
                 }
 
                 bool failed = false;
-                long lastUpdateMillTick = 0;
+                long lastProgressTick = 0;
                 List<PartETag> partETags = new List<PartETag>();
                 long finished = 0;
 
@@ -821,9 +821,9 @@ namespace Tallenia.Wrappers
                             long ctick = DateTime.Now.Ticks;
                             // Ticks are 100 ns units, so 1000 ticks is 0.1 ms. In practice
                             // progress is reported after nearly every part.
-                            if (ctick - lastUpdateMillTick > 1000)
+                            if (ctick - lastProgressTick > 1000)
                             {
-                                lastUpdateMillTick = ctick;
+                                lastProgressTick = ctick;
 
                                 if (!this.IsCancellationRequested)
                                 {
