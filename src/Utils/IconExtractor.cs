@@ -15,7 +15,7 @@ namespace Tallenia.Utils
             Icon icon;
             if (meta.IsDir)
             {
-                icon = SystemIcons.GetStockIcon(StockIconId.Folder, StockIconOptions.LinkOverlay & 0);
+                icon = SystemIcons.GetStockIcon(StockIconId.Folder, StockIconOptions.Default);
             }
             else
             {
