@@ -71,7 +71,7 @@ namespace Tallenia
             // An invalid or empty saved culture name throws; the default culture is then kept and
             // the error is only logged.
             try {
-                System.Globalization.CultureInfo.CurrentUICulture = System.Globalization.CultureInfo.GetCultureInfo((string)Properties.Settings.Default.LanguageCultureString);
+                System.Globalization.CultureInfo.CurrentUICulture = System.Globalization.CultureInfo.GetCultureInfo(Properties.Settings.Default.LanguageCultureString);
             } catch (Exception ex) {
                 CommonUtil.LogDebug(ex);
             }
@@ -180,10 +180,10 @@ namespace Tallenia
             // The primary panel starts active so keyboard commands target it until the user
             // focuses the other.
             primaryFolderListPage.Active = true;
-            PrimaryFrame.Content = (object)primaryFolderListPage;
+            PrimaryFrame.Content = primaryFolderListPage;
 
             secondaryFolderListPage = new FolderListPage(localServerInfo, rootFolderMetadata);
-            SecondaryFrame.Content = (object)secondaryFolderListPage;
+            SecondaryFrame.Content = secondaryFolderListPage;
 
             RefreshAccountDisplay();
             await AccountUtil.ValidateAccountStatus();

@@ -409,7 +409,7 @@ namespace Tallenia.DAO
                             // favourite gets sort 0.
                             if (!sortIDReader.IsDBNull(0))
                             {
-                                favorite.SortID = (int)sortIDReader.GetInt32(0) + 1;
+                                favorite.SortID = sortIDReader.GetInt32(0) + 1;
                             }
                         }
                     }

@@ -194,7 +194,7 @@ public class ThumbnailUtil
             var offset = 0;
             while (true)
             {
-                var arr = sharedstreamreader.ReadSomeData(offset, (int)length);
+                var arr = sharedstreamreader.ReadSomeData(offset, length);
                 if (arr == null || arr.Length == 0) break;
                 localstream.Write(arr, 0, arr.Length);
                 offset = offset + arr.Length;

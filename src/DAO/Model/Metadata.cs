@@ -35,7 +35,7 @@ namespace Tallenia.DAO.Model
                 {
                     return Name;
                 }
-                string name = Name as string;
+                string name = Name;
                 int lastPoint = name.LastIndexOf(".");
                 if (lastPoint > 0)
                 {

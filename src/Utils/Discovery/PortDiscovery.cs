@@ -133,7 +133,7 @@ namespace Tallenia.Utils.Discovery
                                     // Can block for seconds while the NetBIOS cache is read,
                                     // holding up later results.
                                     info.ComputerName = LookupServerName(ip);
-                                    info.Port = (ushort)port;
+                                    info.Port = port;
                                     // A new list per host, since the dispatched callback runs
                                     // later on the UI thread.
                                     List<DiscoveryInfo> founds = new List<DiscoveryInfo>();
