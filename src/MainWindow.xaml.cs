@@ -374,7 +374,7 @@ namespace Tallenia
             }
 
             GroupInfo favGroup = new GroupInfo();
-            favGroup.GroupID = "Favorites";
+            favGroup.GroupID = GroupInfo.FAVORITES_GROUP_ID;
             favGroup.GroupName = Tallenia.Utils.LocalizationUtil.GetString("favorites");
             favGroup.Items = favGroupItems;
 
@@ -387,7 +387,7 @@ namespace Tallenia
             }
 
             GroupInfo localGroup = new GroupInfo();
-            localGroup.GroupID = "Local";
+            localGroup.GroupID = GroupInfo.LOCAL_GROUP_ID;
             localGroup.GroupName = Tallenia.Utils.LocalizationUtil.GetString("connection_list_local_group");
             localGroup.Items = localGroupItems;
 
@@ -400,7 +400,7 @@ namespace Tallenia
             }
 
             GroupInfo conectionGroup = new GroupInfo();
-            conectionGroup.GroupID = "Connections";
+            conectionGroup.GroupID = GroupInfo.CONNECTIONS_GROUP_ID;
             conectionGroup.GroupName = Tallenia.Utils.LocalizationUtil.GetString("serverlist_connections");
             conectionGroup.Items = remoteGroupItems;
 
@@ -826,7 +826,7 @@ namespace Tallenia
 
             if (item.DataContext is GroupInfo) {
                 GroupInfo groupInfo = item.DataContext as GroupInfo;
-                if (groupInfo.GroupID.Equals("Favorites")) {
+                if (groupInfo.GroupID.Equals(GroupInfo.FAVORITES_GROUP_ID)) {
                     SolidColorBrush mouseOverBrush = this.FindResource("MouseOverBGColorBrush") as SolidColorBrush;
                     if (mouseOverBrush != null) {
                         // Comparing before assigning avoids resetting the brush on every DragOver

@@ -83,7 +83,7 @@ namespace Tallenia.Pikcer
       }
       // 创建本地磁盘分组
       GroupInfo localDrivesGroup = new GroupInfo();
-      localDrivesGroup.GroupID = "Local";
+      localDrivesGroup.GroupID = GroupInfo.LOCAL_GROUP_ID;
       localDrivesGroup.GroupName = LocalizationUtil.GetString("connection_list_local_group");
       localDrivesGroup.Items = localDriveGroupItems;
 
@@ -99,7 +99,7 @@ namespace Tallenia.Pikcer
         remoteServerGroupItems.Add(new GroupItem(si));
       }
       GroupInfo remoteServerGroup = new GroupInfo();
-      remoteServerGroup.GroupID = "Connections";
+      remoteServerGroup.GroupID = GroupInfo.CONNECTIONS_GROUP_ID;
       remoteServerGroup.GroupName = LocalizationUtil.GetString("serverlist_connections");
       remoteServerGroup.Items = remoteServerGroupItems;
 
