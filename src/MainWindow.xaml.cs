@@ -151,7 +151,7 @@ namespace Tallenia
         {
             BindingCommands();
 
-            if (Properties.Settings.Default.AppBarStyle == 0) {
+            if (Properties.Settings.Default.AppBarStyle == (int)AppBarStyle.IconAndText) {
                 CommandBar.DefaultLabelPosition = CommandBarDefaultLabelPosition.Bottom;
                 IconAndTextMenuItem.IsChecked = true;
             } else {
@@ -763,7 +763,7 @@ namespace Tallenia
         private void IconAndTextMenuItem_Click(object sender, RoutedEventArgs e)
         {
             CommandBar.DefaultLabelPosition = CommandBarDefaultLabelPosition.Bottom;
-            Properties.Settings.Default.AppBarStyle = 0;
+            Properties.Settings.Default.AppBarStyle = (int)AppBarStyle.IconAndText;
             Properties.Settings.Default.Save();
 
             IconAndTextMenuItem.IsChecked = true;
@@ -773,7 +773,7 @@ namespace Tallenia
         private void IconOnlyMenuItem_Click(object sender, RoutedEventArgs e)
         {
             CommandBar.DefaultLabelPosition = CommandBarDefaultLabelPosition.Collapsed;
-            Properties.Settings.Default.AppBarStyle = 1;
+            Properties.Settings.Default.AppBarStyle = (int)AppBarStyle.IconOnly;
             Properties.Settings.Default.Save();
 
             IconAndTextMenuItem.IsChecked = false;
