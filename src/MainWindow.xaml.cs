@@ -855,9 +855,9 @@ namespace Tallenia
                     }
 
                     desc = LocalizationUtil.GetString("folder_list_sort_to_here");
-                } else if (data.GetDataPresent("DATAOBJ_METADATAS", false)) {
-                    ServerInfo serverInfo = data.GetData("DATAOBJ_SERVER_INFO") as ServerInfo;
-                    List<Metadata> metadatas = data.GetData("DATAOBJ_METADATAS") as List<Metadata>;
+                } else if (data.GetDataPresent(FileTransferClipboard.DATAOBJ_METADATAS, false)) {
+                    ServerInfo serverInfo = data.GetData(FileTransferClipboard.DATAOBJ_SERVER_INFO) as ServerInfo;
+                    List<Metadata> metadatas = data.GetData(FileTransferClipboard.DATAOBJ_METADATAS) as List<Metadata>;
                     bool isDir = false;
                     // Only a drag of exactly one folder can be added as a favorite; multiple items
                     // or a file fall through to move/copy only.
@@ -956,9 +956,9 @@ namespace Tallenia
             IDataObject data = e.Data;
 
             if (item.DataContext is GroupInfo) {
-                if (data.GetDataPresent("DATAOBJ_METADATAS", false)) {
-                    ServerInfo serverInfo = data.GetData("DATAOBJ_SERVER_INFO") as ServerInfo;
-                    List<Metadata> metadatas = data.GetData("DATAOBJ_METADATAS") as List<Metadata>;
+                if (data.GetDataPresent(FileTransferClipboard.DATAOBJ_METADATAS, false)) {
+                    ServerInfo serverInfo = data.GetData(FileTransferClipboard.DATAOBJ_SERVER_INFO) as ServerInfo;
+                    List<Metadata> metadatas = data.GetData(FileTransferClipboard.DATAOBJ_METADATAS) as List<Metadata>;
                     // Only the first dragged item is considered; the rest of a multi-selection is
                     // ignored here.
                     if (metadatas.Count > 0) {
@@ -986,9 +986,9 @@ namespace Tallenia
                 // hint shown.
                 double actualHeightDiff = Math.Abs(item.ActualHeight - point.Y);
 
-                if (data.GetDataPresent("DATAOBJ_METADATAS", false)) {
-                    ServerInfo serverInfo = data.GetData("DATAOBJ_SERVER_INFO") as ServerInfo;
-                    List<Metadata> metadatas = data.GetData("DATAOBJ_METADATAS") as List<Metadata>;
+                if (data.GetDataPresent(FileTransferClipboard.DATAOBJ_METADATAS, false)) {
+                    ServerInfo serverInfo = data.GetData(FileTransferClipboard.DATAOBJ_SERVER_INFO) as ServerInfo;
+                    List<Metadata> metadatas = data.GetData(FileTransferClipboard.DATAOBJ_METADATAS) as List<Metadata>;
 
                     if (actualHeightDiff < 10) {
                         if (clickedGroupItem.Favorite != null) {
@@ -1041,7 +1041,7 @@ namespace Tallenia
                             if (newMetadatas.Count > 0) {
                                 // The callback comes from the drag source; it can be absent, in
                                 // which case the cast yields null.
-                                Action<bool> callback = data.GetData("DATAOBJ_CALLBACK") as Action<bool>;
+                                Action<bool> callback = data.GetData(FileTransferClipboard.DATAOBJ_CALLBACK) as Action<bool>;
                                 FileTransferUtil.HandleInternalFileDrop(newMetadatas, serverInfo, callback, favoriteMetadata, favoriteServerInfo, null);
                                 ShowFileTransferWindow();
                             }

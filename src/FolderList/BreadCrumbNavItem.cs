@@ -106,12 +106,12 @@ namespace Tallenia.FolderList
             IDataObject dataObj = e.Data;
             bool taskAdded = false;
 
-            if (dataObj.GetDataPresent("DATAOBJ_METADATAS", false))
+            if (dataObj.GetDataPresent(FileTransferClipboard.DATAOBJ_METADATAS, false))
             {
                 // Drag from internal file list to this item
-                ServerInfo sourceServerInfo = dataObj.GetData("DATAOBJ_SERVER_INFO") as ServerInfo;
-                var fromList = dataObj.GetData("DATAOBJ_METADATAS") as List<Metadata>;
-                Action<bool> callback = dataObj.GetData("DATAOBJ_CALLBACK") as Action<bool>;
+                ServerInfo sourceServerInfo = dataObj.GetData(FileTransferClipboard.DATAOBJ_SERVER_INFO) as ServerInfo;
+                var fromList = dataObj.GetData(FileTransferClipboard.DATAOBJ_METADATAS) as List<Metadata>;
+                Action<bool> callback = dataObj.GetData(FileTransferClipboard.DATAOBJ_CALLBACK) as Action<bool>;
                 if (fromList.Count > 0)
                 {
                     FileTransferUtil.HandleInternalFileDrop(fromList, sourceServerInfo, callback, metadata, serverInfo, null);
