@@ -328,9 +328,7 @@ namespace Tallenia.DAO.Model
             metadata.Path = filePath;
             metadata.IsDir = isDir;
             metadata.ProtocolType = ProtocolType.Local;
-            // This is the same value as ServerInfo.LocalServerID. MatchLocalPath compares against
-            // that field.
-            metadata.ServerID = "LOCAL";
+            metadata.ServerID = ServerInfo.LocalServerID;
             if (!isDir)
             {
                 System.IO.FileInfo fileInfo = new System.IO.FileInfo(filePath);
