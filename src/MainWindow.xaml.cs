@@ -399,10 +399,10 @@ namespace Tallenia
                 }
             }
 
-            GroupInfo conectionGroup = new GroupInfo();
-            conectionGroup.GroupID = GroupInfo.CONNECTIONS_GROUP_ID;
-            conectionGroup.GroupName = Tallenia.Utils.LocalizationUtil.GetString("serverlist_connections");
-            conectionGroup.Items = remoteGroupItems;
+            GroupInfo connectionGroup = new GroupInfo();
+            connectionGroup.GroupID = GroupInfo.CONNECTIONS_GROUP_ID;
+            connectionGroup.GroupName = Tallenia.Utils.LocalizationUtil.GetString("serverlist_connections");
+            connectionGroup.Items = remoteGroupItems;
 
             List<GroupInfo> groups = new List<GroupInfo>();
             if (favGroupItems.Count > 0) {
@@ -412,7 +412,7 @@ namespace Tallenia
             groups.Add(localGroup);
 
             if (remoteGroupItems.Count > 0) {
-                groups.Add(conectionGroup);
+                groups.Add(connectionGroup);
             }
 
             ConnectionTreeView.ItemsSource = groups;
@@ -534,13 +534,13 @@ namespace Tallenia
         private void ConnectionContextMenu_Share(object sender, RoutedEventArgs e)
         {
             
-            QrcodeShowWindow sheert = new QrcodeShowWindow();
-            sheert.Owner = this;
-            sheert.qrcodeShowType = QrcodeShowWindow.QrcodeShowType.Share;
+            QrcodeShowWindow shareWindow = new QrcodeShowWindow();
+            shareWindow.Owner = this;
+            shareWindow.qrcodeShowType = QrcodeShowWindow.QrcodeShowType.Share;
             ServerInfo? serverInfo = rightClickGroupItem.ServerInfo;
-            sheert.connectionServerInfo = serverInfo;
+            shareWindow.connectionServerInfo = serverInfo;
 
-            sheert.ShowDialog();
+            shareWindow.ShowDialog();
         }
 
         private void ConnectionContextMenu_Delete(object sender, RoutedEventArgs e)
@@ -558,8 +558,8 @@ namespace Tallenia
                     dao.DeleteServerInfo(serverInfo);
 
                     if (serverInfo.ProtocolType == ProtocolType.GoogleDrive) {
-                        GoogleDriveWrapper gdiveWrapper = new GoogleDriveWrapper(serverInfo);
-                        gdiveWrapper.Logout();
+                        GoogleDriveWrapper googleDriveWrapper = new GoogleDriveWrapper(serverInfo);
+                        googleDriveWrapper.Logout();
                     }
 
                     ThreadUtil.RunOnBackgroundThread(async () => {
@@ -1287,10 +1287,10 @@ namespace Tallenia
                         downloadProgressDialog.Owner = Window.GetWindow(this);
                         // Progress arrives off the UI thread, so the dialog update is posted to
                         // the dispatcher.
-                        Task<ResultType> downloadTask = wrapper.DownloadServerFileToLocalFileAsync(metadata, localCacheMetadata, delegate (long fi, long total)
+                        Task<ResultType> downloadTask = wrapper.DownloadServerFileToLocalFileAsync(metadata, localCacheMetadata, delegate (long finished, long total)
                         {
                             this.Dispatcher.InvokeAsync(() => {
-                                downloadProgressDialog.UpdateProgress(fi, total);
+                                downloadProgressDialog.UpdateProgress(finished, total);
                             }, DispatcherPriority.Normal);
                         });
 
