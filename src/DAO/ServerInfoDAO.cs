@@ -109,17 +109,17 @@ namespace Tallenia.DAO
                                  s.LocalDriveRootPath = driveInfo.RootDirectory.FullName;
                                  drivers.Add(s);
                              }
-                             catch (Exception e0)
+                             catch (Exception ex)
                              {
-                                 CommonUtil.LogDebug(e0);
+                                 CommonUtil.LogDebug(ex);
                              }
                          }
                      }
 
                  }
-                 catch (Exception e1)
+                 catch (Exception ex)
                  {
-                     CommonUtil.LogDebug(e1);
+                     CommonUtil.LogDebug(ex);
                  }
                  return drivers;
              });
@@ -406,32 +406,32 @@ namespace Tallenia.DAO
             //make all later serverinfo add 1;
             long tick = DateTimeUtil.DateTimeToJavaTick(DateTime.Now);
             SQLiteConnection con = Shared.GetDBConnection();
-            using (var number1Command = con.CreateCommand())
+            using (var sortCommand = con.CreateCommand())
             {
-                number1Command.CommandText = "UPDATE server_info SET sort=sort+1, update_tick=@tick WHERE sort>=@sort_id";
-                number1Command.Parameters.AddWithValue("@sort_id", serverInfo.SortID);
-                number1Command.Parameters.AddWithValue("@tick", tick);
-                number1Command.ExecuteNonQuery();
+                sortCommand.CommandText = "UPDATE server_info SET sort=sort+1, update_tick=@tick WHERE sort>=@sort_id";
+                sortCommand.Parameters.AddWithValue("@sort_id", serverInfo.SortID);
+                sortCommand.Parameters.AddWithValue("@tick", tick);
+                sortCommand.ExecuteNonQuery();
             }
 
-            using (var number1Command = con.CreateCommand())
+            using (var sortCommand = con.CreateCommand())
             {
-                number1Command.CommandText = "UPDATE server_info SET sort=@sort_id, update_tick=@tick WHERE server_uuid=@server_id";
-                number1Command.Parameters.AddWithValue("@sort_id", serverInfo.SortID);
-                number1Command.Parameters.AddWithValue("@server_id", serverInfo.ServerID);
-                number1Command.Parameters.AddWithValue("@tick", tick);
-                number1Command.ExecuteNonQuery();
+                sortCommand.CommandText = "UPDATE server_info SET sort=@sort_id, update_tick=@tick WHERE server_uuid=@server_id";
+                sortCommand.Parameters.AddWithValue("@sort_id", serverInfo.SortID);
+                sortCommand.Parameters.AddWithValue("@server_id", serverInfo.ServerID);
+                sortCommand.Parameters.AddWithValue("@tick", tick);
+                sortCommand.ExecuteNonQuery();
             }
         }
 
-        private string sv(string allowNonStr)
+        private string sv(string str)
         {
-            if (allowNonStr == null)
+            if (str == null)
             {
                 return "''";
             }
-            allowNonStr = allowNonStr.Replace("'", "''");
-            return "'" + allowNonStr + "'";
+            str = str.Replace("'", "''");
+            return "'" + str + "'";
         }
 
         private String svEncrypt(String str)
