@@ -245,12 +245,12 @@ namespace Tallenia.FolderList
         /// </summary>
         public void BuildBreadCrumbNavigation()
         {
-            NavItemObject noi = new NavItemObject()
+            NavItemObject navItem = new NavItemObject()
             {
                 ServerInfo = serverInfo,
                 Metadata = folderMeta,
             };
-            BCNav.Build(noi, (si, m) =>
+            BCNav.Build(navItem, (si, m) =>
             {
                 if (si == serverInfo && m == folderMeta)
                 {
@@ -266,12 +266,12 @@ namespace Tallenia.FolderList
 
         public void PushNavItemIntoStack(ServerInfo si, Metadata m)
         {
-            NavItemObject noi = new NavItemObject()
+            NavItemObject navItem = new NavItemObject()
             {
                 ServerInfo = si,
                 Metadata = m,
             };
-            BCNav.PushIntoStack(noi);
+            BCNav.PushIntoStack(navItem);
         }
         #endregion
 

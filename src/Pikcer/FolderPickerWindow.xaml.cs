@@ -151,9 +151,9 @@ namespace Tallenia.Pikcer
       }
       else if (groupItem.Favorite != null)
       {
-        Favorite fv = groupItem.Favorite;
-        rootDirMeta = fv.Metadata;
-        serverInfo = ServerInfoDAO.GetServerInfoFromServerID(fv.ServerID);
+        Favorite favorite = groupItem.Favorite;
+        rootDirMeta = favorite.Metadata;
+        serverInfo = ServerInfoDAO.GetServerInfoFromServerID(favorite.ServerID);
       }
       if (serverInfo == null || rootDirMeta == null)
       {
@@ -350,12 +350,12 @@ namespace Tallenia.Pikcer
     /// </summary>
     private void BuildBreadCrumbNavigation()
     {
-      NavItemObject noi = new NavItemObject()
+      NavItemObject navItem = new NavItemObject()
       {
         ServerInfo = serverInfo,
         Metadata = folderMeta,
       };
-      BCNav.Build(noi, (si, m) =>
+      BCNav.Build(navItem, (si, m) =>
       {
         // Clicking the current crumb reloads it in place. Any other crumb goes through
         // LoadContents(si, m), which also rebuilds the breadcrumb.
@@ -377,12 +377,12 @@ namespace Tallenia.Pikcer
     /// <param name="m"></param>
     private void PushNavItemIntoStack(ServerInfo si, Metadata m)
     {
-      NavItemObject noi = new NavItemObject()
+      NavItemObject navItem = new NavItemObject()
       {
         ServerInfo = si,
         Metadata = m,
       };
-      BCNav.PushIntoStack(noi);
+      BCNav.PushIntoStack(navItem);
     }   
 
     #endregion
