@@ -73,32 +73,32 @@ namespace Tallenia.FolderList
                 }
                 // Empty pieces from leading, trailing or doubled separators are dropped below. For
                 // example, "/share1//video/" keeps {"share1", "video"}.
-                String[] ss = metadata.Path.Split(sep);
+                String[] parts = metadata.Path.Split(sep);
                 List<String> paths = new List<string>();
-                foreach (String tmp in ss)
+                foreach (String part in parts)
                 {
-                    if (CommonUtil.IsNotEmpty(tmp))
+                    if (CommonUtil.IsNotEmpty(part))
                     {
-                        paths.Add(tmp);
+                        paths.Add(part);
                     }
                 }
                 // Prepends "/" unless it is already first, e.g. {"share1", "video"} becomes {"/",
                 // "share1", "video"}. An empty path yields no crumbs at all.
                 if (paths.Count > 0)
                 {
-                    String p = paths[0];
-                    if (!ROOT_PATH.Equals(p))
+                    String first = paths[0];
+                    if (!ROOT_PATH.Equals(first))
                     {
                         paths.Insert(0, ROOT_PATH);
                     }
                 }
                 String path = null;
                 int index = 0;
-                foreach (String pp in paths)
+                foreach (String segment in paths)
                 {
                     if (path == null)
                     {
-                        path = pp;
+                        path = segment;
                     }
                     else
                     {
@@ -109,21 +109,21 @@ namespace Tallenia.FolderList
                             // rather than "/" plus it.
                             if (path.Equals(ROOT_PATH))
                             {
-                                path = pp;
+                                path = segment;
                             }
                             else
                             {
-                                path = PathUtil.ConvertToWindowsPathFormat(PathUtil.Combine(path, pp));
+                                path = PathUtil.ConvertToWindowsPathFormat(PathUtil.Combine(path, segment));
                             }
                         }
                         else
                         {
-                            path = PathUtil.Combine(path, pp);
+                            path = PathUtil.Combine(path, segment);
                         }
                     }
                     Metadata m = new Metadata
                     {
-                        Name = pp,
+                        Name = segment,
                         Path = path,
                         ProtocolType = serverInfo.ProtocolType,
                         IsDir = true
