@@ -206,39 +206,39 @@ namespace Tallenia.Settings
 				portdis = new PortDiscovery(serverInfo.IconType, new System.Collections.Generic.List<ushort> { 20445 });
 				portdis.Discover((System.Collections.Generic.List<DiscoveryInfo> founds) =>
 				{
-					ShaowDiscoveryResult(founds);
+					ShowDiscoveryResult(founds);
 				});
 				return;
 			}
 			smbdis = new SmbDiscovery(serverInfo.IconType);
 			smbdis.Discover((System.Collections.Generic.List<DiscoveryInfo> founds) =>
 			{
-				ShaowDiscoveryResult(founds);
+				ShowDiscoveryResult(founds);
 			});
 		}
 
-		private void ShaowDiscoveryResult(System.Collections.Generic.List<DiscoveryInfo> founds)
+		private void ShowDiscoveryResult(System.Collections.Generic.List<DiscoveryInfo> founds)
 		{
 			System.Collections.Generic.List<DiscoveryInfo> list = new System.Collections.Generic.List<DiscoveryInfo>();
 			// New results are merged into what is already shown. Entries equal by
 			// DiscoveryInfo.Equals are skipped.
 			if (autoScanListBox.ItemsSource != null)
 			{
-				System.Collections.Generic.List<DiscoveryInfo> l = autoScanListBox.ItemsSource as System.Collections.Generic.List<DiscoveryInfo>;
-				list.AddRange(l);
+				System.Collections.Generic.List<DiscoveryInfo> shown = autoScanListBox.ItemsSource as System.Collections.Generic.List<DiscoveryInfo>;
+				list.AddRange(shown);
 			}
 			foreach (DiscoveryInfo discoveryInfo in founds)
 			{
-				bool flag = false;
+				bool alreadyListed = false;
 				foreach (DiscoveryInfo di in list)
 				{
 					if (di.Equals(discoveryInfo))
 					{
-						flag = true;
+						alreadyListed = true;
 						break;
 					}
 				}
-				if (!flag)
+				if (!alreadyListed)
 				{
 					list.Add(discoveryInfo);
 				}

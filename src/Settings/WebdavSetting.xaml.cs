@@ -361,21 +361,21 @@ namespace Tallenia.Settings
 				List<DiscoveryInfo> list = new List<DiscoveryInfo>();
 				if (autoScanListBox.ItemsSource != null)
 				{
-					List<DiscoveryInfo> l = autoScanListBox.ItemsSource as List<DiscoveryInfo>;
-					list.AddRange(l);
+					List<DiscoveryInfo> shown = autoScanListBox.ItemsSource as List<DiscoveryInfo>;
+					list.AddRange(shown);
 				}
 				foreach (DiscoveryInfo discoveryInfo in founds)
 				{
-					bool flag = false;
+					bool alreadyListed = false;
 					foreach (DiscoveryInfo di in list)
 					{
 						if (di.Equals(discoveryInfo))
 						{
-							flag = true;
+							alreadyListed = true;
 							break;
 						}
 					}
-					if (!flag)
+					if (!alreadyListed)
 					{
 						list.Add(discoveryInfo);
 					}
