@@ -59,7 +59,6 @@ namespace Tallenia.FolderList
                 }
                 else
                 {
-                    var ext = PathUtil.GetExtension(Meta.Name).ToLower();
                     var fileType = FileTypeUtil.GetShellFileType(Meta.Name);
 
                     if (!string.IsNullOrWhiteSpace(fileType))
