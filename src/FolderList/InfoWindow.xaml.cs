@@ -79,7 +79,7 @@ namespace Tallenia.FolderList
                 }
 
                 // try to get locales from settings
-                var clstr = Properties.Settings.Default.LanguageCultureString;
+                var cultureName = Properties.Settings.Default.LanguageCultureString;
 
                 try
                 {
@@ -87,8 +87,8 @@ namespace Tallenia.FolderList
                     // match, FirstOrDefault gives null and the date is formatted with the current
                     // culture. A null setting makes EndsWith throw, which is handled by the catch
                     // below.
-                    var cls = CultureInfo.GetCultures(CultureTypes.AllCultures).Where(c => c.Name.EndsWith(clstr));
-                    LastModifiedTextBox.Content = Meta.LastModifiedTime.ToString("F", cls.FirstOrDefault());
+                    var cultures = CultureInfo.GetCultures(CultureTypes.AllCultures).Where(c => c.Name.EndsWith(cultureName));
+                    LastModifiedTextBox.Content = Meta.LastModifiedTime.ToString("F", cultures.FirstOrDefault());
                 }
                 catch
                 {
@@ -129,25 +129,25 @@ namespace Tallenia.FolderList
                     long filesCount = 0;
                     long foldersCount = 0;
                     long sizeCount = 0;
-                    var sq = new Queue<Metadata>();
-                    sq.Enqueue(startFolder);
-                    while (sq.Count > 0)
+                    var folderQueue = new Queue<Metadata>();
+                    folderQueue.Enqueue(startFolder);
+                    while (folderQueue.Count > 0)
                     {
                         if (cancelTokenSource.IsCancellationRequested)
                         {
                             break;
                         }
 
-                        var n = sq.Dequeue();
-                        var res = await wp.ContentsOfDirectoryAsync(n);
+                        var folder = folderQueue.Dequeue();
+                        var result = await wp.ContentsOfDirectoryAsync(folder);
 
                         // A folder whose listing fails is skipped without notice, so its subtree
                         // is left out of the totals.
-                        if (res.Success)
+                        if (result.Success)
                         {
-                            if (res.Data is List<Metadata> cl)
+                            if (result.Data is List<Metadata> children)
                             {
-                                foreach (var ms in cl)
+                                foreach (var child in children)
                                 {
                                     // This break leaves only this loop. The check at the top of
                                     // the outer loop then ends the walk.
@@ -156,15 +156,15 @@ namespace Tallenia.FolderList
                                         break;
                                     }
 
-                                    if (ms.IsDir)
+                                    if (child.IsDir)
                                     {
-                                        sq.Enqueue(ms);
+                                        folderQueue.Enqueue(child);
                                         foldersCount++;
                                     }
                                     else
                                     {
                                         filesCount++;
-                                        sizeCount += ms.FileSize;
+                                        sizeCount += child.FileSize;
                                     }
                                 }
                             }
@@ -184,8 +184,8 @@ namespace Tallenia.FolderList
                                         return;
                                     }
 
-                                    var sstr = $"{sizeCount} {LocalizationUtil.GetString("info_bytes")} ({CommonUtil.PrettySize(sizeCount)}) {LocalizationUtil.GetString("folder_list_info_folder_includes")} {foldersCount} {LocalizationUtil.GetString("folder_summary_folders")}, {filesCount} {LocalizationUtil.GetString("folder_summary_files")}";
-                                    SizeTextBox.Content = sstr;
+                                    var summary = $"{sizeCount} {LocalizationUtil.GetString("info_bytes")} ({CommonUtil.PrettySize(sizeCount)}) {LocalizationUtil.GetString("folder_list_info_folder_includes")} {foldersCount} {LocalizationUtil.GetString("folder_summary_folders")}, {filesCount} {LocalizationUtil.GetString("folder_summary_files")}";
+                                    SizeTextBox.Content = summary;
                                 }
                                 catch (Exception ex)
                                 {
