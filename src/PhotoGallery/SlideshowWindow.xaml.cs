@@ -161,14 +161,14 @@ namespace Tallenia.PhotoGallery
 
         private void Window_MouseMove(object sender, MouseEventArgs e)
         {
-            Point now_point = e.GetPosition(Container);
+            Point mousePosition = e.GetPosition(Container);
             // Only a real change of position restores the controls. A move event at the same point
             // leaves them hidden.
-            if (now_point != lastMousePosition && isFullScreen)
+            if (mousePosition != lastMousePosition && isFullScreen)
             {
                 SwitchToNormalScreen();
             }
-            lastMousePosition = now_point;
+            lastMousePosition = mousePosition;
         }
 
         private void Window_MouseUp(object sender, MouseButtonEventArgs e)
@@ -415,15 +415,15 @@ namespace Tallenia.PhotoGallery
 
                     if (preloadIndex < index + CACHE_SIZE && preloadIndex < playList.Count)
                     {
-                        Metadata metadata_tmp = playList[preloadIndex];
-                        if (CacheUtil.CheckCacheOutOfDate(metadata_tmp))
+                        Metadata preloadMeta = playList[preloadIndex];
+                        if (CacheUtil.CheckCacheOutOfDate(preloadMeta))
                         {
                             // Result blocks this thread until the download finishes, so files are
                             // fetched one at a time.
                             ResultType res;
                             try
                             {
-                                res = downloadWrapper.DownloadServerFileToLocalFileAsync(metadata_tmp, metadata_tmp.LocalCacheMeta, null).Result;
+                                res = downloadWrapper.DownloadServerFileToLocalFileAsync(preloadMeta, preloadMeta.LocalCacheMeta, null).Result;
                             }
                             catch (Exception e)
                             {

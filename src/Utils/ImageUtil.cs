@@ -19,19 +19,19 @@ namespace Tallenia.Utils
             }
             double hRatio = (double)width / source.Width;
             double vRatio = (double)height / source.Height;
-            double new_w = source.Width;
-            double new_h = source.Height;
+            double newWidth = source.Width;
+            double newHeight = source.Height;
             if (hRatio >= vRatio)
             {
-                new_w *= hRatio;
-                new_h *= hRatio;
+                newWidth *= hRatio;
+                newHeight *= hRatio;
             }
             else
             {
-                new_w *= vRatio;
-                new_h *= vRatio;
+                newWidth *= vRatio;
+                newHeight *= vRatio;
             }
-            Rect rect = new Rect(0, 0, (int)new_w, (int)new_h);
+            Rect rect = new Rect(0, 0, (int)newWidth, (int)newHeight);
             DrawingGroup group = new DrawingGroup();
             RenderOptions.SetBitmapScalingMode(group, BitmapScalingMode.LowQuality);
             group.Children.Add(new ImageDrawing(source, rect));
@@ -40,7 +40,7 @@ namespace Tallenia.Utils
                 drawingContext.DrawDrawing(group);
 
             RenderTargetBitmap resizedImage = new RenderTargetBitmap(
-                (int)new_w, (int)new_h,  // Resized dimensions
+                (int)newWidth, (int)newHeight,  // Resized dimensions
                 96, 96,                  // Default DPI values
                 PixelFormats.Default);       // Default pixel format
             resizedImage.Render(drawingVisual);
