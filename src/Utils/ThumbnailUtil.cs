@@ -157,13 +157,13 @@ public class ThumbnailUtil
             else if (meta.ProtocolType is ProtocolType.SMB or ProtocolType.SFTP or ProtocolType.FTP or ProtocolType.WebDAV
                      or ProtocolType.OwnCloud or ProtocolType.Nfs)
             {
-                var localtmpfilepath = RetrieveFileHeader(meta);
-                if (File.Exists(localtmpfilepath))
+                var headerFilePath = RetrieveFileHeader(meta);
+                if (File.Exists(headerFilePath))
                 {
-                    img = ExtractEmbeddedMusicCover(localtmpfilepath);
+                    img = ExtractEmbeddedMusicCover(headerFilePath);
                     // The temporary header copy is deleted only after the cover has been read from
                     // it.
-                    File.Delete(localtmpfilepath);
+                    File.Delete(headerFilePath);
                 }
             }
         }
@@ -214,16 +214,16 @@ public class ThumbnailUtil
         BitmapImage? res = null;
 
         //获取歌曲的文件信息
-        var mscoreFile = TagLib.File.Create(filePath);
+        var tagFile = TagLib.File.Create(filePath);
 
         //获取歌曲的媒体信息
-        var mscoreTag = mscoreFile.Tag;
+        var tag = tagFile.Tag;
         {
             //判断图层是不是为空，不为空就把第一张0位置图片转成bytes
-            foreach (var tmpItem in mscoreTag.Pictures)
-                if (tmpItem.Data != null && tmpItem.Data.Data != null)
+            foreach (var picture in tag.Pictures)
+                if (picture.Data != null && picture.Data.Data != null)
                 {
-                    var img = tmpItem.Data.Data;
+                    var img = picture.Data.Data;
                     var memStream = new MemoryStream(img);
                     memStream.Seek(0, SeekOrigin.Begin);
                     res = new BitmapImage();
@@ -296,20 +296,20 @@ public class ThumbnailUtil
             else if (meta.ProtocolType is ProtocolType.SMB or ProtocolType.SFTP or ProtocolType.FTP or ProtocolType.WebDAV
                      or ProtocolType.OwnCloud or ProtocolType.Nfs)
             {
-                var localtmpfilepath = RetrieveFileHeader(meta);
-                if (File.Exists(localtmpfilepath))
+                var headerFilePath = RetrieveFileHeader(meta);
+                if (File.Exists(headerFilePath))
                 {
                     try
                     {
                         //先通过embedded的缩略图占位
-                        img = ExtractEmbeddedImageThumbnail(localtmpfilepath);
+                        img = ExtractEmbeddedImageThumbnail(headerFilePath);
                     }
                     catch (Exception)
                     {
                         img = null;
                     }
 
-                    File.Delete(localtmpfilepath);
+                    File.Delete(headerFilePath);
                 }
 
                 if (img == null)
@@ -356,11 +356,11 @@ public class ThumbnailUtil
                 // A single shared local HTTP server streams the remote video to the native
                 // screenshot code. It is stopped first so that it serves only this file, and jobs
                 // run one at a time through the serial queue.
-                var sv = StreamHttpServer.GetStreamHttpServerForThumbnailInstance();
-                await sv.StopServer();
+                var streamServer = StreamHttpServer.GetStreamHttpServerForThumbnailInstance();
+                await streamServer.StopServer();
                 var serverinfo = ServerInfoDAO.GetServerInfoFromServerID(meta.ServerID);
-                sv.SetStreamInfo(serverinfo, meta);
-                sv.StartServer();
+                streamServer.SetStreamInfo(serverinfo, meta);
+                streamServer.StartServer();
                 var localuri = $"http://127.0.0.1:{GlobalConst.HTTP_SERVER_PORT_FOR_THUMBNAIL}/thumb";
                 // The native screenshot call blocks, so it runs on a pool thread.
                 var succ = await Task.Run(() =>
@@ -370,7 +370,7 @@ public class ThumbnailUtil
 
                     return false;
                 });
-                await sv.StopServer();
+                await streamServer.StopServer();
                 if (succ) img = ImageUtil.LoadBitmapSource(thumbcache);
             }
         }
@@ -406,7 +406,7 @@ public class ThumbnailUtil
 
                 if (!ShouldContinueGen(meta)) return;
 
-                var deletepngflag = false;
+                var isPng = false;
                 BitmapSource? img = null;
                 // The pool thread is lowered only for this job and gets its priority back in finally.
                 var poolThread = Thread.CurrentThread;
@@ -415,16 +415,16 @@ public class ThumbnailUtil
 
                 try
                 {
-                    var localtmporisavepath = ThumbnailCacheFilePath(meta);
+                    var thumbCachePath = ThumbnailCacheFilePath(meta);
                     // Any existing cache file, including a placeholder, ends generation. A
                     // placeholder that fails to load is shown as the default icon and is never
                     // regenerated here.
-                    if (File.Exists(localtmporisavepath))
+                    if (File.Exists(thumbCachePath))
                     {
                         ImageSource? cacheimg = null;
                         try
                         {
-                            cacheimg = ImageUtil.LoadBitmapSource(localtmporisavepath);
+                            cacheimg = ImageUtil.LoadBitmapSource(thumbCachePath);
                         }
                         catch (Exception e)
                         {
@@ -452,9 +452,9 @@ public class ThumbnailUtil
                         or ProtocolType.Dropbox or ProtocolType.Box or ProtocolType.Aliyun)
                     {
                         var wrapper = WrapperHelper.GetWrapper(meta.ServerID);
-                        var result = await wrapper.GetThumbnailBitmapAsync(meta, localtmporisavepath);
-                        if (result.Success && File.Exists(localtmporisavepath))
-                            img = ImageUtil.LoadBitmapSource(localtmporisavepath);
+                        var result = await wrapper.GetThumbnailBitmapAsync(meta, thumbCachePath);
+                        if (result.Success && File.Exists(thumbCachePath))
+                            img = ImageUtil.LoadBitmapSource(thumbCachePath);
                     }
                     else if (FileTypeUtil.IsImage(meta.Name))
                     {
@@ -463,14 +463,14 @@ public class ThumbnailUtil
                         if (ext != null && ext.ToUpper().Equals(".PNG"))
                         {
                             // For PNG sources, this flag is passed to SaveImageToFile.
-                            deletepngflag = true;
+                            isPng = true;
                         }
                     }
                     else if (FileTypeUtil.IsMovie(meta.Name))
                     {
                         // A placeholder is written before generation starts, so a video that hangs
                         // or crashes the native code is not retried on every visit.
-                        CreateDummyFile(localtmporisavepath);
+                        CreateDummyFile(thumbCachePath);
                         img = await GenerateVideoThumbnail(meta);
                     }
                     else if (FileTypeUtil.IsAudio(meta.Name))
@@ -493,7 +493,7 @@ public class ThumbnailUtil
 
                         // The image is reloaded from disk after saving, so callers get exactly
                         // what later cache hits will return.
-                        ImageUtil.SaveImageToFile(img, localtmporisavepath, deletepngflag);
+                        ImageUtil.SaveImageToFile(img, thumbCachePath, isPng);
 
                         if (!CancelTokenSourceWholeQueue.IsCancellationRequested && UpdateThumbnailCallback != null)
                         {
@@ -511,10 +511,10 @@ public class ThumbnailUtil
                     {
                         // A failed generation leaves a placeholder so the file is not tried again;
                         // RemoveThumbnailCache clears it.
-                        CreateDummyFile(localtmporisavepath);
+                        CreateDummyFile(thumbCachePath);
                     }
 
-                    localtmporisavepath = null;
+                    thumbCachePath = null;
                 }
                 catch (Exception e)
                 {
