@@ -513,8 +513,6 @@ public class ThumbnailUtil
                         // RemoveThumbnailCache clears it.
                         CreateDummyFile(thumbCachePath);
                     }
-
-                    thumbCachePath = null;
                 }
                 catch (Exception e)
                 {
