@@ -77,14 +77,14 @@ namespace Tallenia.Services
 
                 watcher.Changed += new FileSystemEventHandler(Watcher_Changed);
 
-                var t = new FSValue();
-                t.watcher = watcher;
-                t.localPath = localPath;
-                t.meta = meta;
-                t.remoteFolder = remoteFolder;
-                t.si = si;
-                t.handler = handler;
-                map.Add(path, t);
+                var entry = new FSValue();
+                entry.watcher = watcher;
+                entry.localPath = localPath;
+                entry.meta = meta;
+                entry.remoteFolder = remoteFolder;
+                entry.si = si;
+                entry.handler = handler;
+                map.Add(path, entry);
 
                 // Raising is enabled only after the entry is in the map, so the first event can always
                 // find it.

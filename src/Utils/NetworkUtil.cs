@@ -79,9 +79,9 @@ namespace Tallenia.Utils
                 (Convert.ToUInt32(sArray[1]) << 16) + 
                 (Convert.ToUInt32(sArray[2]) << 8) + 
                 Convert.ToUInt32(sArray[3]);
-            int ipType = 24;
+            int prefixLength = 24;
             uint mask = uint.MaxValue;
-            mask <<= (32 - ipType);
+            mask <<= (32 - prefixLength);
             uint network = ip & mask;
             uint broadcast = ip | (mask ^ uint.MaxValue);
 

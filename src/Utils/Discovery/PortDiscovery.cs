@@ -84,7 +84,7 @@ namespace Tallenia.Utils.Discovery
                         {
                             // Rebuilt on each pass so the array indexes match the list after
                             // earlier entries were removed.
-                            Task[] _tasks = new Task[tasks.Count];
+                            Task[] waitTasks = new Task[tasks.Count];
                             for (int i = 0; i < tasks.Count; i++)
                             {
                                 if (this.cancelled)
@@ -100,7 +100,7 @@ namespace Tallenia.Utils.Discovery
                                 }
                                 else
                                 {
-                                    _tasks[i] = tasks[i].Item2;
+                                    waitTasks[i] = tasks[i].Item2;
                                 }
                             }
 
@@ -109,7 +109,7 @@ namespace Tallenia.Utils.Discovery
 
                             // The one-second limit only lets the loop recheck the cancel flag; a
                             // timeout returns -1 and nothing is removed.
-                            int id = Task.WaitAny(_tasks, 1000);
+                            int id = Task.WaitAny(waitTasks, 1000);
                             if (id >= 0)
                             {
                                 TcpClient client = tasks[id].Item1;
@@ -182,8 +182,8 @@ namespace Tallenia.Utils.Discovery
                 {
                     for (int i = 0; i < _nbtcache.Length; i ++)
                     {
-                        string _ip = _nbtcache.GetIP(i);
-                        if (ip.Equals(_ip))
+                        string cachedIp = _nbtcache.GetIP(i);
+                        if (ip.Equals(cachedIp))
                         {
                             //here we found a match
                             return _nbtcache.GetHostName(i);
