@@ -21,7 +21,7 @@ namespace Tallenia.About
         /// </summary>
         private void Window_loaded(object sender, RoutedEventArgs e)
         {
-            VersionLabel.Content = this.GetAppVerion();
+            VersionLabel.Content = this.GetAppVersion();
         }
 
         private void WebsiteButton_Click(object sender, RoutedEventArgs e)
@@ -44,7 +44,7 @@ namespace Tallenia.About
         private void EmailButton_Click(object sender, RoutedEventArgs e)
         {
             string title = string.Format(LocalizationUtil.GetString("about_feedback_subject"), LocalizationUtil.GetString("app_name"));
-            string content = string.Format("{0} {1}", LocalizationUtil.GetString("app_name"), this.GetAppVerion());
+            string content = string.Format("{0} {1}", LocalizationUtil.GetString("app_name"), this.GetAppVersion());
             // The subject and body are not URL-encoded, so spaces or "&" in the localized strings
             // reach the mail client as-is.
             Process.Start(new ProcessStartInfo(string.Format("mailto:{0}?subject={1}&body={2}", GlobalConst.SUPPORT_EMAIL, title, content)) { UseShellExecute = true });
@@ -53,7 +53,7 @@ namespace Tallenia.About
         /// Packaged builds take the package version and other builds take the assembly version.
         /// Both show only Major.Minor.Build, for example "2.3.1".
         /// </summary>
-        private string GetAppVerion()
+        private string GetAppVersion()
         {
             DesktopBridgeHelper helper = new DesktopBridgeHelper();
             if (helper.IsRunningAsUwp())

@@ -67,7 +67,7 @@ namespace Tallenia.Utils
             return string.Format("{0}.{1}.{2}.{3}", ip >> 24, (ip >> 16) & 0xFF, (ip >> 8) & 0xFF, ip & 0xFF);
         }
 
-        public static List<string> GernerateLanIPRange()
+        public static List<string> GenerateLanIPRange()
         {
             string lanIp = LanIPString();
             string[] sArray = lanIp.Split('.');

@@ -4,7 +4,7 @@ namespace Tallenia.Utils.Discovery
 {
     class DiscoveryInfo
     {
-        public string IconResouceSource { get; set; }
+        public string IconResourceSource { get; set; }
         public string ComputerName { get; set; }
         public string IP { get; set; }
         public ushort Port { get; set; }

@@ -9,18 +9,18 @@ namespace Tallenia.Utils.Discovery
         /// <summary>
         /// Unsynchronized flag; it prevents repeated scans only when calls do not overlap.
         /// </summary>
-        public static bool IsDiscoving = false;
+        public static bool IsDiscovering = false;
 
         static Thread bgthread;
 
         public static void DiscoveryNetbiosInBackground()
         {
             // A scan that is already running makes further calls no-ops until it finishes.
-            if (IsDiscoving)
+            if (IsDiscovering)
             {
                 return;
             }
-            IsDiscoving = true;
+            IsDiscovering = true;
 
             CommonUtil.LogDebug("Begin NBT Discoving");
             bgthread = new Thread(new ThreadStart(() =>
@@ -39,7 +39,7 @@ namespace Tallenia.Utils.Discovery
                 finally
                 {
                     // Always reset, even after an exception, so a later call can start a new scan.
-                    IsDiscoving = false;
+                    IsDiscovering = false;
                     CommonUtil.LogDebug("End NBT Discoving");
                     bgthread = null;
                 }

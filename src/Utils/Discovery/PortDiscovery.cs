@@ -52,7 +52,7 @@ namespace Tallenia.Utils.Discovery
                 {
                     Thread.CurrentThread.Priority = ThreadPriority.Lowest;
                     string iconSource = SettingUtils.IconTypeToResourceSource(_iconType);
-                    List<string> lanIps = NetworkUtil.GernerateLanIPRange();
+                    List<string> lanIps = NetworkUtil.GenerateLanIPRange();
                     List<Tuple<TcpClient, Task, string, ushort>> tasks = new List<Tuple<TcpClient, Task, string, ushort>>();
                     
                     // Every address and port connect is started before any is awaited, so 254
@@ -128,7 +128,7 @@ namespace Tallenia.Utils.Discovery
                                     DiscoveryInfo info = new DiscoveryInfo();
                            
 
-                                    info.IconResouceSource = iconSource;
+                                    info.IconResourceSource = iconSource;
                                     info.IP = ip;
                                     // Can block for seconds while the NetBIOS cache is read,
                                     // holding up later results.
@@ -172,7 +172,7 @@ namespace Tallenia.Utils.Discovery
                 if (_nbtcache == null)
                 {
                     // Waits for any running discovery to end before reading the cache.
-                    while (DiscoveryUtil.IsDiscoving)
+                    while (DiscoveryUtil.IsDiscovering)
                         Thread.Sleep(2000);
                     // Read once per scan and reused for every later host.
                     _nbtcache = Conn.ReadNetbiosCache();

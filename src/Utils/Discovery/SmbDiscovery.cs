@@ -43,7 +43,7 @@ namespace Tallenia.Utils.Discovery
                     Thread.CurrentThread.Priority = ThreadPriority.Lowest;
                     // While another discovery runs, the master browser is asked first, since
                     // reading the cache has to wait for that run to end.
-                    if (DiscoveryUtil.IsDiscoving)
+                    if (DiscoveryUtil.IsDiscovering)
                     {
                         GetFromMaster(action);
                         GetFromNbtCache(action);
@@ -85,7 +85,7 @@ namespace Tallenia.Utils.Discovery
         /// </summary>
         private void GetFromNbtCache(DiscoveryAction action)
         {
-            while (DiscoveryUtil.IsDiscoving)
+            while (DiscoveryUtil.IsDiscovering)
                 Thread.Sleep(1000);
             NbtServerList cache = Conn.ReadNetbiosCache();
             if (cache != null && cache.Length > 0)
@@ -116,7 +116,7 @@ namespace Tallenia.Utils.Discovery
                     info.ComputerName = nbtcache.GetHostName(i);
                     info.IP = nbtcache.GetIP(i);
                     info.Port = 445;
-                    info.IconResouceSource = iconSource;
+                    info.IconResourceSource = iconSource;
                     founds.Add(info);
                 }
                 action.Invoke(founds);
