@@ -113,7 +113,6 @@ namespace Tallenia.Utils.Discovery
                             if (id >= 0)
                             {
                                 TcpClient client = tasks[id].Item1;
-                                Task t = tasks[id].Item2;
                                 string ip = tasks[id].Item3;
                                 ushort port = tasks[id].Item4;
                                 // Removing the finished entry is what ends the loop; a failed or
