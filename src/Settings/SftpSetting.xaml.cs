@@ -119,20 +119,20 @@ namespace Tallenia.Settings
             // file login is selected.
             if(this.keyfileRadioButton.IsChecked==true)
             {
-                string kpath = this.keypathTextBox.Text;
-                if(!File.Exists(kpath))
+                string keyPath = this.keypathTextBox.Text;
+                if(!File.Exists(keyPath))
                 {
                     CommonUtil.ShowError("Key File Path is not correct");
                     return;
                 }
                 // Key files over 10 MiB (10 * 1024 * 1024 = 10,485,760 bytes) are refused.
-                if(new FileInfo(kpath).Length>10*1024*1024)
+                if(new FileInfo(keyPath).Length>10*1024*1024)
                 {
                     CommonUtil.ShowError("Key File is too large");
                     return;
                 }
                 serverInfo.SftpLoginType = SftpLoginType.Keyfile;
-                serverInfo.SftpKeyfilePath = kpath;
+                serverInfo.SftpKeyfilePath = keyPath;
             }
             else
             {
@@ -290,25 +290,25 @@ namespace Tallenia.Settings
             {
                 return;
             }
-            DiscoveryInfo discoverd = e.AddedItems[0] as DiscoveryInfo;
-            if (discoverd == null)
+            DiscoveryInfo discovered = e.AddedItems[0] as DiscoveryInfo;
+            if (discovered == null)
             {
                 return;
             }
-            this.hostTextBox.Text = discoverd.IP;
-            this.dispTextBox.Text = discoverd.ComputerName;
-            this.portTextBox.Text = discoverd.Port.ToString();
-            this.serverInfo.DisplayName = discoverd.ComputerName;
+            this.hostTextBox.Text = discovered.IP;
+            this.dispTextBox.Text = discovered.ComputerName;
+            this.portTextBox.Text = discovered.Port.ToString();
+            this.serverInfo.DisplayName = discovered.ComputerName;
             // With no IP, the computer name becomes the host.
-            if (string.IsNullOrWhiteSpace(discoverd.IP))
+            if (string.IsNullOrWhiteSpace(discovered.IP))
             {
-                this.serverInfo.Host = discoverd.ComputerName;
+                this.serverInfo.Host = discovered.ComputerName;
             }
             else
             {
-                this.serverInfo.Host = discoverd.IP;
+                this.serverInfo.Host = discovered.IP;
             }
-            this.serverInfo.Port = discoverd.Port;
+            this.serverInfo.Port = discovered.Port;
         }
 
         private void browseButton_Click(object sender, RoutedEventArgs e)
