@@ -265,16 +265,16 @@ namespace Tallenia
 
         private void NewConnectionButton_Click(object sender, RoutedEventArgs e)
         {
-            NewServerConnection NewServerConnectionDialog = new NewServerConnection();
-            NewServerConnectionDialog.Owner = this;
+            NewServerConnection newServerConnectionDialog = new NewServerConnection();
+            newServerConnectionDialog.Owner = this;
 
             DoubleAnimation fadeInAnimation = new DoubleAnimation();
             fadeInAnimation.From = 0;
             fadeInAnimation.To = 1;
             fadeInAnimation.Duration = new Duration(TimeSpan.FromSeconds(0.4));
-            NewServerConnectionDialog.BeginAnimation(UIElement.OpacityProperty, fadeInAnimation);
+            newServerConnectionDialog.BeginAnimation(UIElement.OpacityProperty, fadeInAnimation);
 
-            NewServerConnectionDialog.ShowDialog();
+            newServerConnectionDialog.ShowDialog();
         }
 
         private void SyncConnectionButton_Click(object sender, RoutedEventArgs e)
