@@ -59,11 +59,11 @@ namespace Tallenia.Services
                     return false;
                 }
 
-                return await RunSyncBackgroudImpl();
+                return await RunSyncBackgroundImpl();
             });
         }
 
-        private static async Task<bool> RunSyncBackgroudImpl()
+        private static async Task<bool> RunSyncBackgroundImpl()
         {
             // Tested and set in one step, so two runs started at once don't both go on.
             if (Interlocked.Exchange(ref _connSyncRunning, true))
